@@ -1,0 +1,6 @@
+namespace MeldeDex.UI.ViewModels;
+
+public sealed record OpenApiGroupingOption(
+    OpenApiGroupingMode Mode,
+    string Label
+);

@@ -1,0 +1,5 @@
+using MeldeDex.Core.Vault;
+
+namespace MeldeDex.Core.Session;
+
+public sealed record VaultChoice(VaultChoiceType Type, string? Path, VaultId? Id, VaultMetadataEntry? Cache);

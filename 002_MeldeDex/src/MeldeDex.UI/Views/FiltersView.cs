@@ -1,0 +1,73 @@
+namespace MeldeDex.Views {
+    using global::Avalonia;
+    using global::Avalonia.Automation;
+    using global::Avalonia.Controls;
+    using global::Avalonia.Data;
+    using global::Avalonia.Data.Converters;
+    using global::Avalonia.Layout;
+    using global::Avalonia.Media;
+    using global::System;
+
+    public partial class FiltersView : UserControl
+    {
+        private partial class XamlClosure_6
+        {
+            public static object Build_14(System.IServiceProvider param)
+            {
+                var panel = new StackPanel
+                {
+                    Margin = new Thickness(0, 0, 0, 6)
+                };
+
+                var grid = new Grid
+                {
+                    ColumnDefinitions = new ColumnDefinitions("190,*,Auto")
+                };
+                panel.Children.Add(grid);
+
+                var label = new TextBlock
+                {
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                label.Bind(TextBlock.TextProperty, new Binding("Label"));
+                label.Bind(ToolTip.TipProperty, new Binding("Description"));
+                grid.Children.Add(label);
+
+                var patternBox = new TextBox
+                {
+                    FontFamily = new FontFamily("Cascadia Code, Consolas"),
+                    FontSize = 11,
+                    Margin = new Thickness(0, 0, 6, 0)
+                };
+                Grid.SetColumn(patternBox, 1);
+                patternBox.Bind(TextBox.TextProperty, new Binding("Pattern")
+                {
+                    Mode = BindingMode.TwoWay,
+                    UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
+                });
+                AutomationProperties.SetAutomationId(patternBox, "filters.pattern.regex");
+                grid.Children.Add(patternBox);
+
+                var resetButton = new Button();
+                Grid.SetColumn(resetButton, 2);
+                resetButton.Classes.Add("ghost");
+                resetButton.Bind(ContentControl.ContentProperty, new Binding("ResetLabel"));
+                resetButton.Bind(InputElement.IsEnabledProperty, new Binding("CanReset"));
+                resetButton.Bind(Button.CommandProperty, new Binding("ResetCommand"));
+                AutomationProperties.SetAutomationId(resetButton, "filters.pattern.reset");
+                grid.Children.Add(resetButton);
+
+                var errorText = new TextBlock();
+                errorText.Bind(TextBlock.TextProperty, new Binding("PatternError"));
+                errorText.Classes.Add("error");
+                errorText.Bind(Visual.IsVisibleProperty, new Binding("PatternError")
+                {
+                    Converter = StringConverters.IsNotNullOrEmpty
+                });
+                panel.Children.Add(errorText);
+
+                return panel;
+            }
+        }
+    }
+}

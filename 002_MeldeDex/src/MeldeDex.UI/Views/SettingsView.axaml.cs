@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace MeldeDex.Views;
+
+public partial class SettingsView : UserControl
+{
+}

@@ -1,0 +1,92 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Media;
+
+namespace MeldeDex.Views;
+
+public partial class RoutesView : UserControl
+{
+    private static Control BuildRouteCell()
+    {
+        var text = new TextBlock();
+        text.Bind(TextBlock.TextProperty, new Binding("Route"));
+        return text;
+    }
+
+    private static Control BuildProtocolHeader()
+    {
+        var panel = new StackPanel { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        panel.Bind(ToolTip.TipProperty, new Binding("Summary"));
+
+        var match = new TextBox
+        {
+            IsReadOnly = true,
+            FontFamily = new FontFamily("Cascadia Code, Consolas"),
+            FontSize = 11,
+            Background = Brushes.Transparent,
+            BorderThickness = new Thickness(0),
+            Padding = new Thickness(0),
+            MinHeight = 0,
+            Foreground = (IBrush)Application.Current!.FindResource("AccentBrush")!,
+        };
+        match.Bind(TextBox.TextProperty, new Binding("Match") { Mode = BindingMode.OneWay });
+
+        var text = new TextBlock { FontSize = 11 };
+        text.Bind(TextBlock.TextProperty, new Binding("MatchKind"));
+        text.Foreground = (IBrush)Application.Current!.FindResource("MutedTextBrush")!;
+
+        panel.Children.Add(match);
+        panel.Children.Add(text);
+        return panel;
+    }
+
+    private static Control BuildClientHeader()
+    {
+        var text = new TextBlock();
+        text.Bind(TextBlock.TextProperty, new Binding("Client.Name"));
+        text.Classes.Add("hint");
+        text.BindClass("expired", new Binding("Client.Expired"), null!);
+
+        var warning = new TextBlock
+        {
+            Text = "⚠ expired — this route answers 403",
+            FontSize = 11,
+            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            Foreground = (IBrush)Application.Current!.FindResource("ErrorBrush")!,
+        };
+        warning.Bind(Visual.IsVisibleProperty, new Binding("Client.Expired"));
+
+        var panel = new StackPanel { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Children = { text, warning } };
+        ToolTip.SetTip(panel, Application.Current!.FindResource("ProxyKeyHelpText"));
+        return panel;
+    }
+
+    private static Control BuildServerHeader()
+    {
+        var name = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        name.Bind(TextBlock.TextProperty, new Binding("UpstreamName"));
+
+        var address = new TextBlock
+        {
+            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            FontSize = 11,
+            FontFamily = new FontFamily("Cascadia Code, Consolas"),
+        };
+        address.Bind(TextBlock.TextProperty, new Binding("UpstreamAddress"));
+        address.Foreground = (IBrush)Application.Current!.FindResource("MutedTextBrush")!;
+
+        var warning = new TextBlock
+        {
+            Text = "⚠ upstream missing — this route is not served",
+            FontSize = 11,
+            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            Foreground = (IBrush)Application.Current!.FindResource("ErrorBrush")!,
+        };
+        warning.Bind(Visual.IsVisibleProperty, new Binding("UpstreamMissing"));
+
+        var copy = new StackPanel { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Children = { name, address, warning } };
+        copy.Bind(ToolTip.TipProperty, new Binding("Summary"));
+        return copy;
+    }
+}

@@ -1,0 +1,115 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Media;
+
+namespace MeldeDex.Views;
+
+public partial class FiltersView : UserControl
+{
+    private Control BuildProviderCard()
+    {
+        var border = new Border
+        {
+            BorderThickness = new Thickness(1.0, 1.0, 1.0, 1.0),
+            CornerRadius = new CornerRadius(3.0, 3.0, 3.0, 3.0),
+            Padding = new Thickness(10.0, 10.0, 10.0, 10.0),
+            Margin = new Thickness(0.0, 0.0, 0.0, 6.0)
+        };
+        if (this.TryFindResource("PanelAltBrush", out var background))
+        {
+            border.Background = background as IBrush;
+        }
+        if (this.TryFindResource("BorderSubtleBrush", out var borderBrush))
+        {
+            border.BorderBrush = borderBrush as IBrush;
+        }
+
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"),
+            RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto")
+        };
+        border.Child = grid;
+
+        var title = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold
+        };
+        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        grid.Children.Add(title);
+
+        var testButton = new Button
+        {
+            Content = "Test",
+            Margin = new Thickness(0.0, 0.0, 6.0, 0.0)
+        };
+        Grid.SetColumn(testButton, 1);
+        testButton.Classes.Add("ghost");
+        testButton.Bind(Button.CommandProperty, new Binding("TestCommand"));
+        AutomationProperties.SetAutomationId(testButton, "filters.provider.test");
+        ToolTip.SetTip(testButton, "Embeds three short sentences and shows the result");
+        grid.Children.Add(testButton);
+
+        var removeButton = new Button
+        {
+            Content = "Remove"
+        };
+        Grid.SetColumn(removeButton, 2);
+        removeButton.Classes.Add("ghost");
+        removeButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+        AutomationProperties.SetAutomationId(removeButton, "filters.provider.remove");
+        grid.Children.Add(removeButton);
+
+        var description = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap
+        };
+        Grid.SetRow(description, 1);
+        Grid.SetColumnSpan(description, 3);
+        description.Bind(TextBlock.TextProperty, new Binding("Description"));
+        description.Classes.Add("hint");
+        grid.Children.Add(description);
+
+        var warning = new TextBlock();
+        Grid.SetRow(warning, 2);
+        Grid.SetColumnSpan(warning, 3);
+        warning.Bind(TextBlock.TextProperty, new Binding("Warning"));
+        warning.Classes.Add("warning");
+        warning.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
+        grid.Children.Add(warning);
+
+        var devicePicker = new ContentControl
+        {
+            Margin = new Thickness(0.0, 6.0, 0.0, 0.0)
+        };
+        Grid.SetRow(devicePicker, 3);
+        Grid.SetColumnSpan(devicePicker, 3);
+        devicePicker.Bind(Visual.IsVisibleProperty, new Binding("ShowDevicePicker"));
+        devicePicker.Bind(ContentControl.ContentProperty, new Binding("DevicePicker"));
+        if (this.TryFindResource("DevicePickerTemplate", out var devicePickerTemplate))
+        {
+            devicePicker.ContentTemplate = devicePickerTemplate as IDataTemplate;
+        }
+        grid.Children.Add(devicePicker);
+
+        var testResult = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap
+        };
+        Grid.SetRow(testResult, 4);
+        Grid.SetColumnSpan(testResult, 3);
+        testResult.Bind(TextBlock.TextProperty, new Binding("TestResult"));
+        testResult.Classes.Add("hint");
+        testResult.Bind(Visual.IsVisibleProperty, new Binding("TestResult")
+        {
+            Converter = StringConverters.IsNotNullOrEmpty
+        });
+        grid.Children.Add(testResult);
+
+        return border;
+    }
+}
