@@ -62,7 +62,7 @@ public sealed class RavenSession(IVaultRepository repository, Func<DateTime>? no
                 throw new CryptographicException("Invalid vault password or corrupted vault header.");
             }
 
-            keyCache[vaultId.Value] = new CachedKey(vaultKey, kek, idleTimeout);
+            keyCache[vaultId.Value] = new CachedKey(vaultId, vaultKey, kek, idleTimeout);
             TouchCore();
         }
         finally
@@ -149,7 +149,7 @@ public sealed class RavenSession(IVaultRepository repository, Func<DateTime>? no
 
             byte[] kek = DeriveKey(password, header.Salt);
             byte[] vaultKey = VaultCrypto.UnwrapDataKey(kek, header.WrappedVaultKey);
-            keyCache[vaultId.Value] = new CachedKey(vaultKey, kek);
+            keyCache[vaultId.Value] = new CachedKey(vaultId, vaultKey, kek);
             TouchCore();
             return vaultKey;
         }
