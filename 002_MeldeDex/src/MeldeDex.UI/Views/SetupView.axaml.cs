@@ -13,9 +13,12 @@ namespace MeldeDex.Views;
 
 public partial class SetupView : UserControl
 {
-    public SetupView()
+    /// <summary>The card builders PopulateLayout's lists use.</summary>
+    private static class XamlClosure_11
     {
-        InitializeComponent();
+        public static object Build_1(IServiceProvider? serviceProvider) => BuildChoiceGroup();
+
+        public static object Build_4(IServiceProvider? serviceProvider) => BuildChoiceButton();
     }
 
     private static Control BuildChoiceGroup()

@@ -24,7 +24,7 @@ namespace MeldeDex.Views
       {
         if (loadXaml)
         {
-          AvaloniaXamlLoader.Load(this);
+          PopulateLayout(null!, this);
         }
       }
     }

@@ -6,6 +6,7 @@ using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using MeldeDex.UI.ViewModels;
@@ -46,7 +47,7 @@ public partial class SetupView : UserControl{
         });
 
         var managerNames = new Run();
-        managerNames.Bind(Run.TextProperty, new Binding("ISetup") { Mode = BindingMode.OneTime });
+        managerNames.Bind(Run.TextProperty, new Binding("VaultLocation") { Mode = BindingMode.OneTime });
         content.Children.Add(new TextBlock
         {
             Classes = { "hint" },
@@ -56,7 +57,7 @@ public partial class SetupView : UserControl{
                 new Run("MeldeDex keeps everything — credentials, tokens, API keys, proxy keys, routes and MCP funnels — in a vault called 'MeldeDex' in "),
                 managerNames,
                 new Run(". "),
-                Emphasis("Nothing is stored on this PC"),
+                Emphasis("Nothing is stored on this PC unencrypted"),
                 new Run(", so the proxy does not start until your vault is unlocked.")
             }
         });
@@ -94,7 +95,7 @@ public partial class SetupView : UserControl{
             }
         };
 
-        var disconnectedCard = Card("Connected");
+        var disconnectedCard = Card("Disconnected");
         content.Children.Add(disconnectedCard);
         disconnectedCard.Child = new StackPanel
         {
@@ -118,7 +119,7 @@ public partial class SetupView : UserControl{
             }
         };
 
-        var portCard = Card("MultiVaultNote");
+        var portCard = Card("PortInUse");
         content.Children.Add(portCard);
         var portPanel = new StackPanel();
         portCard.Child = portPanel;
@@ -150,8 +151,8 @@ public partial class SetupView : UserControl{
             Content = "Use this port",
             Margin = new Thickness(8, 0, 0, 0)
         };
-        usePortButton.Bind(InputElement.IsEnabledProperty, new Binding("!Busy"));
-        usePortButton.Bind(Button.CommandProperty, new Binding("UsePort"));
+        usePortButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+        usePortButton.Bind(Button.CommandProperty, new Binding("UsePortCommand"));
         portRow.Children.Add(usePortButton);
 
         var choiceCard = Card("ShowChoice");
@@ -169,7 +170,7 @@ public partial class SetupView : UserControl{
             Margin = new Thickness(0, 0, 0, 8),
             Text = "These are the MeldeDex vaults found in your password managers. Each is a separate profile — its own credentials, routes and funnels — and MeldeDex opens one at a time, because writing to two would leave them quietly disagreeing. You will be asked again next time you start it."
         };
-        choiceHint.Bind(Visual.IsVisibleProperty, new Binding("!Connected"));
+        choiceHint.Bind(Visual.IsVisibleProperty, new Binding("!Disconnected"));
         choicePanel.Children.Add(choiceHint);
         var disconnectedHint = new TextBlock
         {
@@ -182,20 +183,20 @@ public partial class SetupView : UserControl{
                 new Run(". Choose a vault below to load it and start again.")
             }
         };
-        disconnectedHint.Bind(Visual.IsVisibleProperty, new Binding("Connected"));
+        disconnectedHint.Bind(Visual.IsVisibleProperty, new Binding("Disconnected"));
         choicePanel.Children.Add(disconnectedHint);
         var vaultList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ManagerCardViewModel>((_, _) => XamlClosure_11.Build_1(serviceProvider) as Control)
+            ItemTemplate = new FuncDataTemplate<VaultChoiceGroupViewModel>((_, _) => XamlClosure_11.Build_1(serviceProvider) as Control)
         };
         vaultList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
         choicePanel.Children.Add(vaultList);
 
         var managerList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ManagerCardViewModel>((_, _) => XamlClosure_11.Build_4(serviceProvider) as Control)
+            ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((_, _) => XamlClosure_11.Build_4(serviceProvider) as Control)
         };
-        managerList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
+        managerList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Actions"));
         content.Children.Add(managerList);
 
         var singleUseCard = Card(null);
@@ -236,8 +237,8 @@ public partial class SetupView : UserControl{
             Classes = { "ghost" }
         };
         AutomationProperties.SetAutomationId(singleUseButton, "setup.startSingleUse");
-        singleUseButton.Bind(InputElement.IsEnabledProperty, new Binding("Busy"));
-        singleUseButton.Bind(Button.CommandProperty, new Binding("StartSingleUse"));
+        singleUseButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+        singleUseButton.Bind(Button.CommandProperty, new Binding("StartSingleUseCommand"));
         singleUsePanel.Children.Add(singleUseButton);
 
         var corruptStoreCard = Card("ShowCorruptStore");
@@ -261,7 +262,7 @@ public partial class SetupView : UserControl{
             HorizontalAlignment = HorizontalAlignment.Left,
             Classes = { "ghost" }
         };
-        eraseButton.Bind(Button.CommandProperty, new Binding("RetryStore"));
+        eraseButton.Bind(Button.CommandProperty, new Binding("EraseOldStoreCommand"));
         corruptStorePanel.Children.Add(eraseButton);
 
         var availabilityCard = Card(null);
@@ -305,8 +306,8 @@ public partial class SetupView : UserControl{
         };
         DockPanel.SetDock(checkButton, Dock.Right);
         AutomationProperties.SetAutomationId(checkButton, "setup.check");
-        checkButton.Bind(InputElement.IsEnabledProperty, new Binding("Busy"));
-        checkButton.Bind(Button.CommandProperty, new Binding("Recheck"));
+        checkButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+        checkButton.Bind(Button.CommandProperty, new Binding("RecheckCommand"));
         footerPanel.Children.Add(checkButton);
         var statusText = new TextBlock();
         statusText.Bind(TextBlock.TextProperty, new Binding("Status"));

@@ -1,0 +1,281 @@
+// VaultService — the vault in use, for the Setup screen and Settings' password-manager card.
+// Constructor: VaultService(IRavenSession session, FileVaultRepository repository, ConfigStoreCache cache, TimeSpan? idleTimeout = null)
+// Bindable state (ObservableObject; PropertyChanged is raised on the thread that created the service):
+//   bool IsOpen, bool IsSingleUse, bool IsConnected (a vault, not single use), bool IsLocked (idle timeout purged the key),
+//   string? VaultName, string? VaultPath, int ItemCount, DateTimeOffset? LastCheckedUtc, VaultIntegrityReport? LastReport,
+//   string Status ("Connected to vault 'X' (path)" / "Locked …" / "Single use …" / "Not connected"), TimeSpan IdleTimeout
+//   event EventHandler? OpenChanged (IsOpen changed: MainWindow switches Setup <-> tabs)
+// Connecting (Setup): Task<VaultConnection> CreateVaultAsync(string password, string? name = null, ct)
+//   Task<VaultConnection> OpenVaultAsync(string path, string password, ct)  (wrong password: CryptographicException;
+//   damaged file: InvalidDataException; nothing is loaded or attached)   VaultConnection SingleUse()
+//   void Connect(VaultConnection c)  (ConfigStoreCache.Attach(store, vault or null); IsOpen = true)
+//   KnownVaults Known; string DataFolder
+// In use (Settings):
+//   Task UnlockAsync(string password, ct)   after the idle lock: unlocks again, keeps the configuration in memory
+//   Task<bool> CheckIdleAsync(ct)           what the idle timer runs (true = the key was just purged)
+//   Task SyncAsync(ct)                      writes ConfigStoreCache.Current to the vault (= ConfigStoreCache.SaveAsync)
+//   Task RewriteAllAsync(ct)                seals and writes every item again
+//   Task ReinitialiseAsync(ct)              re-reads the configuration from the vault (unsaved changes are dropped)
+//   Task DisconnectAsync(ct)                locks the vault (session forgets keys), holds nothing, IsOpen = false
+//   Task<VaultIntegrityReport> CheckIntegrityAsync(ct)   Orphans / Missing / Others : IReadOnlyList<VaultItemInfo(Id, Kind, Name, Detail)>
+//   Task DeleteItemsAsync(IEnumerable<VaultItemInfo>, ct)        (orphans or others; then re-checks)
+//   Task WriteMissingItemsAsync(ct)                               (then re-checks)
+//   Task RemoveFromConfigAsync(IEnumerable<VaultItemInfo> missing, ct)   (drops those records from Current; then re-checks)
+// Every action but Connect/SingleUse throws InvalidOperationException when no vault is connected, and
+// InvalidOperationException(VaultConfigVault.LockedMessage) when the vault is locked.
+using System.Collections;
+using CommunityToolkit.Mvvm.ComponentModel;
+using MeldeDex.Core.Models;
+using MeldeDex.Core.Session;
+using MeldeDex.Core.Storage;
+using MeldeDex.Core.Vault;
+
+namespace MeldeDex.UI.Services;
+
+/// <summary>A configuration read from a vault (or a fresh one for single use), not yet in use.</summary>
+public sealed record VaultConnection(ConfigStore Store, VaultConfigVault? Vault, VaultMetadataEntry? Entry);
+
+public sealed partial class VaultService : ObservableObject
+{
+    private static readonly TimeSpan TimerPeriod = TimeSpan.FromSeconds(15);
+
+    private readonly IRavenSession session;
+    private readonly FileVaultRepository repository;
+    private readonly ConfigStoreCache cache;
+    private readonly SynchronizationContext? ui = SynchronizationContext.Current;
+    private VaultConfigVault? vault;
+    private Timer? idleTimer;
+
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsSingleUse), nameof(IsConnected))] private bool _isOpen;
+    [ObservableProperty] private bool _isLocked;
+    [ObservableProperty] private string? _vaultName;
+    [ObservableProperty] private string? _vaultPath;
+    [ObservableProperty] private int _itemCount;
+    [ObservableProperty] private DateTimeOffset? _lastCheckedUtc;
+    [ObservableProperty] private VaultIntegrityReport? _lastReport;
+    [ObservableProperty] private string _status = "Not connected.";
+
+    public VaultService(IRavenSession session, FileVaultRepository repository, ConfigStoreCache cache, TimeSpan? idleTimeout = null)
+    {
+        this.session = session;
+        this.repository = repository;
+        this.cache = cache;
+        IdleTimeout = idleTimeout ?? TimeSpan.FromMinutes(15);
+        DataFolder = Path.GetDirectoryName(Path.GetFullPath(repository.Folder))!;
+        Known = new KnownVaults(DataFolder, repository.Folder);
+    }
+
+    public event EventHandler? OpenChanged;
+
+    public TimeSpan IdleTimeout { get; }
+
+    /// <summary>The program's data folder (where the vaults folder lies).</summary>
+    public string DataFolder { get; }
+
+    public KnownVaults Known { get; }
+
+    public bool IsSingleUse => IsOpen && vault is null;
+
+    public bool IsConnected => IsOpen && vault is not null;
+
+    public async Task<VaultConnection> CreateVaultAsync(string password, string? name = null, CancellationToken ct = default)
+    {
+        name ??= FreeName();
+        var id = new VaultId(name);
+        var created = new VaultConfigVault(session, repository, id);
+        var store = new ConfigStore();
+        await created.CreateAsync(password, IdleTimeout, store, ct);
+        ActivityLog.Write($"Vault '{name}' created at {repository.PathOf(id)}.");
+        return new VaultConnection(store, created, Entry(id));
+    }
+
+    public async Task<VaultConnection> OpenVaultAsync(string path, string password, CancellationToken ct = default)
+    {
+        var id = repository.Register(path);
+        var opened = new VaultConfigVault(session, repository, id);
+        var store = await opened.OpenAsync(password, IdleTimeout, ct);
+        return new VaultConnection(store, opened, Entry(id));
+    }
+
+    public VaultConnection SingleUse() => new(new ConfigStore(), null, null);
+
+    /// <summary>Puts a connection in use: every screen now reads it, and saving writes to its vault.</summary>
+    public void Connect(VaultConnection connection)
+    {
+        vault = connection.Vault;
+        cache.Attach(connection.Store, vault);
+        if (connection.Entry is not null)
+            Known.Remember(connection.Entry);
+        VaultName = connection.Entry?.Id.Value;
+        VaultPath = connection.Entry?.Path;
+        ItemCount = vault?.ItemCount ?? 0;
+        LastReport = null;
+        LastCheckedUtc = null;
+        IsLocked = false;
+        idleTimer?.Dispose();
+        idleTimer = vault is null ? null : new Timer(_ => Post(() => _ = TickAsync()), null, TimerPeriod, TimerPeriod);
+        ActivityLog.Write(vault is null ? "Started in single use." : $"Connected to vault '{VaultName}'.");
+        SetOpen(true);
+    }
+
+    public async Task UnlockAsync(string password, CancellationToken ct = default)
+    {
+        var current = Require();
+        await current.UnlockAsync(password, IdleTimeout, ct);
+        IsLocked = false;
+        ActivityLog.Write($"Vault '{VaultName}' unlocked again.");
+        UpdateStatus();
+    }
+
+    public async Task<bool> CheckIdleAsync(CancellationToken ct = default)
+    {
+        if (vault is null || IsLocked)
+            return false;
+        // A save may already have found the key purged; either way the vault is locked now.
+        await vault.LockIfIdleAsync(ct);
+        if (!vault.IsLocked)
+            return false;
+        IsLocked = true;
+        ActivityLog.Write($"Vault '{VaultName}' locked after {IdleTimeout.TotalMinutes:0.#} idle minutes.");
+        UpdateStatus();
+        return true;
+    }
+
+    public Task SyncAsync(CancellationToken ct = default) => UseAsync(async v =>
+    {
+        await cache.SaveAsync(ct);
+        ActivityLog.Write($"Vault '{VaultName}' synced.");
+    });
+
+    public Task RewriteAllAsync(CancellationToken ct = default) => UseAsync(async v =>
+    {
+        await v.RewriteAllAsync(cache.Current, ct);
+        ActivityLog.Write($"Vault '{VaultName}': every item rewritten.");
+    });
+
+    public Task ReinitialiseAsync(CancellationToken ct = default) => UseAsync(async v =>
+    {
+        var store = await v.ReadAsync(ct);
+        cache.Attach(store, v);
+        ActivityLog.Write($"Configuration re-read from vault '{VaultName}'.");
+    });
+
+    public async Task DisconnectAsync(CancellationToken ct = default)
+    {
+        idleTimer?.Dispose();
+        idleTimer = null;
+        if (vault is not null)
+            await vault.LockAsync(ct);
+        await session.LockVaultAsync(null, ct);
+        ActivityLog.Write(vault is null ? "Single use ended; its configuration was discarded." : $"Disconnected from vault '{VaultName}'.");
+        vault = null;
+        cache.Attach(new ConfigStore(), null);
+        VaultName = VaultPath = null;
+        ItemCount = 0;
+        LastReport = null;
+        IsLocked = false;
+        SetOpen(false);
+    }
+
+    public async Task<VaultIntegrityReport> CheckIntegrityAsync(CancellationToken ct = default)
+    {
+        VaultIntegrityReport? report = null;
+        await UseAsync(async v => report = await v.CheckAsync(cache.Current, ct));
+        LastReport = report;
+        LastCheckedUtc = report!.CheckedUtc;
+        ActivityLog.Write($"Vault '{VaultName}' checked: {report.Orphans.Count} unreferenced, {report.Missing.Count} missing, {report.Others.Count} fine.");
+        return report;
+    }
+
+    public async Task DeleteItemsAsync(IEnumerable<VaultItemInfo> items, CancellationToken ct = default)
+    {
+        var list = items.ToList();
+        await UseAsync(v => v.DeleteItemsAsync(list, ct));
+        ActivityLog.Write($"Vault '{VaultName}': {list.Count} item(s) deleted.");
+        await CheckIntegrityAsync(ct);
+    }
+
+    public async Task WriteMissingItemsAsync(CancellationToken ct = default)
+    {
+        await UseAsync(v => v.WriteMissingAsync(cache.Current, ct));
+        await CheckIntegrityAsync(ct);
+    }
+
+    public async Task RemoveFromConfigAsync(IEnumerable<VaultItemInfo> missing, CancellationToken ct = default)
+    {
+        Require();
+        var doomed = missing.Select(m => (m.Kind, m.Id)).ToHashSet();
+        foreach (var list in typeof(ConfigStore).GetProperties().Where(p => doomed.Any(d => d.Kind == p.Name)))
+        {
+            if (list.GetValue(cache.Current) is not IList records)
+                continue;
+            for (int i = records.Count - 1; i >= 0; i--)
+                if (records[i]?.GetType().GetProperty("Id")?.GetValue(records[i]) is Guid id && doomed.Contains((list.Name, id.ToString())))
+                    records.RemoveAt(i);
+        }
+        cache.Attach(cache.Current, vault);
+        ActivityLog.Write($"{doomed.Count} record(s) missing from vault '{VaultName}' removed from the configuration.");
+        await CheckIntegrityAsync(ct);
+    }
+
+    private VaultConfigVault Require() =>
+        vault ?? throw new InvalidOperationException(IsSingleUse ? "Single use keeps no vault." : "No vault is connected.");
+
+    private async Task UseAsync(Func<VaultConfigVault, Task> action)
+    {
+        var current = Require();
+        try
+        {
+            await action(current);
+        }
+        catch (InvalidOperationException) when (current.IsLocked)
+        {
+            IsLocked = true;
+            UpdateStatus();
+            throw;
+        }
+        ItemCount = current.ItemCount;
+        UpdateStatus();
+    }
+
+    private async Task TickAsync()
+    {
+        try
+        {
+            await CheckIdleAsync();
+        }
+        catch (Exception e)
+        {
+            ActivityLog.Error($"Idle check of vault '{VaultName}' failed: {e.Message}");
+        }
+    }
+
+    private void SetOpen(bool open)
+    {
+        IsOpen = open;
+        UpdateStatus();
+        OpenChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void UpdateStatus() => Status =
+        !IsOpen ? "Not connected."
+        : vault is null ? "Single use: nothing is saved anywhere."
+        : IsLocked ? $"Locked: vault '{VaultName}' was idle too long. Connect again to save changes."
+        : $"Connected to vault '{VaultName}' ({VaultPath}), {ItemCount} item(s).";
+
+    private void Post(Action action)
+    {
+        if (ui is null) action();
+        else ui.Post(_ => action(), null);
+    }
+
+    private VaultMetadataEntry Entry(VaultId id) => new(id, repository.PathOf(id), DateTimeOffset.UtcNow);
+
+    private string FreeName()
+    {
+        var name = "MeldeDex";
+        for (int n = 2; File.Exists(repository.PathOf(new VaultId(name))); n++)
+            name = $"MeldeDex-{n}";
+        return name;
+    }
+}
