@@ -7,5 +7,6 @@ public partial class SettingsView : UserControl
     public SettingsView()
     {
         InitializeComponent();
+        PopulateLayout(new ViewServices(this), this);
     }
 }
