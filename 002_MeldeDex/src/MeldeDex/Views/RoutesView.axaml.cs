@@ -5,6 +5,8 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using MeldeDex.Behaviors;
 using MeldeDex.Core.Models;
@@ -25,6 +27,10 @@ public partial class RoutesView : UserControl
 
     private void InitializeComponent()
     {
+        AvaloniaXamlLoader.Load(this);
+        var overview = Content as Control; // RoutesView.axaml: header, local endpoint card, route cards
+        Content = null;
+
         Background = FindStaticResource("BgBrush") as IBrush;
 
         Resources.Add("StripPrefixHelpText",
@@ -50,6 +56,8 @@ public partial class RoutesView : UserControl
         var body = new StackPanel { Margin = new Thickness(16) };
         scroll.Content = body;
 
+        if (overview is not null)
+            body.Children.Add(overview);
         body.Children.Add(BuildHeader());
 
         var noRoutes = WithClass(new TextBlock
@@ -116,13 +124,13 @@ public partial class RoutesView : UserControl
         grid.Bind(IsVisibleProperty, new Binding("HasRoutes"));
 
         grid.Columns.Add(Column("LOCAL ENDPOINT", new DataGridLength(1, DataGridLengthUnitType.Star),
-            new FuncDataTemplate<RouteItemViewModel>(BuildLocalEndpointCell), 290));
+            new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildProtocolHeader()), 290));
         grid.Columns.Add(Column("FORWARDS TO", new DataGridLength(1, DataGridLengthUnitType.Star),
-            new FuncDataTemplate<RouteItemViewModel>(BuildForwardsToCell), 170));
+            new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildServerHeader()), 170));
         grid.Columns.Add(Column("PROXY KEY", new DataGridLength(150),
-            new FuncDataTemplate<RouteItemViewModel>(BuildProxyKeyCell)));
+            new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildClientHeader())));
         grid.Columns.Add(Column("TOKENS SENT", new DataGridLength(220),
-            new FuncDataTemplate<RouteItemViewModel>(BuildTokensSentCell)));
+            new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildRouteCell())));
 
         var enabledHeader = new TextBlock { Text = "ENABLED" };
         ToolTip.SetTip(enabledHeader, "Uncheck to stop serving this route without deleting it.");
@@ -412,5 +420,68 @@ public partial class RoutesView : UserControl
 
         var app = Application.Current;
         return app is not null && app.TryGetResource(key, app.ActualThemeVariant, out var found) ? found : null;
+    }
+
+    private Control BuildRouteDetails(RouteItemViewModel item, INameScope scope) =>
+        (Control)XamlClosure_9.Build_1(new ResourceScope(this));
+
+    private static Control BuildEnabledCell(RouteItemViewModel item, INameScope scope) => CenteredCheck("Enabled");
+
+    private static Control BuildStripPrefixCell(RouteItemViewModel item, INameScope scope) => CenteredCheck("StripPrefix");
+
+    private static CheckBox CenteredCheck(string path)
+    {
+        var check = new CheckBox { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        check.Bind(ToggleButton.IsCheckedProperty, new Binding(path) { Mode = BindingMode.TwoWay });
+        return check;
+    }
+
+    private static Control BuildRouteActionsCell(RouteItemViewModel item, INameScope scope)
+    {
+        var delete = WithClass(new Button { Content = "Delete", VerticalAlignment = VerticalAlignment.Center }, "ghost");
+        AutomationProperties.SetAutomationId(delete, "routes.grid.delete");
+        delete.Bind(Button.CommandProperty, new Binding("DeleteCommand"));
+        return delete;
+    }
+
+    private static Control BuildUpstreamNameCell(UpstreamRecord item, INameScope scope) =>
+        new TextBlock { VerticalAlignment = VerticalAlignment.Center, [!TextBlock.TextProperty] = new Binding("Name") };
+
+    private static Control BuildUpstreamBaseUrlCell(UpstreamRecord item, INameScope scope) =>
+        new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            FontFamily = new FontFamily("Cascadia Code, Consolas"),
+            [!TextBlock.TextProperty] = new Binding("BaseUrl"),
+        };
+
+    private static Control BuildUpstreamActionsCell(UpstreamRecord item, INameScope scope)
+    {
+        var delete = WithClass(new Button { Content = "Delete", VerticalAlignment = VerticalAlignment.Center }, "ghost");
+        AutomationProperties.SetAutomationId(delete, "routes.upstream.delete");
+        delete.Bind(Button.CommandProperty, new Binding("DataContext.DeleteUpstreamCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(RoutesView) },
+        });
+        delete.Bind(Button.CommandParameterProperty, new Binding());
+        ToolTip.SetTip(delete, "Refused while a route forwards to this upstream.");
+        return delete;
+    }
+
+    private static Control BuildUpstreamItem(UpstreamRecord item, INameScope scope) => new TextBlock
+    {
+        [!TextBlock.TextProperty] = new MultiBinding { FallbackValue = "", TargetNullValue = "", StringFormat = "{0} — {1}", Bindings = { new Binding("Name"), new Binding("BaseUrl") } },
+    };
+
+    private static Control BuildCredentialItem(CredentialRecord item, INameScope scope) => new TextBlock
+    {
+        [!TextBlock.TextProperty] = new MultiBinding { FallbackValue = "", TargetNullValue = "", StringFormat = "{0} ({1})", Bindings = { new Binding("Name"), new Binding("Kind") } },
+    };
+
+    /// <summary>Lets the row details' StaticResource look-ups (RoutesView.g.cs) find this view's and the App's resources.</summary>
+    private sealed class ResourceScope(RoutesView view) : IServiceProvider, IAvaloniaXamlIlParentStackProvider
+    {
+        public IEnumerable<object> Parents => [view, Application.Current!];
+        public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
     }
 }

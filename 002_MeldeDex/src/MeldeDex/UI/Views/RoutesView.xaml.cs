@@ -10,7 +10,7 @@ public partial class RoutesView : UserControl
     private static Control BuildRouteCell()
     {
         var text = new TextBlock();
-        text.Bind(TextBlock.TextProperty, new Binding("Route"));
+        text.Bind(TextBlock.TextProperty, new Binding("TokensSent"));
         return text;
     }
 
@@ -30,10 +30,10 @@ public partial class RoutesView : UserControl
             MinHeight = 0,
             Foreground = (IBrush)Application.Current!.FindResource("AccentBrush")!,
         };
-        match.Bind(TextBox.TextProperty, new Binding("Match") { Mode = BindingMode.OneWay });
+        match.Bind(TextBox.TextProperty, new Binding("LocalEndpoint") { Mode = BindingMode.OneWay });
 
         var text = new TextBlock { FontSize = 11 };
-        text.Bind(TextBlock.TextProperty, new Binding("MatchKind"));
+        text.Bind(TextBlock.TextProperty, new Binding("EndpointNote"));
         text.Foreground = (IBrush)Application.Current!.FindResource("MutedTextBrush")!;
 
         panel.Children.Add(match);
@@ -44,9 +44,9 @@ public partial class RoutesView : UserControl
     private static Control BuildClientHeader()
     {
         var text = new TextBlock();
-        text.Bind(TextBlock.TextProperty, new Binding("Client.Name"));
+        text.Bind(TextBlock.TextProperty, new Binding("ProxyKey.ExpiryText"));
         text.Classes.Add("hint");
-        text.BindClass("expired", new Binding("Client.Expired"), null!);
+        text.BindClass("expired", new Binding("ProxyKey.IsExpired"), null!);
 
         var warning = new TextBlock
         {
@@ -55,7 +55,7 @@ public partial class RoutesView : UserControl
             TextWrapping = Avalonia.Media.TextWrapping.Wrap,
             Foreground = (IBrush)Application.Current!.FindResource("ErrorBrush")!,
         };
-        warning.Bind(Visual.IsVisibleProperty, new Binding("Client.Expired"));
+        warning.Bind(Visual.IsVisibleProperty, new Binding("ProxyKey.IsExpired"));
 
         var panel = new StackPanel { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Children = { text, warning } };
         ToolTip.SetTip(panel, Application.Current!.FindResource("ProxyKeyHelpText"));
