@@ -9,8 +9,6 @@ namespace MeldeDex.Views;
 
 public partial class CredentialsView : UserControl
 {
-    public CredentialsView() => InitializeComponent();
-
     private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
 
     private Control BuildRowActions()
