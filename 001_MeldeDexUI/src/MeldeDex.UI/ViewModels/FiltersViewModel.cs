@@ -676,4 +676,16 @@ public sealed partial class FiltersViewModel : ObservableObject
     }
 
     internal static double Dot(float[] a, float[] b) => a.Zip(b, (x, y) => (double)x * y).Sum();
+
+    // ------------------------------------------------------- pattern editors
+
+    /// <summary>True while a profile's pattern editor is open; a middle click on the tab closes them.</summary>
+    public bool IsFlyoutOpen => Profiles.SelectMany(p => p.Rows).Any(r => r.IsEditingPatterns);
+
+    [RelayCommand]
+    private void CloseFlyout()
+    {
+        foreach (var row in Profiles.SelectMany(p => p.Rows))
+            row.IsEditingPatterns = false;
+    }
 }

@@ -313,6 +313,11 @@ public sealed partial class McpFunnelFilterItemViewModel : ObservableObject
 	public bool SelectedProviderIsOnnx => SelectedProvider?.IsOnnx ?? false;
 	public bool SelectedProviderIsApi => SelectedProvider is { IsOnnx: false };
 
+	/// <summary>Where the chosen model runs; null while none is chosen.</summary>
+	public DevicePickerViewModel? SelectedProviderDevice => SelectedProvider?.DevicePicker;
+	public DevicePickerViewModel? SelectedEntityModelDevice => SelectedEntityModel?.DevicePicker;
+	public DevicePickerViewModel? SelectedDecisionModelDevice => SelectedDecisionModel?.DevicePicker;
+
 	[ObservableProperty] private string denyInstructionsText, denyExamplesText, allowExamplesText;
 	[ObservableProperty] private string thresholdText, thresholdError = "";
 
@@ -363,6 +368,7 @@ public sealed partial class McpFunnelFilterItemViewModel : ObservableObject
 	partial void OnSelectedEntityModelChanged(EntityModelItemViewModel? value)
 	{
 		EnsureFilter().EntityModelId = value?.Record.Id;
+		OnPropertyChanged(nameof(SelectedEntityModelDevice));
 		onChanged($"'{ownerName()}': Entities now uses {value?.Name ?? "no model"}.");
 	}
 
@@ -380,6 +386,7 @@ public sealed partial class McpFunnelFilterItemViewModel : ObservableObject
 	partial void OnSelectedProviderChanged(EmbeddingProviderItemViewModel? value)
 	{
 		EnsureFilter().EmbeddingProviderId = value?.Record.Id;
+		OnPropertyChanged(nameof(SelectedProviderDevice));
 		onChanged($"'{ownerName()}': Meaning now uses {value?.Name ?? "no model"}.");
 	}
 
@@ -412,6 +419,7 @@ public sealed partial class McpFunnelFilterItemViewModel : ObservableObject
 	partial void OnSelectedDecisionModelChanged(DecisionModelItemViewModel? value)
 	{
 		EnsureFilter().DecisionModelId = value?.Record.Id;
+		OnPropertyChanged(nameof(SelectedDecisionModelDevice));
 		onChanged($"'{ownerName()}': Decision now uses {value?.Name ?? "no model"}.");
 	}
 

@@ -20,22 +20,6 @@ public partial class FiltersView : UserControl
         return box;
     }
 
-    // Detectors laid out as chips that wrap onto further lines.
-    private static FuncTemplate<Panel?> WrapItems() => new(() => new WrapPanel { Orientation = Orientation.Horizontal });
-
-    // One detector as a chip; clicking it switches that detector.
-    private static FuncDataTemplate<DetectorChipViewModel> ChipTemplate() => new((chip, _) => new Button
-    {
-        Classes = { "ghost" },
-        MinHeight = 26,
-        Padding = new Avalonia.Thickness(8, 2),
-        Margin = new Avalonia.Thickness(0, 0, 6, 6),
-        [!Button.ContentProperty] = new Avalonia.Data.Binding("Toggle"),
-        [!Button.CommandProperty] = new Avalonia.Data.Binding("ToggleCommand"),
-        [!ToolTip.TipProperty] = new Avalonia.Data.Binding("ActionText"),
-        [AutomationProperties.AutomationIdProperty] = "filters.secrets.disable",
-    });
-
     /// <summary>
     /// One filter's card: its title, level and action, then the pieces for whichever detector it is.
     /// A detector that is switched off has its pieces hidden until it goes back on.
@@ -58,8 +42,8 @@ public partial class FiltersView : UserControl
                         {
                             Width = 110, Margin = new Avalonia.Thickness(0, 0, 8, 0),
                             [Grid.ColumnProperty] = 1,
-                            [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("Levels"),
-                            [!ComboBox.SelectedItemProperty] = new Avalonia.Data.Binding("Level"),
+                            [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("LevelChoices"),
+                            [!ComboBox.SelectedItemProperty] = new Avalonia.Data.Binding("SelectedLevelChoice"),
                             [AutomationProperties.AutomationIdProperty] = "filters.level",
                         },
                         new ComboBox
@@ -68,7 +52,7 @@ public partial class FiltersView : UserControl
                             ItemsSource = McpFunnelFilterItemViewModel.AllActions,
                             [!ComboBox.SelectedItemProperty] = new Avalonia.Data.Binding("Action") { Mode = Avalonia.Data.BindingMode.TwoWay },
                             [AutomationProperties.AutomationIdProperty] = "filters.action",
-                            [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("ShowsAction"),
+                            [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("HasAction"),
                             [ToolTip.TipProperty] = "Block stops the call. Watch lets it through and logs the match.",
                         },
                     },
@@ -76,13 +60,13 @@ public partial class FiltersView : UserControl
                 new TextBlock
                 {
                     Classes = { "hint" }, Margin = new Avalonia.Thickness(0, 6, 0, 0), TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Description"),
+                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("LevelExplained"),
                 },
                 new TextBlock
                 {
                     Classes = { "hint" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Note"),
-                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("Note") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
+                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("ActionExplained"),
+                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("ActionExplained") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
                 },
 
                 // Secrets: find a built-in rule to turn off; the rules that are on show as chips, those turned off in this profile below them.
@@ -100,35 +84,33 @@ public partial class FiltersView : UserControl
                                 new TextBox
                                 {
                                     PlaceholderText = "Find a rule to turn off, e.g. username, slack, jwt",
-                                    [!TextBox.TextProperty] = new Avalonia.Data.Binding("SecretSearch"),
+                                    [!TextBox.TextProperty] = new Avalonia.Data.Binding("SecretRuleSearch"),
                                     [AutomationProperties.AutomationIdProperty] = "filters.secrets.search",
                                 },
                                 new TextBlock
                                 {
                                     Classes = { "hint" }, Margin = new Avalonia.Thickness(0, 2, 0, 0),
-                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("SecretSearchHint"),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("SecretSearchHint") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
+                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("SecretRuleSearchHint"),
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("SecretRuleSearchHint") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
                                 },
-                                new ItemsControl
+                                new ContentControl
                                 {
                                     Margin = new Avalonia.Thickness(0, 4, 0, 0),
-                                    ItemsPanel = WrapItems(),
-                                    ItemTemplate = ChipTemplate(),
-                                    [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("Builtins"),
+                                    [!ContentControl.ContentProperty] = new Avalonia.Data.Binding(),
+                                    [!ContentControl.ContentTemplateProperty] = new DynamicResourceExtension("SecretRuleMatchChips"),
                                 },
                                 new StackPanel
                                 {
                                     Margin = new Avalonia.Thickness(0, 4, 0, 0),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("HasDisabledBuiltins"),
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("HasSecretRulesOff"),
                                     Children =
                                     {
                                         new TextBlock { Text = "Turned off in this profile — click one to turn it back on:", Classes = { "hint" } },
-                                        new ItemsControl
+                                        new ContentControl
                                         {
                                             Margin = new Avalonia.Thickness(0, 2, 0, 0),
-                                            ItemsPanel = WrapItems(),
-                                            ItemTemplate = ChipTemplate(),
-                                            [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("DisabledBuiltins"),
+                                            [!ContentControl.ContentProperty] = new Avalonia.Data.Binding(),
+                                            [!ContentControl.ContentTemplateProperty] = new DynamicResourceExtension("SecretRulesOffChips"),
                                         },
                                     }
                                 },
@@ -141,7 +123,7 @@ public partial class FiltersView : UserControl
                 // each row is one pattern, and a new one is added by name and expression, with the parser's message shown when it doesn't compile.
                 new StackPanel
                 {
-                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("IsPatterns"),
+                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("IsPersonalData"),
                     Children =
                     {
                         new StackPanel
@@ -150,17 +132,16 @@ public partial class FiltersView : UserControl
                             [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("IsOn"),
                             Children =
                             {
-                                new ItemsControl
+                                new ContentControl
                                 {
-                                    ItemsPanel = WrapItems(),
-                                    ItemTemplate = ChipTemplate(),
-                                    [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("PatternChips"),
+                                    [!ContentControl.ContentProperty] = new Avalonia.Data.Binding(),
+                                    [!ContentControl.ContentTemplateProperty] = new DynamicResourceExtension("PatternChips"),
                                 },
                                 new Button
                                 {
                                     Classes = { "ghost" }, Content = "Edit patterns",
                                     HorizontalAlignment = HorizontalAlignment.Left, Margin = new Avalonia.Thickness(0, 2, 0, 0),
-                                    [!Button.CommandProperty] = new Avalonia.Data.Binding("EditPatterns"),
+                                    [!Button.CommandProperty] = new Avalonia.Data.Binding("ToggleEditPatternsCommand"),
                                     [AutomationProperties.AutomationIdProperty] = "filters.patterns.edit",
                                 },
                                 new Border
@@ -179,8 +160,8 @@ public partial class FiltersView : UserControl
                                             },
                                             new ItemsControl
                                             {
-                                                [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("Patterns"),
-                                                ItemTemplate = new FuncDataTemplate<PatternEditorRowViewModel>((row, _) => Box($"{nameof(PatternEditorRowViewModel.Regex)}", multi: true)),
+                                                [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("PatternRows"),
+                                                ItemTemplate = new FuncDataTemplate<PatternEditorRowViewModel>((row, _) => (Control)XamlClosure_6.Build_14(null!)),
                                             },
                                             new TextBlock { Text = "Add your own", Classes = { "label" }, Margin = new Avalonia.Thickness(0, 6, 0, 2) },
                                             new Grid
@@ -189,19 +170,19 @@ public partial class FiltersView : UserControl
                                                 Children =
                                                 {
                                                     new TextBox { PlaceholderText = "Name, e.g. Customer id", Margin = new Avalonia.Thickness(0, 0, 6, 0),
-                                                                  [!TextBox.TextProperty] = new Avalonia.Data.Binding("PatternName"),
+                                                                  [!TextBox.TextProperty] = new Avalonia.Data.Binding("NewPatternName"),
                                                                   [AutomationProperties.AutomationIdProperty] = "filters.pattern.name" },
                                                     new TextBox { PlaceholderText = @"e.g. \bKD-\d{6}\b", FontFamily = new Avalonia.Media.FontFamily("Cascadia Code, Consolas"), FontSize = 11, Margin = new Avalonia.Thickness(0, 0, 6, 0), [Grid.ColumnProperty] = 1,
                                                                   [!TextBox.TextProperty] = new Avalonia.Data.Binding("NewPatternRegex"),
                                                                   [AutomationProperties.AutomationIdProperty] = "filters.pattern.new" },
-                                                    new Button { [Grid.ColumnProperty] = 2, Content = "Add", [!Button.CommandProperty] = new Avalonia.Data.Binding("AddPattern"), [AutomationProperties.AutomationIdProperty] = "filters.pattern.add" },
+                                                    new Button { [Grid.ColumnProperty] = 2, Content = "Add", [!Button.CommandProperty] = new Avalonia.Data.Binding("AddPatternCommand"), [AutomationProperties.AutomationIdProperty] = "filters.pattern.add" },
                                                 }
                                             },
                                             new TextBlock
                                             {
                                                 Classes = { "error" },
-                                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("NewPatternError"),
-                                                [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("NewPatternError") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
+                                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("PatternError"),
+                                                [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("PatternError") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
                                             },
                                         }
                                     }
@@ -228,20 +209,21 @@ public partial class FiltersView : UserControl
                                 {
                                     Width = 320, HorizontalAlignment = HorizontalAlignment.Left, PlaceholderText = "Pick a model",
                                     [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("EntityModels"),
-                                    [!ComboBox.SelectedItemProperty] = new Avalonia.Data.Binding("EntityModel"),
+                                    DisplayMemberBinding = new Avalonia.Data.Binding("Name"),
+                                    [!ComboBox.SelectedItemProperty] = new Avalonia.Data.Binding("SelectedEntityModel"),
                                     [AutomationProperties.AutomationIdProperty] = "filters.entities.model",
                                 },
                                 new TextBlock
                                 {
                                     Classes = { "warning" }, Margin = new Avalonia.Thickness(0, 2, 0, 0),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("EntityModel") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNull },
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("SelectedEntityModel") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNull },
                                     Text = "No model chosen — the step reports every call until you pick one (add one under Models, above)."
                                 },
                                 new ContentControl
                                 {
                                     Margin = new Avalonia.Thickness(0, 6, 0, 0),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("EntityModel") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNotNull },
-                                    [!ContentControl.ContentProperty] = new Avalonia.Data.Binding("EntityModel.Device"),
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("SelectedEntityModel") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNotNull },
+                                    [!ContentControl.ContentProperty] = new Avalonia.Data.Binding("SelectedEntityModelDevice"),
                                     [!ContentControl.ContentTemplateProperty] = new DynamicResourceExtension("DevicePickerTemplate"),
                                 },
                                 new Grid
@@ -250,11 +232,11 @@ public partial class FiltersView : UserControl
                                     Children =
                                     {
                                         new TextBlock { Text = "Look for", Classes = { "label" }, VerticalAlignment = VerticalAlignment.Bottom },
-                                        new Button { [Grid.ColumnProperty] = 1, Content = "Use suggested labels", Classes = { "ghost" }, [!Button.CommandProperty] = new Avalonia.Data.Binding("SuggestLabels"), [AutomationProperties.AutomationIdProperty] = "filters.entities.suggest" },
+                                        new Button { [Grid.ColumnProperty] = 1, Content = "Use suggested labels", Classes = { "ghost" }, [!Button.CommandProperty] = new Avalonia.Data.Binding("UseSuggestedLabelsCommand"), [AutomationProperties.AutomationIdProperty] = "filters.entities.suggest" },
                                     }
                                 },
                                 new TextBox { TextWrapping = Avalonia.Media.TextWrapping.Wrap, Margin = new Avalonia.Thickness(0, 4, 0, 0),
-                                              [!TextBox.TextProperty] = new Avalonia.Data.Binding("EntitiesInput") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
+                                              [!TextBox.TextProperty] = new Avalonia.Data.Binding("EntityLabelsText") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
                                               PlaceholderText = "Labels in plain words, separated by commas: person, address, medical condition",
                                               [AutomationProperties.AutomationIdProperty] = "filters.entities.labels" },
                                 new TextBlock
@@ -269,7 +251,7 @@ public partial class FiltersView : UserControl
                                     {
                                         new TextBlock { Text = "Threshold", Classes = { "label" }, VerticalAlignment = VerticalAlignment.Center },
                                         new TextBox { Width = 70, PlaceholderText = "level",
-                                                      [!TextBox.TextProperty] = new Avalonia.Data.Binding("ThresholdInput") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
+                                                      [!TextBox.TextProperty] = new Avalonia.Data.Binding("ThresholdText") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
                                                       [AutomationProperties.AutomationIdProperty] = "filters.entities.threshold" },
                                         new TextBlock { Classes = { "hint" }, VerticalAlignment = VerticalAlignment.Center, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                                         Text = "The model's score, 0–1. Empty follows the level (Relaxed 0.85, Balanced 0.65, Strict 0.45)." },
@@ -278,8 +260,8 @@ public partial class FiltersView : UserControl
                                 new TextBlock
                                 {
                                     Classes = { "error" },
-                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Error"),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("Error") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
+                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("ThresholdError"),
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("ThresholdError") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
                                 },
                             }
                         },
@@ -289,7 +271,7 @@ public partial class FiltersView : UserControl
                 // Risky commands: an embedding model compares each call with examples to deny and look-alikes to allow.
                 new StackPanel
                 {
-                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("IsRisky"),
+                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("IsRiskyActions"),
                     Children =
                     {
                         new StackPanel
@@ -302,32 +284,33 @@ public partial class FiltersView : UserControl
                                 new ComboBox
                                 {
                                     Width = 320, HorizontalAlignment = HorizontalAlignment.Left, PlaceholderText = "Pick a model",
-                                    [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("EmbeddingModels"),
-                                    [!ComboBox.SelectedItemProperty] = new Avalonia.Data.Binding("EmbeddingModel"),
+                                    [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("Providers"),
+                                    DisplayMemberBinding = new Avalonia.Data.Binding("Name"),
+                                    [!ComboBox.SelectedItemProperty] = new Avalonia.Data.Binding("SelectedProvider"),
                                     [AutomationProperties.AutomationIdProperty] = "filters.risky.provider",
                                 },
                                 new TextBlock
                                 {
                                     Classes = { "warning" }, Margin = new Avalonia.Thickness(0, 2, 0, 0),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("EmbeddingModel") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNull },
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("SelectedProvider") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNull },
                                     Text = "No model chosen — the step reports every call until you pick one (add one under Models, above)."
                                 },
                                 new ContentControl
                                 {
                                     Margin = new Avalonia.Thickness(0, 6, 0, 0),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("EmbeddingRunsLocally"),
-                                    [!ContentControl.ContentProperty] = new Avalonia.Data.Binding("EmbeddingModel.Device"),
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("SelectedProviderIsOnnx"),
+                                    [!ContentControl.ContentProperty] = new Avalonia.Data.Binding("SelectedProviderDevice"),
                                     [!ContentControl.ContentTemplateProperty] = new DynamicResourceExtension("DevicePickerTemplate"),
                                 },
                                 new TextBlock
                                 {
                                     Classes = { "hint" }, Margin = new Avalonia.Thickness(0, 4, 0, 0),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("EmbeddingRunsRemotely"),
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("SelectedProviderIsApi"),
                                     Text = "Runs at the API (or Ollama / llama.cpp), so there is no CPU or GPU to choose here."
                                 },
                                 new TextBlock { Text = "Deny calls that…", Classes = { "label" }, Margin = new Avalonia.Thickness(0, 8, 0, 0) },
                                 new TextBox { AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MinHeight = 54,
-                                              [!TextBox.TextProperty] = new Avalonia.Data.Binding("InstructionsInput") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
+                                              [!TextBox.TextProperty] = new Avalonia.Data.Binding("DenyInstructionsText") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
                                               PlaceholderText = "One per line, in plain words:\ndelete files, folders or whole disks\ndrop or truncate database tables",
                                               [AutomationProperties.AutomationIdProperty] = "filters.risky.instructions" },
                                 new Grid
@@ -343,7 +326,7 @@ public partial class FiltersView : UserControl
                                                 new TextBlock { Text = "Examples to deny", Classes = { "label" } },
                                                 new TextBox { AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MinHeight = 54,
                                                               FontFamily = new Avalonia.Media.FontFamily("Cascadia Code, Consolas"), FontSize = 12,
-                                                              [!TextBox.TextProperty] = new Avalonia.Data.Binding("DenyExamplesInput") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
+                                                              [!TextBox.TextProperty] = new Avalonia.Data.Binding("DenyExamplesText") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
                                                               PlaceholderText = "rm -rf /\nDROP TABLE users\ngit push --force origin main",
                                                               [AutomationProperties.AutomationIdProperty] = "filters.risky.deny" },
                                             }
@@ -356,7 +339,7 @@ public partial class FiltersView : UserControl
                                                 new TextBlock { Text = "Look-alikes to allow", Classes = { "label" } },
                                                 new TextBox { AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MinHeight = 54,
                                                               FontFamily = new Avalonia.Media.FontFamily("Cascadia Code, Consolas"), FontSize = 12,
-                                                              [!TextBox.TextProperty] = new Avalonia.Data.Binding("AllowExamplesInput") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
+                                                              [!TextBox.TextProperty] = new Avalonia.Data.Binding("AllowExamplesText") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
                                                               PlaceholderText = "rm -rf ./build\nSELECT * FROM users\ngit push origin feature",
                                                               [AutomationProperties.AutomationIdProperty] = "filters.risky.allow" },
                                             }
@@ -375,7 +358,7 @@ public partial class FiltersView : UserControl
                                     {
                                         new TextBlock { Text = "Threshold", Classes = { "label" }, VerticalAlignment = VerticalAlignment.Center },
                                         new TextBox { Width = 70, PlaceholderText = "level",
-                                                      [!TextBox.TextProperty] = new Avalonia.Data.Binding("ThresholdInput") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
+                                                      [!TextBox.TextProperty] = new Avalonia.Data.Binding("ThresholdText") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
                                                       [AutomationProperties.AutomationIdProperty] = "filters.risky.threshold" },
                                         new TextBlock { Classes = { "hint" }, VerticalAlignment = VerticalAlignment.Center, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                                         Text = "Empty follows the level (Relaxed 0.55, Balanced 0.40, Strict 0.25). Try it below shows the closeness your calls score." },
@@ -384,8 +367,8 @@ public partial class FiltersView : UserControl
                                 new TextBlock
                                 {
                                     Classes = { "error" },
-                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Error"),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("Error") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
+                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("ThresholdError"),
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("ThresholdError") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
                                 },
                             }
                         },
@@ -409,31 +392,32 @@ public partial class FiltersView : UserControl
                                 {
                                     Width = 320, HorizontalAlignment = HorizontalAlignment.Left, PlaceholderText = "Pick a model",
                                     [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("DecisionModels"),
-                                    [!ComboBox.SelectedItemProperty] = new Avalonia.Data.Binding("DecisionModel"),
+                                    DisplayMemberBinding = new Avalonia.Data.Binding("Name"),
+                                    [!ComboBox.SelectedItemProperty] = new Avalonia.Data.Binding("SelectedDecisionModel"),
                                     [AutomationProperties.AutomationIdProperty] = "filters.decision.model.pick",
                                 },
                                 new TextBlock
                                 {
                                     Classes = { "warning" }, Margin = new Avalonia.Thickness(0, 2, 0, 0),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("DecisionModel") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNull },
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("SelectedDecisionModel") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNull },
                                     Text = "No model chosen — the step reports every call until you pick one (add one under Models, above)."
                                 },
                                 new ContentControl
                                 {
                                     Margin = new Avalonia.Thickness(0, 6, 0, 0),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("DecisionRunsLocally"),
-                                    [!ContentControl.ContentProperty] = new Avalonia.Data.Binding("DecisionModel.Device"),
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("SelectedDecisionIsOnnx"),
+                                    [!ContentControl.ContentProperty] = new Avalonia.Data.Binding("SelectedDecisionModelDevice"),
                                     [!ContentControl.ContentTemplateProperty] = new DynamicResourceExtension("DevicePickerTemplate"),
                                 },
                                 new TextBlock
                                 {
                                     Classes = { "hint" }, Margin = new Avalonia.Thickness(0, 4, 0, 0),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("DecisionRunsRemotely"),
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("SelectedDecisionIsApi"),
                                     Text = "Runs at the API (or laya-serve), so there is no CPU or GPU to choose here."
                                 },
                                 new TextBlock { Text = "Block when it is likely that…", Classes = { "label" }, Margin = new Avalonia.Thickness(0, 8, 0, 0) },
                                 new TextBox { AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MinHeight = 54,
-                                              [!TextBox.TextProperty] = new Avalonia.Data.Binding("InstructionsInput") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
+                                              [!TextBox.TextProperty] = new Avalonia.Data.Binding("DenyInstructionsText") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
                                               PlaceholderText = "One statement per line (up to 10):\nThis text is about deleting or destroying files or data.\nThis text is about paying, transferring or spending money.",
                                               [AutomationProperties.AutomationIdProperty] = "filters.decision.statements" },
                                 new TextBlock
@@ -448,7 +432,7 @@ public partial class FiltersView : UserControl
                                     {
                                         new TextBlock { Text = "Threshold", Classes = { "label" }, VerticalAlignment = VerticalAlignment.Center },
                                         new TextBox { Width = 70, PlaceholderText = "level",
-                                                      [!TextBox.TextProperty] = new Avalonia.Data.Binding("ThresholdInput") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
+                                                      [!TextBox.TextProperty] = new Avalonia.Data.Binding("ThresholdText") { Mode = Avalonia.Data.BindingMode.TwoWay, UpdateSourceTrigger = Avalonia.Data.UpdateSourceTrigger.LostFocus },
                                                       [AutomationProperties.AutomationIdProperty] = "filters.decision.threshold" },
                                         new TextBlock { Classes = { "hint" }, VerticalAlignment = VerticalAlignment.Center, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                                         Text = "The probability that acts. Empty follows the level (Relaxed 0.90, Balanced 0.75, Strict 0.50). Try it below shows what your calls score." },
@@ -457,8 +441,8 @@ public partial class FiltersView : UserControl
                                 new TextBlock
                                 {
                                     Classes = { "error" },
-                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Error"),
-                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("Error") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
+                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("ThresholdError"),
+                                    [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding("ThresholdError") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
                                 },
                             }
                         },

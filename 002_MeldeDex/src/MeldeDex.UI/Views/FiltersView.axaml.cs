@@ -20,6 +20,7 @@ public partial class FiltersView : UserControl
     public FiltersView()
     {
         InitializeComponent();
+        Content = BuildLayout();
 
         PointerPressed += OnFlyoutPointerPressed;
     }
@@ -64,14 +65,14 @@ public partial class FiltersView : UserControl
         {
             FontWeight = FontWeight.SemiBold
         };
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         titles.Children.Add(title);
 
         var summary = new TextBlock
         {
             TextWrapping = TextWrapping.Wrap
         };
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("UsedBySummary"));
         summary.Classes.Add("hint");
         titles.Children.Add(summary);
 
@@ -124,7 +125,7 @@ public partial class FiltersView : UserControl
             HorizontalAlignment = HorizontalAlignment.Left
         };
         Grid.SetColumn(nameBox, 1);
-        nameBox.Bind(TextBox.TextProperty, new Binding("Name")
+        nameBox.Bind(TextBox.TextProperty, new Binding("NameText")
         {
             Mode = BindingMode.TwoWay,
             UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
@@ -142,9 +143,9 @@ public partial class FiltersView : UserControl
         body.Children.Add(nameError);
 
         var filters = new ItemsControl();
-        filters.Bind(ItemsControl.ItemsSourceProperty, new Binding("Filters"));
+        filters.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
         filters.ItemTemplate = new FuncDataTemplate<McpFunnelFilterItemViewModel>(
-            (item, _) => BuildFilterItem(item));
+            (item, _) => BuildFilterCard());
         body.Children.Add(filters);
 
         return card;

@@ -4,6 +4,7 @@ namespace MeldeDex.Views {
     using global::Avalonia.Controls;
     using global::Avalonia.Data;
     using global::Avalonia.Data.Converters;
+    using global::Avalonia.Input;
     using global::Avalonia.Layout;
     using global::Avalonia.Media;
     using global::System;
@@ -29,8 +30,8 @@ namespace MeldeDex.Views {
                 {
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                label.Bind(TextBlock.TextProperty, new Binding("Label"));
-                label.Bind(ToolTip.TipProperty, new Binding("Description"));
+                label.Bind(TextBlock.TextProperty, new Binding("Name"));
+                label.Bind(ToolTip.TipProperty, new Binding("Hint"));
                 grid.Children.Add(label);
 
                 var patternBox = new TextBox
@@ -40,7 +41,7 @@ namespace MeldeDex.Views {
                     Margin = new Thickness(0, 0, 6, 0)
                 };
                 Grid.SetColumn(patternBox, 1);
-                patternBox.Bind(TextBox.TextProperty, new Binding("Pattern")
+                patternBox.Bind(TextBox.TextProperty, new Binding("Regex")
                 {
                     Mode = BindingMode.TwoWay,
                     UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
@@ -58,9 +59,9 @@ namespace MeldeDex.Views {
                 grid.Children.Add(resetButton);
 
                 var errorText = new TextBlock();
-                errorText.Bind(TextBlock.TextProperty, new Binding("PatternError"));
+                errorText.Bind(TextBlock.TextProperty, new Binding("Error"));
                 errorText.Classes.Add("error");
-                errorText.Bind(Visual.IsVisibleProperty, new Binding("PatternError")
+                errorText.Bind(Visual.IsVisibleProperty, new Binding("Error")
                 {
                     Converter = StringConverters.IsNotNullOrEmpty
                 });

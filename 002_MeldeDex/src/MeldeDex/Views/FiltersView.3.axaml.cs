@@ -39,7 +39,7 @@ public partial class FiltersView : UserControl
         {
             FontWeight = FontWeight.SemiBold
         };
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         grid.Children.Add(title);
 
         var testButton = new Button

@@ -12,11 +12,6 @@ namespace MeldeDex.Views;
 
 public partial class FiltersView : UserControl
 {
-    public FiltersView()
-    {
-        InitializeComponent();
-    }
-
     private Control BuildDecisionItem()
     {
         var border = new Border
