@@ -136,14 +136,14 @@ public partial class ApiBridgeView : UserControl
         };
         RowSelectionToggle.SetEnable(grid, true);
 
-        var endpointColumn = BridgeColumn("LOCAL ENDPOINT", new DataGridLength(1, DataGridLengthUnitType.Star), BuildLocalEndpointCell);
+        var endpointColumn = BridgeColumn("LOCAL ENDPOINT", new DataGridLength(1, DataGridLengthUnitType.Star), CellTemplates.EndpointCell);
         endpointColumn.MinWidth = 240;
         grid.Columns.Add(endpointColumn);
-        grid.Columns.Add(BridgeColumn("ROUTE", new DataGridLength(130), BuildRouteCell));
-        grid.Columns.Add(BridgeColumn("MANIFEST", new DataGridLength(170), BuildManifestCell));
-        grid.Columns.Add(BridgeColumn("PROXY KEY", new DataGridLength(140), BuildProxyKeyCell));
-        grid.Columns.Add(BridgeColumn("ENABLED", new DataGridLength(70), BuildEnabledCell));
-        grid.Columns.Add(BridgeColumn("", new DataGridLength(150), BuildActionsCell));
+        grid.Columns.Add(BridgeColumn("ROUTE", new DataGridLength(130), CellTemplates.NoteCell));
+        grid.Columns.Add(BridgeColumn("MANIFEST", new DataGridLength(170), CellTemplates.NoteWithDiagnosticCell));
+        grid.Columns.Add(BridgeColumn("PROXY KEY", new DataGridLength(140), CellTemplates.HintCell));
+        grid.Columns.Add(BridgeColumn("ENABLED", new DataGridLength(70), CellTemplates.EnabledCell));
+        grid.Columns.Add(BridgeColumn("", new DataGridLength(150), BuildManifestActions));
         return grid;
     }
 
@@ -216,7 +216,7 @@ public partial class ApiBridgeView : UserControl
                 new ItemsControl
                 {
                     [!ItemsControl.ItemsSourceProperty] = new Binding("Headers"),
-                    ItemTemplate = new FuncDataTemplate<McpApiBridgeHeaderItemViewModel>((_, _) => BuildHeaderRow()),
+                    ItemTemplate = HeaderRowTemplate,
                 },
                 new Button
                 {
@@ -340,7 +340,7 @@ public partial class ApiBridgeView : UserControl
             [!ItemsControl.ItemsSourceProperty] = new Binding("ManifestPreview"),
             Margin = new Thickness(0, 2, 0, 0),
             [!Visual.IsVisibleProperty] = new Binding("ManifestIsValid"),
-            ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildPreviewLine()),
+            ItemTemplate = DetailLineTemplate,
         });
 
         return new Border
@@ -447,7 +447,7 @@ public partial class ApiBridgeView : UserControl
                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedRoute"),
                     [AutomationProperties.AutomationIdProperty] = "bridges.route",
                     [ToolTip.TipProperty] = StaticResource("BridgeRouteHelpText"),
-                    ItemTemplate = new FuncDataTemplate<RouteMapping>((_, _) => BuildRouteOption()),
+                    ItemTemplate = NameLineTemplate,
                 },
             },
         });

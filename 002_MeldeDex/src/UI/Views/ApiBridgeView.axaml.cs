@@ -29,7 +29,7 @@ namespace MeldeDex.Views
 
                 var diagnostic = new TextBlock();
                 panel.Children.Add(diagnostic);
-                diagnostic.Bind(TextBlock.TextProperty, new Binding("Diagnostic"));
+                diagnostic.Bind(TextBlock.TextProperty, new Binding("Name"));
                 diagnostic.FontSize = 11d;
                 diagnostic.Bind(TextBlock.ForegroundProperty, diagnostic.GetResourceObservable("MutedTextBrush"));
 
@@ -42,7 +42,7 @@ namespace MeldeDex.Views
 
                 var note = new TextBlock();
                 panel.Children.Add(note);
-                note.Bind(TextBlock.TextProperty, new Binding("Note"));
+                note.Bind(TextBlock.TextProperty, new Binding("RouteName"));
                 note.FontSize = 11d;
                 note.TextWrapping = TextWrapping.Wrap;
 
@@ -84,9 +84,9 @@ namespace MeldeDex.Views
 
                 var hint = new TextBlock();
                 panel.Children.Add(hint);
-                hint.Bind(TextBlock.TextProperty, new Binding("Hint.Text"));
+                hint.Bind(TextBlock.TextProperty, new Binding("ProxyKey.ExpiryText"));
                 hint.Classes.Add("hint");
-                hint.BindClass("expired", new Binding("Hint.IsExpired"), null);
+                hint.BindClass("expired", new Binding("ProxyKey.IsExpired"), null);
 
                 var expired = new TextBlock();
                 panel.Children.Add(expired);
@@ -94,7 +94,7 @@ namespace MeldeDex.Views
                 expired.FontSize = 11d;
                 expired.TextWrapping = TextWrapping.Wrap;
                 expired.Bind(TextBlock.ForegroundProperty, expired.GetResourceObservable("ErrorBrush"));
-                expired.Bind(Visual.IsVisibleProperty, new Binding("Hint.IsExpired"));
+                expired.Bind(Visual.IsVisibleProperty, new Binding("ProxyKey.IsExpired"));
 
                 return panel;
             }
