@@ -20,7 +20,7 @@ public partial class McpFunnelView
 
             TextBox key = new();
             panel.Children.Add(key);
-            key.Bind(TextBox.TextProperty, new Binding("ProxyKey") { Mode = BindingMode.OneWay });
+            key.Bind(TextBox.TextProperty, new Binding("ProxyKey.DisplayKey") { Mode = BindingMode.OneWay });
             key.IsReadOnly = true;
             key.FontFamily = new FontFamily("Cascadia Code, Consolas");
             key.FontSize = 11;
@@ -32,7 +32,7 @@ public partial class McpFunnelView
 
             TextBlock state = new();
             panel.Children.Add(state);
-            state.Bind(TextBlock.TextProperty, new Binding("ProxyKeyState"));
+            state.Bind(TextBlock.TextProperty, new Binding("KeyCreatedText"));
             state.FontSize = 11;
             state.Bind(TextBlock.ForegroundProperty, state.GetResourceObservable("MutedTextBrush"));
 
@@ -55,9 +55,9 @@ public partial class McpFunnelView
 
             TextBlock hint = new();
             panel.Children.Add(hint);
-            hint.Bind(TextBlock.TextProperty, new Binding("Expiry.Text"));
+            hint.Bind(TextBlock.TextProperty, new Binding("ProxyKey.ExpiryText"));
             hint.Classes.Add("hint");
-            hint.BindClass("expired", new Binding("Expiry.IsExpired"), null!);
+            hint.BindClass("expired", new Binding("ProxyKey.IsExpired"), null!);
 
             TextBlock warn = new();
             panel.Children.Add(warn);
@@ -65,7 +65,7 @@ public partial class McpFunnelView
             warn.FontSize = 11;
             warn.TextWrapping = TextWrapping.Wrap;
             warn.Bind(TextBlock.ForegroundProperty, warn.GetResourceObservable("ErrorBrush"));
-            warn.Bind(Visual.IsVisibleProperty, new Binding("Expiry.IsExpired"));
+            warn.Bind(Visual.IsVisibleProperty, new Binding("ProxyKey.IsExpired"));
 
             return panel;
         }

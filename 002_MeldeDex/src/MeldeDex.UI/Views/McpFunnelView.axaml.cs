@@ -11,10 +11,10 @@ using MeldeDex.UI.ViewModels;
 namespace MeldeDex.Views;
 
 [ExcludeFromCodeCoverage(Justification = "Visual tree assembly; behaviour lives in McpSourceViewModel, covered by tests.")]
-public class McpFunnelView : UserControl
+public partial class McpFunnelView : UserControl
 {
     /// <summary>Registered / Offered / Not found with the source's path underneath.</summary>
-    public static FuncDataTemplate<McpSourceViewModel> StatusTemplate { get; } = new((row, _) =>
+    public static FuncDataTemplate<McpSourceItemViewModel> StatusTemplate { get; } = new((row, _) =>
     {
         bool found = row?.MissingFile != true;
         var grid = new Grid
@@ -28,14 +28,14 @@ public class McpFunnelView : UserControl
                     {
                         new TextBlock
                         {
-                            [Avalonia.Controls.TextBlock.TextProperty] = new Avalonia.Data.Binding("StatusLine"),
+                            [!Avalonia.Controls.TextBlock.TextProperty] = new Avalonia.Data.Binding("StatusLine"),
                             Foreground = found ? Brush.Parse("#3FB950") : Brush.Parse("#D29922"),
                             Margin = new Thickness(8, 0, 0, 0),
                         },
                         new TextBlock
                         {
-                            [Avalonia.Controls.TextBlock.TextProperty] = new Avalonia.Data.Binding("Subtitle"),
-                            [Avalonia.Controls.TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("HasSubtitle"),
+                            [!Avalonia.Controls.TextBlock.TextProperty] = new Avalonia.Data.Binding("Subtitle"),
+                            [!Avalonia.Controls.TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("HasSubtitle"),
                             Classes = { "hint" },
                             Margin = new Thickness(8, 0, 0, 0),
                             MaxWidth = 600,

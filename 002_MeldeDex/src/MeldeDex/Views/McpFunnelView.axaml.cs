@@ -6,6 +6,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using MeldeDex.Behaviors;
 using MeldeDex.Core.Models;
@@ -26,6 +27,7 @@ public partial class McpFunnelView : UserControl
 
     private void InitializeComponent()
     {
+        AvaloniaXamlLoader.Load(this);
         SetResource(this, BackgroundProperty, "BgBrush");
 
         Resources.Add("FunnelHelpText", "A funnel is one local MCP endpoint that pools several MCP servers and exposes only the tools you pick.\n\nPoint one AI agent at each funnel. The agent sees a single server offering exactly the tools you allowed, drawn from as many upstreams as you like.");
@@ -228,6 +230,10 @@ public partial class McpFunnelView : UserControl
         });
     }
 
+    /// <summary>
+    /// The MCP sources in the multi-tool catalog: one row per source, each with a Refresh
+    /// (re-read its tools, resources and prompts) and a Delete action.
+    /// </summary>
     private Control[] BuildSourceList()
     {
         var title = StyledText("Sources", "section");
@@ -334,6 +340,118 @@ public partial class McpFunnelView : UserControl
                 add,
             },
         });
+    }
+
+    /// <summary>The selection groups (tools, resources, prompts) of one source in a funnel: McpFunnelView.axaml's template.</summary>
+    private IDataTemplate CreateSelectionGroupTemplate() => (IDataTemplate)Resources["SelectionGroups"]!;
+
+    /// <summary>A cell of the source grid in McpFunnelView.axaml, by its column header.</summary>
+    private Control XamlCell(string? header)
+    {
+        var cells = (DataGrid)Resources["SourceCells"]!;
+        var column = cells.Columns.OfType<DataGridTemplateColumn>().First(c => Equals(c.Header, header));
+        return column.CellTemplate!.Build(null)!;
+    }
+
+    private static Control BuildFunnelEndpointCell()
+    {
+        var name = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        var endpoint = new SelectableTextBlock { FontFamily = new FontFamily("Cascadia Code, Consolas"), FontSize = 11 };
+        endpoint.Bind(TextBlock.TextProperty, new Binding("Endpoint"));
+        SetResource(endpoint, TextBlock.ForegroundProperty, "MutedTextBrush");
+        return new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { name, endpoint } };
+    }
+
+    private static Control BuildFunnelPoolsCell()
+    {
+        var pools = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        pools.Bind(TextBlock.TextProperty, new Binding("PoolsText"));
+        pools.Bind(ToolTip.TipProperty, new Binding("PoolsTip"));
+        return pools;
+    }
+
+    private static Control BuildFunnelProxyKeyCell() => new StackPanel
+    {
+        VerticalAlignment = VerticalAlignment.Center,
+        Children = { (Control)XamlClosure_7.Build_4(null!), (Control)XamlClosure_7.Build_6(null!) },
+    };
+
+    private static Control BuildFunnelEnabledCell() => (Control)XamlClosure_7.Build_7(null!);
+
+    private static Control BuildFunnelActionsCell() => (Control)XamlClosure_7.Build_8(null!);
+
+    private static Control BuildFunnelSourceItem()
+    {
+        var title = new TextBlock { FontWeight = FontWeight.SemiBold };
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        var pooled = new CheckBox { Content = title };
+        pooled.Bind(ToggleButton.IsCheckedProperty, new Binding("IsPooled") { Mode = BindingMode.TwoWay });
+        AutomationProperties.SetAutomationId(pooled, "funnels.source.pooled");
+        ToolTip.SetTip(pooled, "Tick to pool this source in the funnel");
+
+        var hint = StyledText(null, "hint");
+        hint.Bind(TextBlock.TextProperty, new Binding("Hint"));
+        hint.Bind(IsVisibleProperty, new Binding("HasHint"));
+
+        var profile = new ContentControl { Margin = new Thickness(0, 2, 0, 4) };
+        profile.Bind(ContentControl.ContentProperty, new Binding("FilterProfile"));
+        SetResource(profile, ContentControl.ContentTemplateProperty, "FilterProfilePickerTemplate");
+
+        var groups = new ContentControl();
+        groups.Bind(ContentControl.ContentProperty, new Binding("."));
+        SetResource(groups, ContentControl.ContentTemplateProperty, "SelectionGroupTemplate");
+
+        var details = new StackPanel { Margin = new Thickness(24, 0, 0, 0), Children = { hint, profile, groups } };
+        details.Bind(IsVisibleProperty, new Binding("IsPooled"));
+        return new StackPanel { Margin = new Thickness(0, 0, 0, 8), Children = { pooled, details } };
+    }
+
+    private Control BuildSourceNameCell() => XamlCell("Source");
+
+    private static Control BuildSourcePrefixCell() => (Control)XamlClosure_7.Build_5(null!);
+
+    private Control BuildSourceKindCell()
+    {
+        var kind = XamlCell("Kind");
+        kind.VerticalAlignment = VerticalAlignment.Center;
+        return kind;
+    }
+
+    private Control BuildSourceStatusCell()
+    {
+        var status = new ContentControl { ContentTemplate = StatusTemplate };
+        status.Bind(ContentControl.ContentProperty, new Binding("."));
+        var tools = XamlCell("Tools");
+        tools.Margin = new Thickness(8, 0, 0, 0);
+        tools.Bind(ToolTip.TipProperty, new Binding("ToolSummary"));
+        ((TextBlock)tools).TextTrimming = TextTrimming.CharacterEllipsis;
+        ((TextBlock)tools).FontSize = 11;
+        return new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { status, tools } };
+    }
+
+    private Control BuildSourceEnabledCell() => XamlCell("Enabled");
+
+    private Control BuildSourceActionsCell() => XamlCell(null);
+
+    private static Control BuildRouteItem()
+    {
+        var name = new TextBlock();
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        var prefix = new TextBlock { Margin = new Thickness(8, 0, 0, 0), FontFamily = new FontFamily("Cascadia Code, Consolas") };
+        prefix.Bind(TextBlock.TextProperty, new Binding("PathPrefix"));
+        SetResource(prefix, TextBlock.ForegroundProperty, "MutedTextBrush");
+        return new StackPanel { Orientation = Orientation.Horizontal, Children = { name, prefix } };
+    }
+
+    private static Control BuildBridgeItem()
+    {
+        var name = new TextBlock();
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        var slug = new TextBlock { Margin = new Thickness(8, 0, 0, 0), FontFamily = new FontFamily("Cascadia Code, Consolas") };
+        slug.Bind(TextBlock.TextProperty, new Binding("Slug") { StringFormat = "/api-mcp/{0}" });
+        SetResource(slug, TextBlock.ForegroundProperty, "MutedTextBrush");
+        return new StackPanel { Orientation = Orientation.Horizontal, Children = { name, slug } };
     }
 
     private static TextBlock StyledText(string? text, string className)
