@@ -129,6 +129,8 @@ public sealed class RoutesTests
         await AddUpstream("api", "https://api.example.test");
         var route = await AddRoute("/gh", apiKey);
 
+        var raised = new List<string?>();
+        route.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         route.NewEntry.SelectedCredential = mail;
         Assert.Equal("Authorization", route.NewEntry.PlacementName);
         route.NewEntry.SelectedPlacement = CredentialPlacementLocation.Body;
@@ -136,6 +138,7 @@ public sealed class RoutesTests
         route.NewEntry.ValuePrefix = "";
         await route.AddCredentialCommand.ExecuteAsync(null);
         Assert.Equal("X-Api-Key (GitHub) · body api_key (Mail)", route.TokensSent);
+        Assert.Contains(nameof(route.Summary), raised); // the route card above the grid shows it
 
         route.NewEntry.SelectedCredential = mail;
         route.NewEntry.SelectedPlacement = CredentialPlacementLocation.Header;

@@ -28,7 +28,7 @@ public sealed partial class RouteItemViewModel : ObservableObject
         NewEntry.Credentials = owner.Credentials;
         foreach (var entry in route.Credentials)
             Credentials.Add(new RouteCredentialItemViewModel(entry, this));
-        Credentials.CollectionChanged += (_, _) => { OnPropertyChanged(nameof(HasNoCredentials)); OnPropertyChanged(nameof(TokensSent)); };
+        Credentials.CollectionChanged += (_, _) => { OnPropertyChanged(nameof(HasNoCredentials)); OnPropertyChanged(nameof(TokensSent)); OnPropertyChanged(nameof(Summary)); };
     }
 
     public RouteMapping Route { get; }

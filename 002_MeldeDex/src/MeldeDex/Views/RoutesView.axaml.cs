@@ -141,6 +141,8 @@ public partial class RoutesView : UserControl
         ToolTip.SetTip(stripHeader, FindStaticResource("StripPrefixHelpText"));
         grid.Columns.Add(Column(stripHeader, new DataGridLength(100),
             new FuncDataTemplate<RouteItemViewModel>(BuildStripPrefixCell)));
+        grid.Columns[^2].MinWidth = 100; // room for the headers ENABLED and STRIP PREFIX
+        grid.Columns[^1].MinWidth = 130;
 
         grid.Columns.Add(Column("", new DataGridLength(90),
             new FuncDataTemplate<RouteItemViewModel>(BuildRouteActionsCell)));
@@ -468,12 +470,13 @@ public partial class RoutesView : UserControl
         return delete;
     }
 
-    private static Control BuildUpstreamItem(UpstreamRecord item, INameScope scope) => new TextBlock
+    // The picker's box builds its template for "nothing picked" too (item null): show nothing then, not "(unset)".
+    private static Control BuildUpstreamItem(UpstreamRecord? item, INameScope scope) => item is null ? new TextBlock() : new TextBlock
     {
         [!TextBlock.TextProperty] = new MultiBinding { FallbackValue = "", TargetNullValue = "", StringFormat = "{0} — {1}", Bindings = { new Binding("Name"), new Binding("BaseUrl") } },
     };
 
-    private static Control BuildCredentialItem(CredentialRecord item, INameScope scope) => new TextBlock
+    private static Control BuildCredentialItem(CredentialRecord? item, INameScope scope) => item is null ? new TextBlock() : new TextBlock
     {
         [!TextBlock.TextProperty] = new MultiBinding { FallbackValue = "", TargetNullValue = "", StringFormat = "{0} ({1})", Bindings = { new Binding("Name"), new Binding("Kind") } },
     };

@@ -155,6 +155,7 @@ namespace MeldeDex.Views
                 var preview = new TextBlock();
                 preview.Classes.Add("hint");
                 preview.Bind(TextBlock.TextProperty, new Binding("PlacementPreview") { StringFormat = "Upstream receives: {0}" });
+                preview.Bind(Visual.IsVisibleProperty, new Binding("HasSelectedCredential")); // else "nothing" reads as the route's state
                 form.Children.Add(preview);
                 return form;
             }

@@ -10,6 +10,7 @@ public partial class RoutesView : UserControl
     private static Control BuildRouteCell()
     {
         var text = new TextBlock();
+        text.TextWrapping = TextWrapping.Wrap; text.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center; // several credentials do not fit the column on one line
         text.Bind(TextBlock.TextProperty, new Binding("TokensSent"));
         return text;
     }
