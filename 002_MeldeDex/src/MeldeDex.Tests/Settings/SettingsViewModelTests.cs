@@ -15,6 +15,9 @@ public sealed class SettingsViewModelTests
     {
         var kit = await new SettingsKit().WithVaultAsync();
         var settings = kit.Settings;
+        var routes = new MeldeDex.UI.ViewModels.RoutesViewModel(kit.Cache);
+        var raised = new List<string?>();
+        routes.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
 
         foreach (var bad in new[] { "0", "65536", "-1", "port" })
         {
@@ -30,6 +33,9 @@ public sealed class SettingsViewModelTests
         Assert.Contains("Restart", settings.StatusMessage);
         await kit.Vault.ReinitialiseAsync();
         Assert.Equal(6000, kit.Cache.Current.ListenPort);
+        routes.Reload();
+        Assert.Contains(nameof(routes.EndpointHelp), raised);
+        Assert.Contains("127.0.0.1:6000<", routes.EndpointHelp);
     }
 
     [Fact]

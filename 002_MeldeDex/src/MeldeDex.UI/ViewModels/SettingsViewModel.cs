@@ -172,6 +172,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         if (_loading || Store.RequireMtls == value)
             return;
         Store.RequireMtls = value;
+        UpdateCertStatus();
         _ = SaveAsync(value
             ? "mTLS required for all routes and funnels (after a restart)."
             : "mTLS no longer required (after a restart).");
@@ -414,6 +415,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     private void ResetPending()
     {
+        VaultMessage = StatusMessage = "";
         ReinitialisePending = DisconnectPending = SignOutPending = GenerateCertPending = false;
         CertPassword = "";
     }

@@ -443,6 +443,14 @@ namespace MeldeDex.Views
                     Content = log,
                 },
             };
+            // Light text on the dark frame (also when pointed at or focused), and the newest line in view.
+            log.Foreground = new ImmutableSolidColorBrush(0xFFDDDDDDu);
+            log.Resources["TextControlBackgroundPointerOver"] = log.Resources["TextControlBackgroundFocused"] = Brushes.Transparent;
+            log.PropertyChanged += (_, e) =>
+            {
+                if (e.Property == TextBox.TextProperty)
+                    Avalonia.Threading.Dispatcher.UIThread.Post(((ScrollViewer)logFrame.Child!).ScrollToEnd, Avalonia.Threading.DispatcherPriority.Background);
+            };
 
             var panel = new StackPanel
             {
