@@ -59,10 +59,12 @@ public sealed class TinyServer : IDisposable
 public sealed class BrowserLauncher : IPlatformLauncher
 {
     public readonly List<string> Opened = [];
+    public bool NoBrowser;
     public Task OpenPathAsync(string path) => throw new NotSupportedException();
 
     public Task OpenUrlAsync(string url)
     {
+        if (NoBrowser) throw new System.ComponentModel.Win32Exception(2); // as when no browser is installed
         Opened.Add(url);
         _ = Task.Run(() => new HttpClient().GetAsync(url));
         return Task.CompletedTask;

@@ -79,8 +79,10 @@ public sealed class CredentialsTests
         Assert.Contains("cannot be tested", row!.Error);
     }
 
-    [Fact]
-    public async Task User_login_authorizes_with_pkce_refreshes_disconnects_and_survives_a_restart()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task User_login_authorizes_with_pkce_refreshes_disconnects_and_survives_a_restart(bool noBrowser)
     {
         string? challenge = null;
         using var server = new TinyServer((r, form) =>
@@ -109,7 +111,16 @@ public sealed class CredentialsTests
             Assert.StartsWith("http://127.0.0.1:", vm.RedirectUri);
         });
 
-        await kit.Vm.ConnectCommand.ExecuteAsync(row);
+        kit.Launcher.NoBrowser = noBrowser;
+        var connect = kit.Vm.ConnectCommand.ExecuteAsync(row);
+        if (noBrowser)
+        {
+            // The failure is shown with the address, and the sign-in still completes when the user opens it by hand.
+            Assert.Contains("No browser", kit.Vm.Status);
+            await new HttpClient().GetAsync(kit.Vm.SignInUrl);
+        }
+        await connect;
+        Assert.Equal("", kit.Vm.SignInUrl);
         Assert.True(row!.IsConnected, row.Error);
         Assert.Equal("a1", row.Credential.AccessToken);
         Assert.Contains("Connected · expires", row.StatusDisplay);
@@ -146,6 +157,9 @@ public sealed class CredentialsTests
         var connecting = kit.Vm.ConnectCommand.ExecuteAsync(row);
         for (var i = 0; i < 50 && !row!.IsPendingDeviceCode; i++) await Task.Delay(20);
         Assert.Equal("Enter WDJB-MJHT at http://127.0.0.1/activate", row!.DeviceStatusFull);
+        kit.Launcher.NoBrowser = true; // the row's "Enter code" button with no browser: shown, not thrown
+        await kit.Vm.ConnectCommand.ExecuteAsync(row);
+        Assert.Equal("http://127.0.0.1/activate", kit.Vm.SignInUrl);
         await connecting;
 
         Assert.False(row.IsPendingDeviceCode);

@@ -65,6 +65,8 @@ public sealed partial class CredentialsViewModel : ObservableObject
     [ObservableProperty] private string _testStatus = "";
     /// <summary>The status footer.</summary>
     [ObservableProperty] private string _status = "";
+    /// <summary>The sign-in address to open by hand while no browser could be opened for Authorize.</summary>
+    [ObservableProperty] private string _signInUrl = "";
 
     /// <summary>The credential the form edits; null while adding.</summary>
     [ObservableProperty]
@@ -155,12 +157,15 @@ public sealed partial class CredentialsViewModel : ObservableObject
     /// <summary>Re-reads the credentials of <see cref="ConfigStoreCache.Current"/>.</summary>
     public void Reload()
     {
-        var pending = Credentials.Where(c => c.PendingDevice is not null).ToDictionary(c => c.Credential.Id);
+        // Rows of records still held keep their last test, error and pending device code.
+        var rows = Credentials.ToDictionary(c => c.Credential);
         Credentials.Clear();
         foreach (var record in _cache.Current.Credentials)
-            Credentials.Add(pending.TryGetValue(record.Id, out var keep) && ReferenceEquals(keep.Credential, record)
-                ? keep
-                : new CredentialItemViewModel(record, this));
+        {
+            var row = rows.TryGetValue(record, out var keep) ? keep : new CredentialItemViewModel(record, this);
+            row.Refresh();
+            Credentials.Add(row);
+        }
         if (Editing is not null && !_cache.Current.Credentials.Contains(Editing)) ClearForm();
         OnPropertyChanged(nameof(RedirectUri));
     }
@@ -227,6 +232,7 @@ public sealed partial class CredentialsViewModel : ObservableObject
 
         var added = Editing is null;
         if (added) store.Credentials.Add(record);
+        else if (Credentials.FirstOrDefault(i => i.Credential == record) is { } row) row.TestResult = row.Error = null;
         ClearForm();
         Reload();
         ActivityLog.Write($"Credential '{record.Name}' {(added ? "added" : "changed")}.");
@@ -377,7 +383,7 @@ public sealed partial class CredentialsViewModel : ObservableObject
         var c = item.Credential;
         if (item.PendingDevice is { } pending)
         {
-            await _launcher.OpenUrlAsync(pending.VerificationUriComplete ?? pending.VerificationUri);
+            await OpenSignInAsync(c, pending.VerificationUriComplete ?? pending.VerificationUri);
             return;
         }
         if (item.Busy) return;
@@ -387,14 +393,15 @@ public sealed partial class CredentialsViewModel : ObservableObject
             {
                 case CredentialKind.OAuth2:
                     Status = $"Sign in to '{c.Name}' in the browser that just opened…";
-                    await _tokens.AuthorizeInteractiveAsync(c, _cache.Current.OAuthRedirectPort, _launcher.OpenUrlAsync, ct);
+                    try { await _tokens.AuthorizeInteractiveAsync(c, _cache.Current.OAuthRedirectPort, url => OpenSignInAsync(c, url), ct); }
+                    finally { SignInUrl = ""; }
                     break;
                 case CredentialKind.DeviceCode:
                     var start = await _tokens.StartDeviceCodeAsync(c, ct);
                     item.PendingDevice = start;
                     Status = $"Enter the code {start.UserCode} at {start.VerificationUri} — waiting for approval…";
                     try { await _tokens.PollDeviceCodeAsync(c, start, ct); }
-                    finally { item.PendingDevice = null; }
+                    finally { item.PendingDevice = null; SignInUrl = ""; }
                     break;
                 default:
                     await MintAsync(c, ct);
@@ -402,6 +409,19 @@ public sealed partial class CredentialsViewModel : ObservableObject
             }
             return $"'{c.Name}' connected" + (c.AccessTokenExpiresUtc is { } exp ? $"; the token expires {exp.ToLocalTime():yyyy-MM-dd HH:mm}." : ".");
         });
+    }
+
+    /// <summary>Opens the sign-in (or device verification) page; when no browser opens, says so and shows
+    /// the address to open by hand while the sign-in is still awaited.</summary>
+    private async Task OpenSignInAsync(CredentialRecord c, string url)
+    {
+        try { await _launcher.OpenUrlAsync(url); }
+        catch (Exception e)
+        {
+            ActivityLog.Error($"Credential '{c.Name}': the browser could not be opened: {e.Message}");
+            SignInUrl = url;
+            Status = $"No browser could be opened for '{c.Name}'. Open the address below in a browser yourself — MeldeDex keeps waiting for the sign-in.";
+        }
     }
 
     private Task MintAsync(CredentialRecord c, CancellationToken ct) => c.Kind switch

@@ -55,6 +55,7 @@ public partial class CredentialsView : UserControl
 		var label = new TextBlock
 		{
 			TextWrapping = TextWrapping.Wrap,
+			MaxWidth = 140d, // the status column is 170 wide: wrap the expiry instead of clipping it
 			VerticalAlignment = VerticalAlignment.Center
 		};
 		label.Bind(TextBlock.TextProperty, new Binding(labelPath));
