@@ -203,7 +203,8 @@ public sealed partial class OpenApiOperationPickerViewModel : ObservableObject
     public string FilterSummary => SearchText.Trim().Length == 0
         ? $"{_rows.Count} operations"
         : $"showing {VisibleCount} of {_rows.Count}";
-    public string SelectionSummary => $"{SelectedCount} of {_rows.Count} selected";
+    public string SelectionSummary => $"{SelectedCount} of {_rows.Count} selected"
+        + (SelectedCount - Groups.Sum(g => g.Leaves.Count(l => l.IsSelected)) is > 0 and var hidden ? $" ({hidden} not shown by the search)" : "");
     public string ToolCountText => $"{SelectedCount} / {BridgeManifestReader.MaxTools} tools";
     public string SizeText => $"≈ {EstimatedBytes / 1024.0:0.#} KB / {BridgeManifestReader.MaxBytes / 1024} KB";
     public bool IsOverToolCap => SelectedCount > BridgeManifestReader.MaxTools;
@@ -274,6 +275,7 @@ public sealed partial class OpenApiOperationPickerViewModel : ObservableObject
             .ToList();
         OnPropertyChanged(nameof(VisibleCount));
         OnPropertyChanged(nameof(FilterSummary));
+        OnPropertyChanged(nameof(SelectionSummary));
     }
 
     private void RaiseCounts()

@@ -142,7 +142,7 @@ public partial class ApiBridgeView : UserControl
         grid.Columns.Add(BridgeColumn("ROUTE", new DataGridLength(130), CellTemplates.NoteCell));
         grid.Columns.Add(BridgeColumn("MANIFEST", new DataGridLength(170), CellTemplates.NoteWithDiagnosticCell));
         grid.Columns.Add(BridgeColumn("PROXY KEY", new DataGridLength(140), CellTemplates.HintCell));
-        grid.Columns.Add(BridgeColumn("ENABLED", new DataGridLength(70), CellTemplates.EnabledCell));
+        grid.Columns.Add(BridgeColumn("ENABLED", new DataGridLength(104), CellTemplates.EnabledCell));
         grid.Columns.Add(BridgeColumn("", new DataGridLength(150), BuildManifestActions));
         return grid;
     }
@@ -275,7 +275,7 @@ public partial class ApiBridgeView : UserControl
                 new Button
                 {
                     Content = "Import OpenAPI…",
-                    Width = 130,
+                    MinWidth = 130,
                     Margin = new Thickness(0, 0, 6, 0),
                     Classes = { "ghost" },
                     [!Button.CommandProperty] = new Binding("ImportOpenApiCommand"),
@@ -284,7 +284,7 @@ public partial class ApiBridgeView : UserControl
                 new Button
                 {
                     Content = "Save sample…",
-                    Width = 110,
+                    MinWidth = 110,
                     Margin = new Thickness(0, 0, 6, 0),
                     Classes = { "ghost" },
                     [!Button.CommandProperty] = new Binding("SaveSampleCommand"),

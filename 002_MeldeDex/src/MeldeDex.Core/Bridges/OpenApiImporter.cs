@@ -17,7 +17,7 @@ public sealed record OpenApiDraft(string Json, int Tools, int Dropped);
 /// <summary>Reads OpenAPI 3.0/3.1 and Swagger 2.0 documents (JSON or YAML) and drafts manifests from their operations.</summary>
 public static class OpenApiImporter
 {
-    internal static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
+    internal static readonly JsonSerializerOptions Indented = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private const int MaxSchemaDepth = 6;
 
     /// <summary>Reads a document; throws <see cref="FormatException"/> saying what is wrong when it is no OpenAPI document.</summary>

@@ -87,7 +87,7 @@ public sealed class ApiBridgeViewModelTests
             picker.SelectedGrouping = picker.GroupingOptions.Single(o => o.Mode == OpenApiGroupingMode.Tag);
             Assert.Equal(["users", "orders"], picker.Groups.Select(g => g.Label));
             picker.SelectNoneCommand.Execute(null);
-            Assert.Equal("1 of 6 selected", picker.SelectionSummary); // getOrder is hidden and still ticked
+            Assert.Equal("1 of 6 selected (1 not shown by the search)", picker.SelectionSummary); // getOrder is hidden and still ticked
             picker.Groups[1].IsSelected = true;
             picker.SearchText = "*User";
             picker.Groups[0].Leaves.Single(r => r.OperationId == "getUser").IsSelected = true;
@@ -100,6 +100,7 @@ public sealed class ApiBridgeViewModelTests
         await vm.ImportOpenApiCommand.ExecuteAsync(null);
         Assert.True(vm.ManifestIsValid, vm.ManifestStatus);
         Assert.Equal(["getUser", "listOrders"], BridgeManifestReader.ListNames(vm.ManifestText).Tools);
+        Assert.DoesNotContain("\\u0022", vm.ManifestText); // the title's quotes stay readable
 
         dialogs.Pick = _ => false;
         var before = vm.ManifestText;

@@ -22,7 +22,7 @@ public sealed partial class ApiBridgeItemViewModel : ObservableObject
         _onChanged = onChanged;
         _port = store.ListenPort;
         var route = store.Routes.FirstOrDefault(r => r.Id == record.RouteId);
-        RouteName = route is null ? "(no route)" : $"{route.Name} {route.PathPrefix}";
+        RouteName = route is null ? "(no route)" : route.Name.Length == 0 || route.Name == route.PathPrefix ? route.PathPrefix : $"{route.Name} {route.PathPrefix}";
         IsUnconfigured = route is null;
         var check = BridgeManifestReader.Check(record.ManifestJson);
         Note = check.Manifest is { } m ? (m.Name.Length > 0 ? m.Name : "(unnamed manifest)") : "⚠ manifest not valid";

@@ -62,7 +62,7 @@ public partial class ApiBridgeView : UserControl
 
         var remove = CreateGhostButton("Remove", AncestorCommand(typeof(ItemsControl), "RemoveHeaderCommand"));
         Grid.SetColumn(remove, 2);
-        remove.Width = 70;
+        remove.MinWidth = 70;
         ToolTip.SetTip(remove, "Stop sending this header on every call from this bridge.");
         grid.Children.Add(remove);
 
