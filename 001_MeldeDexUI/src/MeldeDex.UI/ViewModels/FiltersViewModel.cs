@@ -478,6 +478,8 @@ public sealed partial class FiltersViewModel : ObservableObject
                 : "Passed. These filters reacted along the way (see the log):\n"
                     + string.Join("\n", outcome.Hits.Select(h =>
                         $"  {FilterNames.StepOf(h.Category)} {FilterNames.Of(h.Category)}: {(h.Action == FilterAction.Block ? "BLOCK" : "log (Watch)")} — {h.Detector}"));
+        if (outcome.Scores is { Count: > 0 } scores)
+            TestResult += "\n\nWhat steps 4 and 5 scored:\n" + string.Join("\n", scores.Select(x => "  " + x));
     }
 
     // ----------------------------------------------------------- Reload/save
@@ -619,11 +621,14 @@ public sealed partial class FiltersViewModel : ObservableObject
         {
             var path = NewDecisionPath.Trim().Trim('"');
             if (path.Length == 0) return "Enter the model's folder (or its .onnx file).";
+            if (DecisionModelFiles.Find(NewDecisionKind, path, out var why) is null) return why;
             return File.Exists(path) || Directory.Exists(path) ? null : "Nothing exists at that path.";
         }
 
         if (!Uri.TryCreate(NewDecisionBaseUrl.Trim(), UriKind.Absolute, out var uri)
             || uri.Scheme is not ("http" or "https")) return "Enter the API's base URL, e.g. https://api.typesafe.ai/v1.";
+        if (uri.Scheme == "http" && !uri.IsLoopback)
+            return "Use https for an API that is not on this PC — every checked call is sent to it.";
         if (NewDecisionIsRemote && NewDecisionCredential?.Id is null)
             return "A remote API needs a key. Add it on the Credentials tab as an \"API key\" credential, then pick it here.";
         return null;

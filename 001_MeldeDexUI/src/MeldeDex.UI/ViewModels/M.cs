@@ -78,6 +78,7 @@ public sealed partial class McpFunnelFilterItemViewModel : ObservableObject
 
 	public string LevelExplained => Category switch
 	{
+		FilterCategory.Secrets when !IsOn => "Off. Finds cloud and API keys, tokens, private keys, passwords and connection strings by the rules of the rules file; a match is always denied.",
 		FilterCategory.Secrets => FiltersViewModel.SecretsDescription(),
 		FilterCategory.PersonalData => IsOn ? "Checks for each pattern below, on this PC. Click one to switch it off; Edit patterns changes a regex or adds your own." : "Off. Finds personal data by pattern — emails, card numbers (Luhn), IBANs (mod-97), phone numbers, German tax and social security numbers, and your own regexes.",
 		FilterCategory.Entities => IsOn ? $"Reports text the model labels as one of yours with a score of {Threshold:0.00} or more. Runs on this PC." : "Off. Finds personal data an entity model recognises — names, places, medical conditions — even where no pattern fits. Needs a GLiNER model (Models, above).",
@@ -367,6 +368,7 @@ public sealed partial class McpFunnelFilterItemViewModel : ObservableObject
 
 	partial void OnSelectedEntityModelChanged(EntityModelItemViewModel? value)
 	{
+		if (value is null && EntityModels.Count == 0) return; // the list is being rebuilt (Reload), not the user's choice
 		EnsureFilter().EntityModelId = value?.Record.Id;
 		OnPropertyChanged(nameof(SelectedEntityModelDevice));
 		onChanged($"'{ownerName()}': Entities now uses {value?.Name ?? "no model"}.");
@@ -385,6 +387,7 @@ public sealed partial class McpFunnelFilterItemViewModel : ObservableObject
 
 	partial void OnSelectedProviderChanged(EmbeddingProviderItemViewModel? value)
 	{
+		if (value is null && Providers.Count == 0) return;
 		EnsureFilter().EmbeddingProviderId = value?.Record.Id;
 		OnPropertyChanged(nameof(SelectedProviderDevice));
 		onChanged($"'{ownerName()}': Meaning now uses {value?.Name ?? "no model"}.");
@@ -418,6 +421,7 @@ public sealed partial class McpFunnelFilterItemViewModel : ObservableObject
 
 	partial void OnSelectedDecisionModelChanged(DecisionModelItemViewModel? value)
 	{
+		if (value is null && DecisionModels.Count == 0) return;
 		EnsureFilter().DecisionModelId = value?.Record.Id;
 		OnPropertyChanged(nameof(SelectedDecisionModelDevice));
 		onChanged($"'{ownerName()}': Decision now uses {value?.Name ?? "no model"}.");

@@ -10,8 +10,8 @@ namespace MeldeDex.Core.Filters;
 public sealed record FilterHit(FilterCategory Category, FilterAction Action, string Detector);
 
 /// <summary>What the steps made of a call: blocked (with the message the agent gets) or passed,
-/// every hit along the way, and the call as steps 4 and 5 read it.</summary>
-public sealed record FilterOutcome(bool Blocked, string BlockingMessage, IReadOnlyList<FilterHit> Hits, string Call);
+/// every hit along the way, the call as steps 4 and 5 read it, and what steps 4 and 5 scored (for Try it).</summary>
+public sealed record FilterOutcome(bool Blocked, string BlockingMessage, IReadOnlyList<FilterHit> Hits, string Call, IReadOnlyList<string>? Scores = null);
 
 /// <summary>
 /// Runs a profile's steps over a tool call, in order: Secrets, Personal data, Entities, Meaning,
@@ -59,6 +59,7 @@ public sealed class FilterService
         List<Leaf> leaves = [];
         foreach (var (name, value) in args) Flatten(value, name, leaves);
         List<FilterHit> hits = [];
+        List<string> scores = [];
 
         foreach (var filter in filters.Where(f => f.Level != FilterLevel.Off).OrderBy(f => f.Category))
         {
@@ -72,8 +73,8 @@ public sealed class FilterService
                     FilterCategory.Secrets => Secrets(filter, leaves),
                     FilterCategory.PersonalData => PersonalData(filter, leaves),
                     FilterCategory.Entities => await EntitiesAsync(filter, leaves, threshold),
-                    FilterCategory.RiskyActions => await MeaningAsync(filter, CallText(tool, leaves), threshold, cancellationToken),
-                    _ => await DecisionAsync(filter, CallText(tool, leaves), threshold),
+                    FilterCategory.RiskyActions => await MeaningAsync(filter, CallText(tool, leaves), threshold, scores, cancellationToken),
+                    _ => await DecisionAsync(filter, CallText(tool, leaves), threshold, scores),
                 };
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
@@ -95,9 +96,9 @@ public sealed class FilterService
                 return new FilterOutcome(true,
                     $"MeldeDex stopped this call to '{tool}' at filter {step}: {string.Join("; ", found)}. "
                     + "Leave that out of the call, or ask the user to change the filter profile.",
-                    hits, CallText(tool, leaves));
+                    hits, CallText(tool, leaves), scores);
         }
-        return new FilterOutcome(false, "", hits, CallText(tool, leaves));
+        return new FilterOutcome(false, "", hits, CallText(tool, leaves), scores);
     }
 
     private static void Flatten(JsonElement element, string path, List<Leaf> leaves)
@@ -194,7 +195,7 @@ public sealed class FilterService
         return found.Distinct().ToList();
     }
 
-    private async Task<List<string>> MeaningAsync(FunnelFilter filter, string call, double threshold, CancellationToken ct)
+    private async Task<List<string>> MeaningAsync(FunnelFilter filter, string call, double threshold, List<string> scoresSeen, CancellationToken ct)
     {
         var provider = store().EmbeddingProviders.FirstOrDefault(p => p.Id == filter.EmbeddingProviderId);
         if (provider is null) return ["no embedding model chosen"];
@@ -206,17 +207,19 @@ public sealed class FilterService
         var scores = vectors.Select(v => Dot(callVector, v)).ToList();
         var best = Enumerable.Range(0, deny.Count).MaxBy(i => scores[i]);
         var allow = scores.Skip(deny.Count).DefaultIfEmpty(double.MinValue).Max();
+        scoresSeen.Add($"Meaning: closeness {scores[best]:0.00} to \"{deny[best]}\" (acts at {threshold:0.00})");
         // A call closer to an allowed look-alike than to anything denied always goes through.
         return scores[best] >= threshold && scores[best] > allow ? [$"closeness {scores[best]:0.00} to \"{deny[best]}\""] : [];
     }
 
-    private async Task<List<string>> DecisionAsync(FunnelFilter filter, string call, double threshold)
+    private async Task<List<string>> DecisionAsync(FunnelFilter filter, string call, double threshold, List<string> scoresSeen)
     {
         var record = store().DecisionModels.FirstOrDefault(m => m.Id == filter.DecisionModelId);
         if (record is null) return ["no decision model chosen"];
         var statements = filter.DenyInstructions.Take(10).ToList();
         if (statements.Count == 0) return [];
         var probabilities = await models.GetDecisionModel(record)(call, statements);
+        scoresSeen.AddRange(statements.Select((s, i) => $"Decision: \"{s}\" {probabilities[i]:0.00} (acts at {threshold:0.00})"));
         return statements.Select((s, i) => (s, p: probabilities[i])).Where(x => x.p >= threshold)
             .Select(x => $"\"{x.s}\" {x.p:0.00}").ToList();
     }

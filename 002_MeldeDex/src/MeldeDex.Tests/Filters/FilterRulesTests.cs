@@ -83,5 +83,6 @@ public sealed class FilterRulesTests
         Assert.Equal("tool: mail\nto: [Email]", models.Call);
         Assert.Equal(blocked, outcome.Blocked);
         Assert.Equal(blocked ? 2 : 1, outcome.Hits.Count);
+        Assert.Equal($"Decision: \"This text is about mailing someone.\" 0.80 (acts at {(blocked ? 0.75 : 0.90):0.00})", Assert.Single(outcome.Scores!));
     }
 }

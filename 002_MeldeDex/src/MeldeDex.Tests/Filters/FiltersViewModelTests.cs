@@ -84,6 +84,17 @@ public sealed class FiltersViewModelTests
     }
 
     [Fact]
+    public void A_decision_model_folder_without_its_files_is_refused_with_the_reason()
+    {
+        var vm = new FiltersKit().Vm;
+        vm.NewDecisionName = "Tiny";
+        vm.NewDecisionPath = Directory.CreateTempSubdirectory().FullName;
+        vm.AddDecisionModelCommand.Execute(null);
+        Assert.StartsWith("No model.onnx", vm.NewDecisionError);
+        Assert.Empty(vm.DecisionModels);
+    }
+
+    [Fact]
     public void A_funnels_own_filters_become_a_profile_when_the_tab_opens()
     {
         var kit = new FiltersKit();

@@ -1,6 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MeldeDex.Core.Models;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Xunit;
 
 namespace MeldeDex.Tests.Models;
@@ -84,6 +86,9 @@ public sealed class ModelApiTests
         var vm = screen.Vm;
         vm.NewDecisionKind = DecisionModelKind.Api;
         vm.NewDecisionName = "Stand-in decision";
+        vm.NewDecisionBaseUrl = "http://models.example.com/v1";
+        vm.AddDecisionModelCommand.Execute(null);
+        Assert.Contains("Use https", vm.NewDecisionError);
         vm.NewDecisionBaseUrl = api.Url + "/v1";
         vm.AddDecisionModelCommand.Execute(null);
         var item = Assert.Single(vm.DecisionModels);
@@ -120,5 +125,25 @@ public sealed class ModelApiTests
         screen.Cache.Current.FilterProfiles.Clear();
         item.RemoveCommand.Execute(null);
         Assert.Empty(screen.Cache.Current.EmbeddingProviders);
+    }
+
+    [AvaloniaFact]
+    public void PickedModels_SurviveTheTabReloading()
+    {
+        var screen = new ModelScreen();
+        screen.Cache.Current.EmbeddingProviders.Add(new EmbeddingProviderRecord { Name = "E", BaseUrl = "http://127.0.0.1:9", Model = "m" });
+        screen.Cache.Current.FilterProfiles.Add(new FilterProfileRecord { Name = "Strict" });
+        screen.Vm.Reload();
+        var window = new Avalonia.Controls.Window { Content = new MeldeDex.Views.FiltersView { DataContext = screen.Vm } };
+        window.Show();
+        var meaning = screen.Vm.Profiles[0].Rows.First(r => r.Category == FilterCategory.RiskyActions);
+        meaning.Level = FilterLevel.Balanced;
+        meaning.SelectedProvider = meaning.Providers[0];
+        Dispatcher.UIThread.RunJobs();
+
+        screen.Vm.Reload();   // what showing the tab and adding any model do
+        Dispatcher.UIThread.RunJobs();
+        Assert.NotNull(screen.Cache.Current.FilterProfiles[0].Filters.Single(f => f.Category == FilterCategory.RiskyActions).EmbeddingProviderId);
+        window.Close();
     }
 }

@@ -30,6 +30,7 @@ namespace MeldeDex.Views {
                 {
                     VerticalAlignment = VerticalAlignment.Center
                 };
+                label.TextWrapping = TextWrapping.Wrap; // long names ("German social security number") wrap instead of being cut
                 label.Bind(TextBlock.TextProperty, new Binding("Name"));
                 label.Bind(ToolTip.TipProperty, new Binding("Hint"));
                 grid.Children.Add(label);

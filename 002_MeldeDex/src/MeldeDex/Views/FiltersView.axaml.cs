@@ -19,7 +19,6 @@ public partial class FiltersView : UserControl
         var page = new StackPanel { Margin = new Thickness(16), Spacing = 8 };
         page.Children.Add(new TextBlock { Text = "Filters", Classes = { "h1" } });
         page.Children.Add(Hint("A filter profile checks every call a route, bridge or funnel forwards, in five steps: secrets, personal data, entities, meaning and decision. Choose a profile in a route's, bridge's or funnel's editor."));
-        page.Children.Add(Shown(new TextBlock { Classes = { "status", "ok" }, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding("StatusMessage") }, "StatusMessage"));
 
         page.Children.Add(Section("Profiles"));
         page.Children.Add(new TextBlock { Classes = { "empty" }, Text = "No profiles yet. Add one below, e.g. \"Strict\".", [!Visual.IsVisibleProperty] = new Binding("!HasProfiles") });
@@ -151,7 +150,10 @@ public partial class FiltersView : UserControl
         result.BindClass("ok", new Binding("TestAllowed"), null!);
         page.Children.Add(result);
 
-        return new ScrollViewer { Content = page };
+        // The status stays in view at the foot of the tab, as on the other tabs, wherever the page is scrolled.
+        var footer = Shown(new Border { Classes = { "footer" }, Child = new TextBlock { Classes = { "footer" }, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding("StatusMessage") } }, "StatusMessage");
+        DockPanel.SetDock(footer, Dock.Bottom);
+        return new DockPanel { Children = { footer, new ScrollViewer { Content = page } } };
     }
 
     private static TextBlock Section(string text) => new() { Text = text, Classes = { "section" }, Margin = new Thickness(0, 12, 0, 0) };
