@@ -165,13 +165,13 @@ public partial class ApiBridgeView : UserControl
         });
         panel.Children.Add(new ContentControl
         {
-            [!ContentControl.ContentProperty] = new Binding("SelectedBridge.ProxyKey"),
+            [!ContentControl.ContentProperty] = new Binding("SelectedBridge?.ProxyKey"),
             ContentTemplate = StaticResource("ProxyKeyEditorTemplate") as IDataTemplate,
         });
         panel.Children.Add(new ContentControl
         {
             Margin = new Thickness(0, 10, 0, 0),
-            [!ContentControl.ContentProperty] = new Binding("SelectedBridge.FilterProfile"),
+            [!ContentControl.ContentProperty] = new Binding("SelectedBridge?.FilterProfile"),
             ContentTemplate = StaticResource("FilterProfilePickerTemplate") as IDataTemplate,
         });
         panel.Children.Add(new TextBlock
@@ -183,7 +183,7 @@ public partial class ApiBridgeView : UserControl
         });
         panel.Children.Add(new TextBox
         {
-            [!TextBox.TextProperty] = new Binding("SelectedBridge.ClientEntry") { Mode = BindingMode.OneWay },
+            [!TextBox.TextProperty] = new Binding("SelectedBridge?.ClientEntry") { Mode = BindingMode.OneWay },
             IsReadOnly = true,
             FontFamily = CodeFont,
             FontSize = 11,

@@ -19,7 +19,9 @@ public sealed class ScreensGuardTests
         var app = new Composition();
         var window = new MainWindow(app);
         window.Show();
+        Dispatcher.UIThread.RunJobs();
         Assert.IsType<Views.SetupView>(window.Content);
+        var seen = TestApp.BindingErrors.Take().Select(e => "Setup: " + e).ToList();
 
         var singleUse = app.Vault.SingleUse();
         Fill(singleUse.Store);
@@ -31,7 +33,6 @@ public sealed class ScreensGuardTests
             tabs.Items.Cast<TabItem>().Select(t => (string)t.Header!));
 
         TestApp.BindingErrors.Take();
-        var seen = new List<string>();
         for (int i = 0; i < tabs.ItemCount; i++)
         {
             tabs.SelectedIndex = i;

@@ -130,7 +130,7 @@ public partial class McpFunnelView : UserControl
         reloadHint.Margin = new Thickness(0, 0, 0, 10);
 
         var keyEditor = new ContentControl();
-        keyEditor.Bind(ContentControl.ContentProperty, new Binding("SelectedFunnel.ProxyKey"));
+        keyEditor.Bind(ContentControl.ContentProperty, new Binding("SelectedFunnel?.ProxyKey"));
         SetResource(keyEditor, ContentControl.ContentTemplateProperty, "ProxyKeyEditorTemplate");
 
         var entryLabel = StyledText("MCP client entry", "label");
@@ -149,7 +149,7 @@ public partial class McpFunnelView : UserControl
             Padding = new Thickness(0),
             MinHeight = 0,
         };
-        entry.Bind(TextBox.TextProperty, new Binding("SelectedFunnel.McpClientEntry") { Mode = BindingMode.OneWay });
+        entry.Bind(TextBox.TextProperty, new Binding("SelectedFunnel?.McpClientEntry") { Mode = BindingMode.OneWay });
         ScrollViewer.SetHorizontalScrollBarVisibility(entry, ScrollBarVisibility.Auto);
         SetResource(entry, TemplatedControl.ForegroundProperty, "AccentBrush");
 
@@ -157,7 +157,7 @@ public partial class McpFunnelView : UserControl
         entryHint.Margin = new Thickness(0, 0, 0, 10);
 
         var profilePicker = new ContentControl();
-        profilePicker.Bind(ContentControl.ContentProperty, new Binding("SelectedFunnel.FilterProfile"));
+        profilePicker.Bind(ContentControl.ContentProperty, new Binding("SelectedFunnel?.FilterProfile"));
         SetResource(profilePicker, ContentControl.ContentTemplateProperty, "FilterProfilePickerTemplate");
 
         var profileHint = StyledText("Applies to every upstream below unless one has its own profile — open an upstream to choose one for it.", "hint");
