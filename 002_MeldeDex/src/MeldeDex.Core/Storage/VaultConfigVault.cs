@@ -27,7 +27,7 @@ public sealed class VaultConfigVault(IRavenSession session, IVaultRepository rep
 {
     public const string SettingsKind = "Settings";
     public const string SettingsId = "settings";
-    public const string LockedMessage = "The vault is locked: it was idle too long. Connect again (enter its password) to save.";
+    public const string LockedMessage = "The vault is locked: it was idle too long. Press Sync now on the Settings tab and enter its password to save.";
 
     private static readonly PropertyInfo[] RecordLists = typeof(ConfigStore).GetProperties()
         .Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(List<>)

@@ -213,11 +213,12 @@ public sealed class SetupTests
         Assert.True(rig.Vault.IsLocked);
         Assert.Contains("Locked", rig.Vault.Status);
 
-        await Assert.ThrowsAnyAsync<System.Security.Cryptography.CryptographicException>(() => rig.Vault.UnlockAsync("wrong", TestContext.Current.CancellationToken));
-        await rig.Vault.UnlockAsync("pw", TestContext.Current.CancellationToken);
-        var report = await rig.Vault.CheckIntegrityAsync(TestContext.Current.CancellationToken);
-        Assert.Equal("Added while locked", Assert.Single(report.Missing).Name);
-        await rig.Vault.WriteMissingItemsAsync(TestContext.Current.CancellationToken);
-        Assert.True(rig.Vault.LastReport!.IsClean);
+        // Settings' Sync now asks for the password through the Setup screen's dialog, then saves.
+        rig.Answers.Enqueue(new PasswordEntry("wrong", null));
+        await Assert.ThrowsAnyAsync<System.Security.Cryptography.CryptographicException>(() => rig.Vault.SyncAsync(TestContext.Current.CancellationToken));
+        rig.Answers.Enqueue(new PasswordEntry("pw", null));
+        await rig.Vault.SyncAsync(TestContext.Current.CancellationToken);
+        Assert.False(rig.Vault.IsLocked);
+        Assert.True((await rig.Vault.CheckIntegrityAsync(TestContext.Current.CancellationToken)).IsClean);
     }
 }

@@ -63,6 +63,12 @@ public sealed partial class VaultService : ObservableObject
         IdleTimeout = idleTimeout ?? TimeSpan.FromMinutes(15);
         DataFolder = Path.GetDirectoryName(Path.GetFullPath(repository.Folder))!;
         Known = new KnownVaults(DataFolder, repository.Folder);
+        // Every save writes the vault: its item count and the status follow.
+        cache.Saved += (_, _) => Post(() =>
+        {
+            ItemCount = vault?.ItemCount ?? 0;
+            UpdateStatus();
+        });
     }
 
     public event EventHandler? OpenChanged;
@@ -73,6 +79,10 @@ public sealed partial class VaultService : ObservableObject
     public string DataFolder { get; }
 
     public KnownVaults Known { get; }
+
+    /// <summary>Asks for a locked vault's password (name in; null = cancelled): the Setup screen wires its
+    /// password dialog, so Settings' vault actions unlock the vault again before they run.</summary>
+    public Func<string, Task<string?>>? AskUnlockPassword { get; set; }
 
     public bool IsSingleUse => IsOpen && vault is null;
 
@@ -224,6 +234,9 @@ public sealed partial class VaultService : ObservableObject
     private async Task UseAsync(Func<VaultConfigVault, Task> action)
     {
         var current = Require();
+        await CheckIdleAsync();
+        if (current.IsLocked && AskUnlockPassword is { } ask && await ask(VaultName ?? "") is { Length: > 0 } password)
+            await UnlockAsync(password);
         try
         {
             await action(current);
@@ -260,7 +273,7 @@ public sealed partial class VaultService : ObservableObject
     private void UpdateStatus() => Status =
         !IsOpen ? "Not connected."
         : vault is null ? "Single use: nothing is saved anywhere."
-        : IsLocked ? $"Locked: vault '{VaultName}' was idle too long. Connect again to save changes."
+        : IsLocked ? $"Locked: vault '{VaultName}' was idle too long. Sync now asks for its password and saves the changes."
         : $"Connected to vault '{VaultName}' ({VaultPath}), {ItemCount} item(s).";
 
     private void Post(Action action)

@@ -53,6 +53,8 @@ public sealed partial class SetupViewModel : ObservableObject
             Disconnected = true;
             Recheck();
         };
+        _vault.AskUnlockPassword = async name => (await AskAsync(new PasswordRequest($"Unlock vault '{name}'",
+            "The vault was locked after being idle. Enter its password to save again.", Confirm: false)))?.Password;
         Recheck();
     }
 
@@ -94,7 +96,11 @@ public sealed partial class SetupViewModel : ObservableObject
     private Task SelectChoice(VaultChoiceViewModel choice) => Select(choice.Choice);
 
     [RelayCommand]
-    private Task StartSingleUse() => Busy(() => GoOnAsync(_vault.SingleUse()));
+    private Task StartSingleUse() => Busy(async () =>
+    {
+        await DropPendingAsync();
+        await GoOnAsync(_vault.SingleUse());
+    });
 
     [RelayCommand(CanExecute = nameof(PortInUse))]
     private Task UsePort() => Busy(async () =>
@@ -151,6 +157,7 @@ public sealed partial class SetupViewModel : ObservableObject
 
     private Task Select(VaultChoice choice) => Busy(async () =>
     {
+        await DropPendingAsync();
         switch (choice.Type)
         {
             case VaultChoiceType.New:
@@ -214,6 +221,15 @@ public sealed partial class SetupViewModel : ObservableObject
         PortInUse = true;
         Status = $"Port {port} is already in use.";
         return Task.CompletedTask;
+    }
+
+    /// <summary>Another choice leaves the port card: the vault it held unlocked is locked again.</summary>
+    private async Task DropPendingAsync()
+    {
+        if (_pending?.Vault is { } unlocked)
+            await unlocked.LockAsync();
+        _pending = null;
+        PortInUse = false;
     }
 
     private void Finish(VaultConnection connection)
