@@ -12,9 +12,10 @@ namespace MeldeDex.Core.Storage;
 public sealed record VaultItemInfo(string Id, string Kind, string Name, string Detail);
 
 /// <summary>What the integrity check found: items nothing in the configuration refers to, records
-/// whose item is missing from the vault, and every other (matching) item.</summary>
+/// whose item is missing from the vault, items of kinds MeldeDex does not know (never read or written
+/// by it), and how many items match the configuration.</summary>
 public sealed record VaultIntegrityReport(
-    IReadOnlyList<VaultItemInfo> Orphans, IReadOnlyList<VaultItemInfo> Missing, IReadOnlyList<VaultItemInfo> Others, DateTimeOffset CheckedUtc)
+    IReadOnlyList<VaultItemInfo> Orphans, IReadOnlyList<VaultItemInfo> Missing, IReadOnlyList<VaultItemInfo> Others, int Matching, DateTimeOffset CheckedUtc)
 {
     public bool IsClean => Orphans.Count == 0 && Missing.Count == 0;
 }
@@ -161,23 +162,26 @@ public sealed class VaultConfigVault(IRavenSession session, IVaultRepository rep
         var records = Records(store).ToDictionary(r => (r.Kind, r.Id));
         List<VaultItemInfo> orphans = [], others = [];
         var present = new HashSet<(string, string)>();
+        int matching = 0;
         foreach (var item in envelope.Items)
         {
-            var node = TryOpen(dataKey, item);
             present.Add((item.Kind, item.Id));
+            if (item.Kind != SettingsKind && RecordLists.All(p => p.Name != item.Kind))
+            {
+                others.Add(new VaultItemInfo(item.Id, item.Kind, item.Id, $"kind '{item.Kind}', not MeldeDex's"));
+                continue;
+            }
+            var node = TryOpen(dataKey, item);
             if (node is null)
                 orphans.Add(new VaultItemInfo(item.Id, item.Kind, item.Id, "cannot be opened with this vault's key (damaged)"));
-            else if (item.Kind == SettingsKind && item.Id == SettingsId)
-                others.Add(new VaultItemInfo(item.Id, item.Kind, "Settings", "the program's settings"));
-            else if (records.ContainsKey((item.Kind, item.Id)))
-                others.Add(new VaultItemInfo(item.Id, item.Kind, NameOf(node), item.Kind));
+            else if ((item.Kind == SettingsKind && item.Id == SettingsId) || records.ContainsKey((item.Kind, item.Id)))
+                matching++;
             else
-                orphans.Add(new VaultItemInfo(item.Id, item.Kind, NameOf(node),
-                    RecordLists.Any(p => p.Name == item.Kind) ? $"{item.Kind}: no such record in the configuration" : $"unknown kind '{item.Kind}'"));
+                orphans.Add(new VaultItemInfo(item.Id, item.Kind, NameOf(node), $"{item.Kind}: no such record in the configuration"));
         }
         var missing = records.Values.Where(r => !present.Contains((r.Kind, r.Id)))
             .Select(r => new VaultItemInfo(r.Id, r.Kind, NameOf(r.Node), $"{r.Kind}: in the configuration, not in the vault")).ToList();
-        return new VaultIntegrityReport(orphans, missing, others, DateTimeOffset.UtcNow);
+        return new VaultIntegrityReport(orphans, missing, others, matching, DateTimeOffset.UtcNow);
     }
 
     /// <summary>Drops the key when the session's idle timeout purged it; true when it did.</summary>

@@ -174,7 +174,7 @@ public sealed class SettingsViewModelTests
         await settings.CheckVaultCommand.ExecuteAsync(null);
         Assert.Equal("gone", Assert.Single(settings.OrphanItems).Name);
         Assert.Equal("kept", Assert.Single(settings.MissingItems).Name);
-        Assert.NotEmpty(settings.OtherItems);
+        Assert.Empty(settings.OtherItems);
         Assert.Contains("Last integrity check", settings.VaultCheckedAt);
 
         await settings.DeleteOrphansCommand.ExecuteAsync(null);

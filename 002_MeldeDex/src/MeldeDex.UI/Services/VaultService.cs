@@ -193,7 +193,7 @@ public sealed partial class VaultService : ObservableObject
         await UseAsync(async v => report = await v.CheckAsync(cache.Current, ct));
         LastReport = report;
         LastCheckedUtc = report!.CheckedUtc;
-        ActivityLog.Write($"Vault '{VaultName}' checked: {report.Orphans.Count} unreferenced, {report.Missing.Count} missing, {report.Others.Count} fine.");
+        ActivityLog.Write($"Vault '{VaultName}' checked: {report.Orphans.Count} unreferenced, {report.Missing.Count} missing, {report.Matching} fine.");
         return report;
     }
 

@@ -409,8 +409,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         MissingItems = report?.Missing ?? [];
         OtherItems = report?.Others ?? [];
         IntegritySummary = report is null ? ""
-            : report.IsClean ? $"Clean: every one of the {Count(report.Others.Count, "item")} belongs to the configuration, and no record is missing its item."
-            : $"{Count(report.Orphans.Count, "item")} nothing refers to, {Count(report.Missing.Count, "record")} whose item is missing, {report.Others.Count} in order.";
+            : report.IsClean ? $"Clean: every one of MeldeDex's {Count(report.Matching, "item")} belongs to the configuration, and no record is missing its item."
+            : $"{Count(report.Orphans.Count, "item")} nothing refers to, {Count(report.Missing.Count, "record")} whose item is missing, {report.Matching} in order.";
     }
 
     private void ResetPending()
