@@ -29,6 +29,7 @@ public sealed class McpStandInHost : IAsyncLifetime
         builder.Services.AddMcpStandIn();
         app = builder.Build();
         app.MapMcpStandIn();
+        app.MapOAuthStandIn();
         await app.StartAsync();
         Url = app.Urls.First() + "/mcp";
     }
@@ -116,9 +117,11 @@ public sealed class McpFunnelTests(McpStandInHost standIn) : IClassFixture<McpSt
     public async Task Refresh_ReadsTheStandIn_ReportsWrongUrlAndMissingRouteOrBridge()
     {
         var upstream = new UpstreamRecord { Name = "local", BaseUrl = standIn.Url };
-        var route = new RouteMapping { Name = "mcp", PathPrefix = "/mcp-local", UpstreamId = upstream.Id };
+        var token = new CredentialRecord { Kind = CredentialKind.ClientCredentials, ClientId = "c", ClientSecret = "stand-in-secret", AccessToken = "old",
+            AccessTokenExpiresUtc = DateTimeOffset.UtcNow, TokenEndpoint = standIn.Url.Replace("/mcp", "/oauth/token") };
+        var route = new RouteMapping { Name = "mcp", PathPrefix = "/mcp-local", UpstreamId = upstream.Id, Credentials = [new() { CredentialId = token.Id }] };
         var bridge = new ApiBridgeRecord { Name = "Issues", Slug = "issues", ManifestJson = BridgeManifestReader.SampleJson };
-        Start(new ConfigStore { Upstreams = [upstream], Routes = [route], ApiBridges = [bridge] });
+        Start(new ConfigStore { Credentials = [token], Upstreams = [upstream], Routes = [route], ApiBridges = [bridge] });
 
         var url = await Refresh(await AddSource("Stand-in", McpSourceKind.Url, standIn.Url));
         Assert.Equal("Found 4 tools · 1 resource · 1 prompt", url.StatusLine);
@@ -138,6 +141,7 @@ public sealed class McpFunnelTests(McpStandInHost standIn) : IClassFixture<McpSt
         Assert.Contains("4 sources, 1 failed", vm.StatusText);
         Assert.Equal(4, vm.Sources.Single(s => s.Record == routed.Record).Record.Tools.Count);
         Assert.Contains(bridged.Record.Tools, t => t.Name == "create_issue");
+        Assert.NotEqual("old", token.AccessToken);
 
         cache.Current.Routes.Clear();
         cache.Current.ApiBridges.Clear();

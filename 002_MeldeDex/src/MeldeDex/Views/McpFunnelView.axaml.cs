@@ -117,6 +117,7 @@ public partial class McpFunnelView : UserControl
         grid.Columns.Add(Column("PROXY KEY", new DataGridLength(150), Template<McpFunnelItemViewModel>(BuildFunnelProxyKeyCell)));
         grid.Columns.Add(Column(TippedHeader("ENABLED", "Uncheck to stop serving this endpoint without deleting it."), new DataGridLength(70), Template<McpFunnelItemViewModel>(BuildFunnelEnabledCell)));
         grid.Columns.Add(Column("", new DataGridLength(90), Template<McpFunnelItemViewModel>(BuildFunnelActionsCell)));
+        grid.Columns[3].Width = new DataGridLength(110); // room for the ENABLED header
 
         return [enable, offHint, StyledText("Funnels", "section"), empty, hints, grid];
     }
@@ -269,6 +270,7 @@ public partial class McpFunnelView : UserControl
         grid.Columns.Add(Column("STATUS", Star, Template<McpSourceItemViewModel>(BuildSourceStatusCell), 150));
         grid.Columns.Add(Column(TippedHeader("ENABLED", "Uncheck to stop pooling this source in every funnel at once."), new DataGridLength(70), Template<McpSourceItemViewModel>(BuildSourceEnabledCell)));
         grid.Columns.Add(Column("", new DataGridLength(160), Template<McpSourceItemViewModel>(BuildSourceActionsCell)));
+        (grid.Columns[2].Width, grid.Columns[4].Width) = (new DataGridLength(170), new DataGridLength(110)); // "API bridge · manifest", ENABLED
 
         return [header, empty, grid];
     }
@@ -309,6 +311,7 @@ public partial class McpFunnelView : UserControl
         bridge.Bind(ItemsControl.ItemsSourceProperty, new Binding("Bridges"));
         bridge.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("NewSourceBridge"));
         bridge.ItemTemplate = Template<object>(BuildBridgeItem);
+        bridge.HorizontalAlignment = HorizontalAlignment.Stretch;
 
         var url = new TextBox();
         AutomationProperties.SetAutomationId(url, "funnels.source.url");
