@@ -78,6 +78,12 @@ public sealed class FiltersViewModelTests
         kit.Profile("Strict").RemoveCommand.Execute(null);
         Assert.Contains("route 'openai'", vm.StatusMessage);
         route.FilterProfileId = null;
+        var source = new McpSourceRecord { Name = "git" };
+        kit.Cache.Current.McpSources.Add(source);
+        kit.Cache.Current.McpFunnels.Add(new McpFunnelRecord { Name = "Tools", Sources = [new McpFunnelSource { SourceId = source.Id, FilterProfileId = strict.Record.Id }] });
+        vm.Reload();
+        Assert.Equal("Used by funnel source 'git' in 'Tools'", kit.Profile("Strict").UsedBySummary);
+        kit.Cache.Current.McpFunnels.Clear();
         vm.Reload();
         kit.Profile("Strict").RemoveCommand.Execute(null);
         Assert.DoesNotContain(vm.Profiles, p => p.Name == "Strict");

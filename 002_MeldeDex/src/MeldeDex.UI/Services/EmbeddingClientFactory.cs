@@ -17,6 +17,8 @@ public sealed class EmbeddingClientFactory : IFilterModels, IDisposable
     {
         _cache = cache;
         _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+        _cache.Saved += (_, _) => UnloadRemoved();
+        _cache.Reloaded += (_, _) => UnloadRemoved();
     }
 
     public IEmbeddingClient Get(EmbeddingProviderRecord provider)
@@ -72,6 +74,17 @@ public sealed class EmbeddingClientFactory : IFilterModels, IDisposable
             _loaded.TryRemove(new KeyValuePair<Guid, (string, Lazy<OnnxModel>)>(id, entry));
             throw;
         }
+    }
+
+    /// <summary>Lets go of the ONNX models whose record is gone (removed, or not in the vault now connected). They are
+    /// not disposed here, as a Test or Try it may still be running on one; their sessions are freed once nothing uses them.</summary>
+    private void UnloadRemoved()
+    {
+        var store = _cache.Current;
+        foreach (var id in _loaded.Keys)
+            if (store.EmbeddingProviders.All(p => p.Id != id) && store.EntityModels.All(m => m.Id != id)
+                && store.DecisionModels.All(m => m.Id != id))
+                _loaded.TryRemove(id, out _);
     }
 
     public void Dispose()

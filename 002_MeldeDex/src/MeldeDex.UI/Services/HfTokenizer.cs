@@ -22,13 +22,11 @@ public sealed class HfTokenizer
             ?? throw new InvalidDataException($"tokenizer.json has none of {string.Join(", ", names)}.");
         Cls = Id("[CLS]", "<s>", "<cls>");
         Sep = Id("[SEP]", "</s>", "<sep>");
-        Pad = special.TryGetValue("[PAD]", out var pad) || special.TryGetValue("<pad>", out pad) ? pad : 0;
         DoubleSeparator = !special.ContainsKey("[CLS]") && special.ContainsKey("<s>");
     }
 
     public int Cls { get; }
     public int Sep { get; }
-    public int Pad { get; }
 
     /// <summary>RoBERTa-style pairs: &lt;s&gt; A &lt;/s&gt;&lt;/s&gt; B &lt;/s&gt;.</summary>
     public bool DoubleSeparator { get; }

@@ -22,7 +22,8 @@ internal abstract class HttpModelClient(HttpClient http, CredentialRecord? crede
                                            (text.Length == 0 ? "" : ": " + (text.Length > 200 ? text[..200] + "…" : text)));
         try
         {
-            return JsonDocument.Parse(text).RootElement.Clone();
+            using var document = JsonDocument.Parse(text);
+            return document.RootElement.Clone();
         }
         catch (JsonException)
         {
@@ -56,7 +57,8 @@ internal sealed class HttpEmbeddingClient(HttpClient http, EmbeddingProviderReco
         return vectors.Select(v => Normalize(v.EnumerateArray().Select(x => x.GetSingle()).ToArray())).ToArray();
     }
 
-    private static float[] Normalize(float[] vector)
+    /// <summary>The vector scaled to length 1, so a dot product is the cosine.</summary>
+    internal static float[] Normalize(float[] vector)
     {
         var norm = MathF.Sqrt(vector.Sum(v => v * v));
         return norm == 0 ? vector : vector.Select(v => v / norm).ToArray();

@@ -33,7 +33,7 @@ public sealed record DecisionModelFiles(string Model, string? Head, string Token
         var clean = (path ?? "").Trim().Trim('"');
         string? head = null, config = null;
         string folder, model;
-        if (laya && Directory.Exists(clean) && !ModelFolder.Exists(clean, "model.onnx") && ModelFolder.Exists(clean, "encoder.onnx"))
+        if (laya && Directory.Exists(clean) && !ModelFolder.Exists(clean, "model.onnx") && File.Exists(Path.Combine(clean, "encoder.onnx")))
         {
             folder = Path.GetFullPath(clean);
             model = Path.Combine(folder, "encoder.onnx");

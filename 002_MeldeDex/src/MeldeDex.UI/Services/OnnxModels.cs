@@ -68,8 +68,7 @@ internal sealed class OnnxEmbeddingClient(OnnxModelFiles files, EmbeddingProvide
                 for (var d = 0; d < size; d++)
                     vector[d] += hidden[t * size + d] / length;
         }
-        var norm = MathF.Sqrt(vector.Sum(v => v * v));
-        return norm == 0 ? vector : vector.Select(v => v / norm).ToArray();
+        return HttpEmbeddingClient.Normalize(vector);
     }
 }
 
@@ -83,8 +82,16 @@ internal sealed class GlinerModel : OnnxModel
     public GlinerModel(GlinerFiles files, EntityModelRecord record)
         : base(files.Model, files.Tokenizer, record.Device, record.GpuIndex, record.Name)
     {
-        _maxWidth = Setting(files.Config, "max_width", 12);
-        _maxWords = Setting(files.Config, "max_len", 384);
+        try
+        {
+            _maxWidth = Setting(files.Config, "max_width", 12);
+            _maxWords = Setting(files.Config, "max_len", 384);
+        }
+        catch
+        {
+            Dispose(); // a config that cannot be read leaves no session open
+            throw;
+        }
     }
 
     public Task<IReadOnlyList<EntityMatch>> FindAsync(string text, IReadOnlyList<string> labels, double threshold) =>
@@ -160,13 +167,21 @@ internal sealed class OnnxDecisionModel : OnnxModel
     public OnnxDecisionModel(DecisionModelFiles files, DecisionModelRecord record)
         : base(files.Model, files.Tokenizer, record.Device, record.GpuIndex, record.Name)
     {
-        if (files.Head is not null) _head = OnnxSessions.Open(files.Head, record.Device, record.GpuIndex, record.Name, out _);
-        var labels = Setting<Dictionary<string, string>?>(files.Config, "id2label", null) ?? [];
-        int Index(string prefix) => labels.Where(l => l.Value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-            .Select(l => int.Parse(l.Key)).DefaultIfEmpty(-1).First();
-        _entail = Index("entail");
-        _contradict = Index("contradict");
-        _maxLength = Setting(files.Config, "max_length", 512);
+        try
+        {
+            if (files.Head is not null) _head = OnnxSessions.Open(files.Head, record.Device, record.GpuIndex, record.Name, out _);
+            var labels = Setting<Dictionary<string, string>?>(files.Config, "id2label", null) ?? [];
+            int Index(string prefix) => labels.Where(l => l.Value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                .Select(l => int.Parse(l.Key)).DefaultIfEmpty(-1).First();
+            _entail = Index("entail");
+            _contradict = Index("contradict");
+            _maxLength = Setting(files.Config, "max_length", 512);
+        }
+        catch
+        {
+            Dispose(); // a head or config that cannot be read leaves no session open
+            throw;
+        }
     }
 
     public Task<double[]> ScoreAsync(string call, IReadOnlyList<string> statements) =>

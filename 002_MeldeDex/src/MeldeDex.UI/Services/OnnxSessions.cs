@@ -99,9 +99,10 @@ public static class OnnxSessions
         var missing = names.Where(n => !feeds.ContainsKey(n)).ToList();
         if (missing.Count > 0)
             throw new InvalidOperationException($"The model wants inputs this kind of model does not have: {string.Join(", ", missing)}.");
-        var values = names.Select(n => Input(session, n, feeds[n].Data, feeds[n].Shape)).ToList();
+        List<OrtValue> values = [];
         try
         {
+            foreach (var n in names) values.Add(Input(session, n, feeds[n].Data, feeds[n].Shape));
             using var options = new RunOptions();
             using var outputs = session.Run(options, names, values, session.OutputNames);
             return session.OutputNames.Zip(outputs, (name, value) => (name, Floats(value), value.GetTensorTypeAndShape().Shape)).ToList();
