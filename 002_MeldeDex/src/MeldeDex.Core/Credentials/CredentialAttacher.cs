@@ -62,8 +62,10 @@ public static class CredentialAttacher
             return false;
         }
 
-        using var stream = content.ReadAsStream();
-        using var reader = new StreamReader(stream, Encoding.UTF8);
+        using var buffer = new MemoryStream();
+        content.CopyTo(buffer, null, default);
+        buffer.Position = 0;
+        using var reader = new StreamReader(buffer, Encoding.UTF8);
         var text = reader.ReadToEnd();
         var charset = content.Headers.ContentType?.CharSet;
 
@@ -90,8 +92,11 @@ public static class CredentialAttacher
             }
         }
 
-        // Put the original bytes back: the stream has been read.
-        Replace(request, content, new StringContent(text, charset is null ? Encoding.UTF8 : Encoding.GetEncoding(charset), mediaType is "" ? "text/plain" : mediaType));
+        // Put the original bytes back (a binary or non-UTF-8 body stays as it was): the stream has been read.
+        var original = new ByteArrayContent(buffer.ToArray());
+        if (mediaType.Length > 0)
+            original.Headers.ContentType = new MediaTypeHeaderValue(mediaType) { CharSet = charset };
+        Replace(request, content, original);
         ActivityLog.Write($"Credential '{credential.Name}': body is not a JSON object or form; forwarded untouched.");
         return false;
     }

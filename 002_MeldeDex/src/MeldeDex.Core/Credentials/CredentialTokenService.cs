@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using Duende.IdentityModel.Client;
 using Google.Apis.Auth.OAuth2;
 using MeldeDex.Core.Models;
+using MeldeDex.Core.Storage;
 
 namespace MeldeDex.Core.Credentials;
 
@@ -31,14 +32,9 @@ public sealed class CredentialTokenService
     /// <summary>A token this close to its expiry is renewed before use.</summary>
     public static readonly TimeSpan RenewMargin = TimeSpan.FromSeconds(60);
 
-    private readonly HttpClient _http;
-    private readonly HttpClient _testHttp;
-
-    public CredentialTokenService()
-    {
-        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        _testHttp = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(30) };
-    }
+    // Shared by every instance, so a service made per call (e.g. to renew a token) opens no new connections.
+    private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private static readonly HttpClient _testHttp = new(new SocketsHttpHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(30) };
 
     public static string RedirectUri(int port) => $"http://127.0.0.1:{port}/callback";
 
@@ -245,7 +241,8 @@ public sealed class CredentialTokenService
                 ClientId = c.ClientId ?? "",
                 ClientSecret = Blank(c.ClientSecret),
                 ClientCredentialStyle = Style(c),
-                DeviceCode = start.DeviceCode
+                DeviceCode = start.DeviceCode,
+                Parameters = ParseExtraParams(c.ExtraParams)
             }, ct);
             switch (response.Error)
             {
@@ -347,9 +344,10 @@ public sealed class CredentialTokenService
         JsonNode? answer;
         try { answer = JsonNode.Parse(text); }
         catch (JsonException) { throw new CredentialException("The exchange endpoint did not answer JSON."); }
-        var token = Select(answer, Blank(c.TokenPath) ?? "access_token");
+        var tokenPath = Blank(c.TokenPath) ?? "access_token";
+        var token = Select(answer, tokenPath);
         if (token is not JsonValue tv || tv.GetValueKind() != JsonValueKind.String)
-            throw new CredentialException($"The answer has no text at '{c.TokenPath}'.");
+            throw new CredentialException($"The answer has no text at '{tokenPath}'.");
         c.AccessToken = tv.GetValue<string>();
         c.AccessTokenExpiresUtc = null;
         if (Blank(c.ExpiryPath) is { } expiryPath)
@@ -389,9 +387,9 @@ public sealed class CredentialTokenService
         if (!c.UsesTokens || !c.TokenNeedsRenewal(DateTimeOffset.UtcNow, RenewMargin)) return false;
         switch (c.Kind)
         {
-            case CredentialKind.ClientCredentials: await MintClientCredentialsAsync(c, ct); return true;
-            case CredentialKind.ServiceAccount: await MintServiceAccountAsync(c, ct); return true;
-            case CredentialKind.TokenExchange: await ExchangeAsync(c, ct); return true;
+            case CredentialKind.ClientCredentials: await MintClientCredentialsAsync(c, ct); break;
+            case CredentialKind.ServiceAccount: await MintServiceAccountAsync(c, ct); break;
+            case CredentialKind.TokenExchange: await ExchangeAsync(c, ct); break;
             default:
                 if (string.IsNullOrEmpty(c.RefreshToken))
                 {
@@ -399,8 +397,10 @@ public sealed class CredentialTokenService
                     return false;
                 }
                 await RefreshAsync(c, ct);
-                return true;
+                break;
         }
+        ActivityLog.Write($"Credential '{c.Name}': token renewed before use.");
+        return true;
     }
 
     /// <summary>One GET to the test endpoint with the credential at its default placement; redirects are not followed.</summary>

@@ -19,8 +19,6 @@ public sealed class CredentialPlacement
     public static CredentialPlacement ApiKeyHeader() =>
         new() { Location = CredentialPlacementLocation.Header, Name = "X-Api-Key", ValuePrefix = "" };
 
-    public CredentialPlacement Clone() => new() { Location = Location, Name = Name, ValuePrefix = ValuePrefix };
-
     /// <summary>e.g. "Authorization: Bearer &lt;secret&gt;" or "body field api_key = &lt;secret&gt;".</summary>
     public override string ToString() => Location == CredentialPlacementLocation.Header
         ? $"{Name}: {ValuePrefix}<secret>"

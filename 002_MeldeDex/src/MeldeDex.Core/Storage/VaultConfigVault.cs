@@ -214,7 +214,8 @@ public sealed class VaultConfigVault(IRavenSession session, IVaultRepository rep
     /// <summary>The data key, after checking the idle timeout and touching the session (a use).</summary>
     private async Task<byte[]> KeyAsync(CancellationToken ct)
     {
-        if (await LockIfIdleAsync(ct).ConfigureAwait(false) || key is null || !await InUseAsync(ct).ConfigureAwait(false))
+        // LockIfIdleAsync keeps the key only while the session has the vault in use.
+        if (await LockIfIdleAsync(ct).ConfigureAwait(false) || key is null)
         {
             Forget();
             throw new InvalidOperationException(LockedMessage);
@@ -263,6 +264,25 @@ public sealed class VaultConfigVault(IRavenSession session, IVaultRepository rep
             foreach (var record in (System.Collections.IEnumerable?)list.GetValue(store) ?? Array.Empty<object>())
                 yield return new Record(list.Name, idProperty.GetValue(record)!.ToString()!, JsonSerializer.SerializeToNode(record, elementType)!);
         }
+    }
+
+    /// <summary>Takes the records <paramref name="items"/> name out of <paramref name="store"/>; returns how many went.</summary>
+    public static int RemoveRecords(ConfigStore store, IEnumerable<VaultItemInfo> items)
+    {
+        var doomed = items.Select(i => (i.Kind, i.Id)).ToHashSet();
+        var removed = 0;
+        foreach (var list in RecordLists)
+        {
+            var idProperty = list.PropertyType.GetGenericArguments()[0].GetProperty("Id")!;
+            var records = (System.Collections.IList)list.GetValue(store)!;
+            for (int i = records.Count - 1; i >= 0; i--)
+                if (doomed.Contains((list.Name, idProperty.GetValue(records[i])!.ToString()!)))
+                {
+                    records.RemoveAt(i);
+                    removed++;
+                }
+        }
+        return removed;
     }
 
     private static Record SettingsRecord(ConfigStore store)

@@ -313,6 +313,9 @@ public sealed class CredentialsTests
         var text = new HttpRequestMessage(HttpMethod.Post, "http://x/") { Content = new StringContent("plain") };
         Assert.False(CredentialAttacher.Apply(text, credential, new CredentialPlacement { Location = CredentialPlacementLocation.Body, Name = "key" }));
         Assert.Equal("plain", await text.Content!.ReadAsStringAsync());
+        var binary = new HttpRequestMessage(HttpMethod.Post, "http://x/") { Content = new ByteArrayContent([0xFF, 0x00, 0x80]) };
+        Assert.False(CredentialAttacher.Apply(binary, credential, new CredentialPlacement { Location = CredentialPlacementLocation.Body, Name = "key" }));
+        Assert.Equal(new byte[] { 0xFF, 0x00, 0x80 }, await binary.Content!.ReadAsByteArrayAsync());
         Assert.False(CredentialAttacher.Apply(new HttpRequestMessage(), new CredentialRecord { Kind = CredentialKind.OAuth2 }));
     }
 }

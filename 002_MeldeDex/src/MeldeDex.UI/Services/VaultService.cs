@@ -23,7 +23,6 @@
 //   Task RemoveFromConfigAsync(IEnumerable<VaultItemInfo> missing, ct)   (drops those records from Current; then re-checks)
 // Every action but Connect/SingleUse throws InvalidOperationException when no vault is connected, and
 // InvalidOperationException(VaultConfigVault.LockedMessage) when the vault is locked.
-using System.Collections;
 using CommunityToolkit.Mvvm.ComponentModel;
 using MeldeDex.Core.Models;
 using MeldeDex.Core.Session;
@@ -214,17 +213,9 @@ public sealed partial class VaultService : ObservableObject
     public async Task RemoveFromConfigAsync(IEnumerable<VaultItemInfo> missing, CancellationToken ct = default)
     {
         Require();
-        var doomed = missing.Select(m => (m.Kind, m.Id)).ToHashSet();
-        foreach (var list in typeof(ConfigStore).GetProperties().Where(p => doomed.Any(d => d.Kind == p.Name)))
-        {
-            if (list.GetValue(cache.Current) is not IList records)
-                continue;
-            for (int i = records.Count - 1; i >= 0; i--)
-                if (records[i]?.GetType().GetProperty("Id")?.GetValue(records[i]) is Guid id && doomed.Contains((list.Name, id.ToString())))
-                    records.RemoveAt(i);
-        }
+        var removed = VaultConfigVault.RemoveRecords(cache.Current, missing);
         cache.Attach(cache.Current, vault);
-        ActivityLog.Write($"{doomed.Count} record(s) missing from vault '{VaultName}' removed from the configuration.");
+        ActivityLog.Write($"{removed} record(s) missing from vault '{VaultName}' removed from the configuration.");
         await CheckIntegrityAsync(ct);
     }
 

@@ -71,8 +71,7 @@ public sealed partial class CredentialItemViewModel : ObservableObject
         ? $"Enter {d.UserCode} at {d.VerificationUri}"
         : "";
 
-    public bool CanTest => !string.IsNullOrWhiteSpace(Credential.TestEndpoint);
-    public bool SupportsTest => CanTest;
+    public bool SupportsTest => !string.IsNullOrWhiteSpace(Credential.TestEndpoint);
 
     public CredentialStatus Status
     {

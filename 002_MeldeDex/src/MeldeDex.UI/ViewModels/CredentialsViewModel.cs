@@ -299,7 +299,6 @@ public sealed partial class CredentialsViewModel : ObservableObject
         Editing = c;
         KindGroup = c.Kind;
         Name = c.Name;
-        SelectedPreset = OAuthProviderPreset.All[0];
         SelectedPreset = OAuthProviderPreset.All.FirstOrDefault(p => p.Key == c.ProviderPreset) ?? OAuthProviderPreset.All[0];
         ClientId = c.ClientId ?? "";
         Authority = c.Authority ?? "";
@@ -434,7 +433,7 @@ public sealed partial class CredentialsViewModel : ObservableObject
 
     /// <summary>Refresh: renews the token with the refresh token (user login, device code) or mints a new one (app logins).</summary>
     [RelayCommand]
-    private Task Refresh(CredentialItemViewModel? item) => item is null ? Task.CompletedTask : RunAsync(item, "Refresh", async ct =>
+    private Task Refresh(CredentialItemViewModel? item) => item is null || item.Busy ? Task.CompletedTask : RunAsync(item, "Refresh", async ct =>
     {
         var c = item.Credential;
         if (c.Kind is CredentialKind.OAuth2 or CredentialKind.DeviceCode) await _tokens.RefreshAsync(c, ct);
