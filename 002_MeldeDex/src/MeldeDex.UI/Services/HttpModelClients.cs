@@ -14,7 +14,11 @@ internal abstract class HttpModelClient(HttpClient http, CredentialRecord? crede
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body) };
         await request.Content.LoadIntoBufferAsync(cancellationToken);   // a known length, so a body placement can rewrite it
-        if (credential is not null) CredentialAttacher.Apply(request, credential);
+        if (credential is not null)
+        {
+            await new CredentialTokenService().EnsureFreshAsync(credential, cancellationToken);   // an OAuth token is renewed first; the next save keeps it
+            CredentialAttacher.Apply(request, credential);
+        }
         using var response = await http.SendAsync(request, cancellationToken);
         var text = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode)
