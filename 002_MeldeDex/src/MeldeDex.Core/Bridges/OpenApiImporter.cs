@@ -23,6 +23,8 @@ public static class OpenApiImporter
     /// <summary>Reads a document; throws <see cref="FormatException"/> saying what is wrong when it is no OpenAPI document.</summary>
     public static OpenApiImport Read(string text)
     {
+        if (string.IsNullOrWhiteSpace(text))
+            throw new FormatException("Not an OpenAPI document: the file is empty");
         var settings = new OpenApiReaderSettings();
         settings.AddYamlReader();
         ReadResult result;
@@ -158,7 +160,7 @@ public static class OpenApiImporter
         }
         if (!string.IsNullOrWhiteSpace(schema.Description)) result["description"] = Trim(schema.Description, 300);
         if (schema.Format is { Length: > 0 } format) result["format"] = format;
-        if (schema.Enum is { Count: > 0 } values) result["enum"] = new JsonArray([.. values.Select(v => v?.DeepClone())]);
+        if (schema.Enum is { Count: > 0 } values) result["enum"] = new JsonArray([.. values.Select(v => v is null || JsonNullSentinel.IsJsonNullSentinel(v) ? null : v.DeepClone())]);
         if (depth >= MaxSchemaDepth)
             return result;
         if (schema.Items is { } items) result["items"] = Schema(items, depth + 1);

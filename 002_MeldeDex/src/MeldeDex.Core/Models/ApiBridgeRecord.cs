@@ -23,11 +23,7 @@ public sealed partial class ApiBridgeRecord
     public List<ApiBridgeHeader> Headers { get; set; } = [];
 
     /// <summary>"My API v2" → "my-api-v2": lower-case letters and digits joined by single dashes.</summary>
-    public static string ToSlug(string? text)
-    {
-        var chars = (text ?? "").Trim().ToLowerInvariant().Select(c => char.IsAsciiLetterOrDigit(c) ? c : '-');
-        return string.Join('-', new string(chars.ToArray()).Split('-', StringSplitOptions.RemoveEmptyEntries));
-    }
+    public static string ToSlug(string? text) => McpSourceRecord.Normalize(text, '-');
 }
 
 /// <summary>One literal header a bridge sends on every call.</summary>

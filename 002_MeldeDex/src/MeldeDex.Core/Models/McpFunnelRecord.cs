@@ -22,11 +22,7 @@ public sealed partial class McpFunnelRecord
     public string Endpoint => "/mcp/" + Slug;
 
     /// <summary>"Coding Agent" → "coding-agent": lower-case letters and digits joined by single dashes.</summary>
-    public static string ToSlug(string? text)
-    {
-        var chars = (text ?? "").Trim().ToLowerInvariant().Select(c => char.IsAsciiLetterOrDigit(c) ? c : '-');
-        return string.Join('-', new string(chars.ToArray()).Split('-', StringSplitOptions.RemoveEmptyEntries));
-    }
+    public static string ToSlug(string? text) => McpSourceRecord.Normalize(text, '-');
 
     /// <summary>Null when <paramref name="slug"/> may be a new funnel's slug, else why not.</summary>
     public static string? CheckSlug(string slug, IEnumerable<McpFunnelRecord> existing)

@@ -47,10 +47,14 @@ public sealed partial class McpSourceRecord
     }
 
     /// <summary>"GitHub Tools" → "github_tools": lower-case letters and digits joined by single underscores.</summary>
-    public static string ToPrefix(string? text)
+    public static string ToPrefix(string? text) => Normalize(text, '_');
+
+    /// <summary>The lower-case ASCII letters and digits of <paramref name="text"/>, every run of other characters between them one <paramref name="joiner"/>
+    /// (also the funnel and bridge slugs).</summary>
+    internal static string Normalize(string? text, char joiner)
     {
-        var chars = (text ?? "").Trim().ToLowerInvariant().Select(c => char.IsAsciiLetterOrDigit(c) ? c : '_');
-        return string.Join('_', new string(chars.ToArray()).Split('_', StringSplitOptions.RemoveEmptyEntries));
+        var chars = (text ?? "").Trim().ToLowerInvariant().Select(c => char.IsAsciiLetterOrDigit(c) ? c : joiner);
+        return string.Join(joiner, new string(chars.ToArray()).Split(joiner, StringSplitOptions.RemoveEmptyEntries));
     }
 
     /// <summary>Null when <paramref name="prefix"/> may be a new source's prefix, else why not.</summary>

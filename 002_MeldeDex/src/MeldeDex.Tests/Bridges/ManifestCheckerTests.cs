@@ -93,7 +93,9 @@ public sealed class ManifestCheckerTests
         Assert.Equal("op63", BridgeManifestReader.ListNames(draft.Json).Tools[^1]);
     }
 
-    [Fact]
-    public void OpenApi_NotADocumentIsAnError() =>
-        Assert.Throws<FormatException>(() => OpenApiImporter.Read("{ \"hello\": "));
+    [Theory]
+    [InlineData("{ \"hello\": ")]
+    [InlineData(" ")]
+    public void OpenApi_NotADocumentIsAnError(string text) =>
+        Assert.Throws<FormatException>(() => OpenApiImporter.Read(text));
 }

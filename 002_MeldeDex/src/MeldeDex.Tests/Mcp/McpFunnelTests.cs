@@ -225,6 +225,19 @@ public sealed class McpFunnelTests(McpStandInHost standIn) : IClassFixture<McpSt
         Assert.Equal("1 of 1 exposed", kept.Groups[1].CountLabel);
     }
 
+    [Fact]
+    public async Task OpenFunnelDetails_FollowAnAddedThenRefreshedSource()
+    {
+        Start();
+        vm.NewFunnelName = "Agent";
+        await vm.AddFunnelCommand.ExecuteAsync(null);
+        vm.SelectedFunnel = vm.Funnels.Single();
+        await Refresh(await AddSource("Stand-in", McpSourceKind.Url, standIn.Url));
+        var shown = vm.SelectedFunnelSources.Single();
+        Assert.False(shown.HasHint);
+        Assert.Equal("4 of 4 exposed", shown.Groups[0].CountLabel);
+    }
+
     [Theory]
     [InlineData("https://mcp.example.test/mcp", null)]
     [InlineData("http://127.0.0.1:5600/mcp", null)]

@@ -1,7 +1,5 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MeldeDex.Core.Bridges;
@@ -70,18 +68,7 @@ public sealed partial class ApiBridgeItemViewModel : ObservableObject
     }
 
     /// <summary>The entry to paste into an MCP client's config; the key is masked until the key editor shows it.</summary>
-    public string ClientEntry => new JsonObject
-    {
-        ["mcpServers"] = new JsonObject
-        {
-            [Record.Slug] = new JsonObject
-            {
-                ["type"] = "http",
-                ["url"] = EndpointUrl,
-                ["headers"] = new JsonObject { ["X-Proxy-Key"] = ProxyKey.DisplayKey },
-            },
-        },
-    }.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+    public string ClientEntry => McpFunnelItemViewModel.ClientEntryJson(Record.Slug, EndpointUrl, ProxyKey.DisplayKey);
 
     [RelayCommand]
     private void AddHeader()

@@ -2,6 +2,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
+using MeldeDex.Core.Bridges;
 using MeldeDex.Core.Models;
 
 namespace MeldeDex.UI.ViewModels;
@@ -42,19 +43,22 @@ public sealed partial class McpFunnelItemViewModel : ObservableObject
         _store.McpSources.Where(s => Record.Sources.Any(e => e.SourceId == s.Id && e.Pooled));
 
     /// <summary>"2 sources" or "nothing yet".</summary>
-    public string PoolsText => Pooled.Count() is var n and > 0 ? McpFunnelViewModel.Count(n, "source") : "nothing yet";
+    public string PoolsText => Pooled.Count() is var n and > 0 ? ManifestCheck.Count(n, "source") : "nothing yet";
     public string PoolsTip => string.Join("\n", Pooled.Select(s => s.Enabled ? s.Name : s.Name + " (disabled)"));
 
     /// <summary>The entry for a client's MCP config: the endpoint and the X-Proxy-Key header, the key masked until Show.</summary>
-    public string McpClientEntry => new JsonObject
+    public string McpClientEntry => ClientEntryJson(Record.Slug, Endpoint, ProxyKey.DisplayKey);
+
+    /// <summary>An MCP client config entry for the endpoint <paramref name="url"/> with the X-Proxy-Key header (funnels and bridges).</summary>
+    internal static string ClientEntryJson(string server, string url, string key) => new JsonObject
     {
         ["mcpServers"] = new JsonObject
         {
-            [Record.Slug] = new JsonObject
+            [server] = new JsonObject
             {
                 ["type"] = "http",
-                ["url"] = Endpoint,
-                ["headers"] = new JsonObject { ["X-Proxy-Key"] = ProxyKey.DisplayKey },
+                ["url"] = url,
+                ["headers"] = new JsonObject { ["X-Proxy-Key"] = key },
             },
         },
     }.ToJsonString(Indented);

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using MeldeDex.Core.Bridges;
 using MeldeDex.Core.Models;
 using MeldeDex.Core.Storage;
 using MeldeDex.UI.Services;
@@ -95,7 +96,7 @@ public sealed partial class McpFunnelViewModel : ObservableObject
     private void Refresh()
     {
         Reload();
-        StatusText = $"Read {Count(Sources.Count, "source")} and {Count(Funnels.Count, "funnel")} from storage";
+        StatusText = $"Read {ManifestCheck.Count(Sources.Count, "source")} and {ManifestCheck.Count(Funnels.Count, "funnel")} from storage";
     }
 
     partial void OnIsFunnelEnabledChanged(bool value)
@@ -149,6 +150,7 @@ public sealed partial class McpFunnelViewModel : ObservableObject
         record.Url = record.Kind == McpSourceKind.Url ? NewSourceUrl.Trim() : null;
         Store.McpSources.Add(record);
         Sources.Add(NewSourceRow(record));
+        OnSelectedFunnelChanged(SelectedFunnel); // an open funnel's details list the new source too
         NewSourceName = NewSourceAlias = NewSourceUrl = "";
         await SaveAsync($"Source '{name}' added — press Refresh to read what it offers");
     }
@@ -172,7 +174,7 @@ public sealed partial class McpFunnelViewModel : ObservableObject
             await RefreshOneAsync(row);
             failed += row.Record.LastError is null ? 0 : 1;
         }
-        await SaveAsync($"Refreshed {Count(rows.Count, "source")}" + (failed > 0 ? $", {failed} failed" : ", all answered"));
+        await SaveAsync($"Refreshed {ManifestCheck.Count(rows.Count, "source")}" + (failed > 0 ? $", {failed} failed" : ", all answered"));
     }
 
     /// <summary>Reads one source, keeps what was found (or why it failed) on its record and redraws its row.</summary>
@@ -196,6 +198,9 @@ public sealed partial class McpFunnelViewModel : ObservableObject
         var index = Sources.IndexOf(row);
         if (index >= 0)
             Sources[index] = NewSourceRow(record);
+        // The selected funnel's details show what this refresh found, not the lists it replaced.
+        if (SelectedFunnelSources.FirstOrDefault(s => s.Source == record) is { } shown)
+            SelectedFunnelSources[SelectedFunnelSources.IndexOf(shown)] = new McpFunnelSourceItemViewModel(Store, record, shown.Entry, Changed);
         return message;
     }
 
@@ -287,6 +292,4 @@ public sealed partial class McpFunnelViewModel : ObservableObject
         foreach (var item in items)
             target.Add(item);
     }
-
-    internal static string Count(int n, string noun) => n == 1 ? $"1 {noun}" : $"{n} {noun}s";
 }

@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using MeldeDex.Core.Bridges;
 using MeldeDex.Core.Models;
 using MeldeDex.UI.Services;
 
@@ -77,5 +78,5 @@ public sealed partial class McpSourceItemViewModel : ObservableObject
 
     /// <summary>"3 tools · 1 resource · 2 prompts".</summary>
     public static string Summary(McpSourceRecord record) =>
-        $"{McpFunnelViewModel.Count(record.Tools.Count, "tool")} · {McpFunnelViewModel.Count(record.Resources.Count, "resource")} · {McpFunnelViewModel.Count(record.Prompts.Count, "prompt")}";
+        $"{ManifestCheck.Count(record.Tools.Count, "tool")} · {ManifestCheck.Count(record.Resources.Count, "resource")} · {ManifestCheck.Count(record.Prompts.Count, "prompt")}";
 }
