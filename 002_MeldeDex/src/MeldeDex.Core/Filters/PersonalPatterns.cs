@@ -17,7 +17,7 @@ public static class PersonalPatterns
     public static IReadOnlyList<PersonalPattern> BuiltIn { get; } =
     [
         new("Email", @"\b[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}\b", PatternCheck.None, true, "E-mail addresses"),
-        new("IBAN", @"\b[A-Z]{2}\d{2}(?: ?[A-Z0-9]){11,30}\b", PatternCheck.Mod97, true, "International bank account numbers"),
+        new("IBAN", @"\b[A-Z]{2}\d{2}(?: ?[A-Z0-9]{4}){2,7}(?: ?[A-Z0-9]{1,3})?\b", PatternCheck.Mod97, true, "International bank account numbers"),
         new("Card number", @"\b(?:\d{4}[ -]?){3}\d{1,7}\b|\b\d{4}[ -]?\d{6}[ -]?\d{5}\b|\b\d{13,19}\b", PatternCheck.Luhn, true, "Payment card numbers, 13 to 19 digits"),
         new("German tax ID", @"\b[1-9]\d{10}\b", PatternCheck.TaxId, true, "Steuerliche Identifikationsnummer, 11 digits"),
         new("German social security number", @"\b\d{2} ?\d{6} ?[A-Z] ?\d{3}\b", PatternCheck.SocialSecurity, true, "Rentenversicherungsnummer, e.g. 12 010180 M 00x"),
