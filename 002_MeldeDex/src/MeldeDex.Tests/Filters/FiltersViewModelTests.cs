@@ -214,7 +214,7 @@ public sealed class FiltersViewModelTests
         Assert.True(vm.TestBlocked);
         Assert.Contains("aws-access-token", vm.TestResult);
 
-        vm.TestInput = "Card 4111 1111 1111 1111, IBAN DE89 3704 0044 0532 0130 00.";
+        vm.TestInput = "Card 4111 1111 1111 1111, IBAN DE89 3704 0044 0532 0130 00 SEPA.";
         await vm.RunTestCommand.ExecuteAsync(null);
         Assert.True(vm.TestAllowed);
         Assert.Contains("Card number", vm.TestResult);
