@@ -11,9 +11,6 @@ public sealed class ConfigStoreCache
     /// <summary>The configuration in use.</summary>
     public ConfigStore Current { get; private set; } = new();
 
-    /// <summary>The vault changes are written to; null in single use and before connecting.</summary>
-    public IConfigVault? Vault => vault;
-
     /// <summary>True when changes are kept in memory only.</summary>
     public bool IsSingleUse => vault is null;
 

@@ -1,11 +1,10 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using MeldeDex.Core.Storage;
 
 namespace MeldeDex.Core.Vault;
 
-/// <summary>Keeps each vault as a JSON file of its <see cref="VaultEnvelope"/>: by default
-/// <c>{DataFolder}/vaults/{id}.vault</c>, or wherever a file opened with <see cref="Register"/> lies.</summary>
+/// <summary>Keeps each vault as a JSON file of its <see cref="VaultEnvelope"/>: <c>{Folder}/{id}.vault</c>,
+/// or wherever a file opened with <see cref="Register"/> lies.</summary>
 public sealed class FileVaultRepository : IVaultRepository
 {
     public const string Extension = ".vault";
@@ -13,8 +12,7 @@ public sealed class FileVaultRepository : IVaultRepository
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private readonly ConcurrentDictionary<string, string> paths = new(StringComparer.Ordinal);
 
-    public FileVaultRepository(string? folder = null) =>
-        Folder = folder ?? Path.Combine(ActivityLog.DataFolder, "vaults");
+    public FileVaultRepository(string folder) => Folder = folder;
 
     /// <summary>Where new vaults are created.</summary>
     public string Folder { get; }
@@ -49,7 +47,8 @@ public sealed class FileVaultRepository : IVaultRepository
         }
         if (envelope?.Header?.Id is null || envelope.Header.Salt is null || envelope.Header.WrappedVaultKey is null || envelope.Check is null || envelope.Items is null)
             throw new InvalidDataException($"The vault file {path} is damaged: its header is incomplete.");
-        return envelope;
+        // The id is the file's (a copy keeps the id inside it): saving this envelope writes back to this file.
+        return envelope with { Header = envelope.Header with { Id = vaultId } };
     }
 
     public async Task CreateAsync(VaultEnvelope envelope, CancellationToken cancellationToken = default)

@@ -187,6 +187,8 @@ public sealed class SettingsViewModelTests
         Assert.True(settings.ReinitialisePending);
         await settings.ReinitialiseVaultCommand.ExecuteAsync(null);
         Assert.Equal(["kept"], kit.Cache.Current.Routes.Select(r => r.Name));
+        Assert.False(settings.HasIntegritySummary);
+        Assert.Contains("Not checked", settings.VaultCheckedAt);
 
         await settings.DisconnectCommand.ExecuteAsync(null);
         settings.CancelDisconnectCommand.Execute(null);

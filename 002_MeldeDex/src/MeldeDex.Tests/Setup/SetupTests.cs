@@ -197,6 +197,34 @@ public sealed class SetupTests
     }
 
     [Fact]
+    public async Task Start_ErasesOldStore_SoNoCardShows()
+    {
+        var rig = new SetupRig();
+        await File.WriteAllTextAsync(rig.Setup.OldStorePath, "old", TestContext.Current.CancellationToken);
+        var again = rig.Restart();
+        Assert.False(File.Exists(again.Setup.OldStorePath));
+        Assert.False(again.Setup.ShowCorruptStore);
+    }
+
+    [Fact]
+    public async Task OpenedCopy_SavesIntoTheCopy_NotTheOriginal()
+    {
+        var rig = new SetupRig();
+        await rig.NewVaultAsync("pw");
+        var copy = Path.Combine(rig.DataFolder, "Backup.vault");
+        File.Copy(rig.Vault.VaultPath!, copy);
+        var before = await File.ReadAllBytesAsync(rig.Vault.VaultPath!, TestContext.Current.CancellationToken);
+
+        var again = rig.Restart();
+        again.Vault.Connect(await again.Vault.OpenVaultAsync(copy, "pw", TestContext.Current.CancellationToken));
+        again.Cache.Current.Upstreams.Add(new UpstreamRecord { Id = Guid.NewGuid(), Name = "Only in the copy" });
+        await again.Cache.SaveAsync(TestContext.Current.CancellationToken);
+
+        Assert.Equal(before, await File.ReadAllBytesAsync(rig.Vault.VaultPath!, TestContext.Current.CancellationToken));
+        Assert.True((await again.Vault.CheckIntegrityAsync(TestContext.Current.CancellationToken)).IsClean);
+    }
+
+    [Fact]
     public async Task IdleLock_RefusesSaving_UntilConnectedAgain()
     {
         var rig = new SetupRig();

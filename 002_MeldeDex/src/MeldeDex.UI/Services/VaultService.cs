@@ -15,7 +15,7 @@
 //   Task<bool> CheckIdleAsync(ct)           what the idle timer runs (true = the key was just purged)
 //   Task SyncAsync(ct)                      writes ConfigStoreCache.Current to the vault (= ConfigStoreCache.SaveAsync)
 //   Task RewriteAllAsync(ct)                seals and writes every item again
-//   Task ReinitialiseAsync(ct)              re-reads the configuration from the vault (unsaved changes are dropped)
+//   Task ReinitialiseAsync(ct)              re-reads the configuration from the vault (unsaved changes and the last check are dropped)
 //   Task DisconnectAsync(ct)                locks the vault (session forgets keys), holds nothing, IsOpen = false
 //   Task<VaultIntegrityReport> CheckIntegrityAsync(ct)   Orphans / Missing / Others : IReadOnlyList<VaultItemInfo(Id, Kind, Name, Detail)>
 //   Task DeleteItemsAsync(IEnumerable<VaultItemInfo>, ct)        (orphans or others; then re-checks)
@@ -166,6 +166,8 @@ public sealed partial class VaultService : ObservableObject
     {
         var store = await v.ReadAsync(ct);
         cache.Attach(store, v);
+        LastReport = null;
+        LastCheckedUtc = null;
         ActivityLog.Write($"Configuration re-read from vault '{VaultName}'.");
     });
 
@@ -278,7 +280,8 @@ public sealed partial class VaultService : ObservableObject
     private string FreeName()
     {
         var name = "MeldeDex";
-        for (int n = 2; File.Exists(repository.PathOf(new VaultId(name))); n++)
+        var known = Known.List().Select(c => c.Id?.Value).ToHashSet();
+        for (int n = 2; File.Exists(repository.PathOf(new VaultId(name))) || known.Contains(name); n++)
             name = $"MeldeDex-{n}";
         return name;
     }

@@ -2,6 +2,7 @@ using System.Globalization;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using MeldeDex.Core.Bridges;
 using MeldeDex.Core.Models;
 using MeldeDex.Core.Storage;
 using MeldeDex.UI.Services;
@@ -151,11 +152,9 @@ public sealed partial class SettingsViewModel : ObservableObject
 
         var expired = keys.Count(k => k.IsExpiredAt(now));
         var near = keys.Count(k => !k.IsExpiredAt(now) && k.ExpiresUtc is { } at && at - now <= KeyNearExpiry);
-        return $"{Count(keys.Count, "proxy key")} ({Count(store.Routes.Count, "route")}, {Count(store.McpFunnels.Count, "funnel")}, {Count(store.ApiBridges.Count, "bridge")}): "
+        return $"{ManifestCheck.Count(keys.Count, "proxy key")} ({ManifestCheck.Count(store.Routes.Count, "route")}, {ManifestCheck.Count(store.McpFunnels.Count, "funnel")}, {ManifestCheck.Count(store.ApiBridges.Count, "bridge")}): "
             + $"{expired} expired, {near} expire within {KeyNearExpiry.TotalDays:0} days.";
     }
-
-    private static string Count(int n, string noun) => $"{n} {noun}{(n == 1 ? "" : "s")}";
 
     // ---- mTLS ----
 
@@ -320,7 +319,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             var removed = ActivityLog.Prune();
             StatusMessage = removed == 0
                 ? "Nothing to prune: there are no old logs."
-                : $"Removed {Count(removed, "old log file")}; the current activity log stays.";
+                : $"Removed {ManifestCheck.Count(removed, "old log file")}; the current activity log stays.";
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -373,8 +372,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         + Store.ApiBridges.Count + Store.FilterProfiles.Count + Store.EmbeddingProviders.Count + Store.EntityModels.Count + Store.DecisionModels.Count;
 
     public string VaultItemsDetail =>
-        _vault.IsConnected ? $"{Count(_vault.ItemCount, "item")} in the vault; {Count(RecordCount, "record")} in the configuration."
-        : _vault.IsSingleUse ? $"{Count(RecordCount, "record")} held in memory only."
+        _vault.IsConnected ? $"{ManifestCheck.Count(_vault.ItemCount, "item")} in the vault; {ManifestCheck.Count(RecordCount, "record")} in the configuration."
+        : _vault.IsSingleUse ? $"{ManifestCheck.Count(RecordCount, "record")} held in memory only."
         : "";
 
     public string VaultCheckedAt =>
@@ -384,7 +383,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     /// <summary>What stops answering when the configuration is dropped.</summary>
     public string DisconnectWarning =>
-        $"In use now: {Count(Store.Routes.Count, "route")}, {Count(Store.McpFunnels.Count, "MCP funnel")}, {Count(Store.ApiBridges.Count, "API bridge")} and {Count(Store.Credentials.Count, "credential")}."
+        $"In use now: {ManifestCheck.Count(Store.Routes.Count, "route")}, {ManifestCheck.Count(Store.McpFunnels.Count, "MCP funnel")}, {ManifestCheck.Count(Store.ApiBridges.Count, "API bridge")} and {ManifestCheck.Count(Store.Credentials.Count, "credential")}."
         + (_vault.IsSingleUse ? " All of it goes." : "");
 
     public string UnattendedNote =>
@@ -409,8 +408,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         MissingItems = report?.Missing ?? [];
         OtherItems = report?.Others ?? [];
         IntegritySummary = report is null ? ""
-            : report.IsClean ? $"Clean: every one of MeldeDex's {Count(report.Matching, "item")} belongs to the configuration, and no record is missing its item."
-            : $"{Count(report.Orphans.Count, "item")} nothing refers to, {Count(report.Missing.Count, "record")} whose item is missing, {report.Matching} in order.";
+            : report.IsClean ? $"Clean: every one of MeldeDex's {ManifestCheck.Count(report.Matching, "item")} belongs to the configuration, and no record is missing its item."
+            : $"{ManifestCheck.Count(report.Orphans.Count, "item")} nothing refers to, {ManifestCheck.Count(report.Missing.Count, "record")} whose item is missing, {report.Matching} in order.";
     }
 
     private void ResetPending()
@@ -528,7 +527,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private Task DeleteOrphansAsync()
     {
         var orphans = OrphanItems.ToList();
-        return RunVaultAsync(() => _vault.DeleteItemsAsync(orphans), $"Deleted {Count(orphans.Count, "unreferenced item")} from the vault.");
+        return RunVaultAsync(() => _vault.DeleteItemsAsync(orphans), $"Deleted {ManifestCheck.Count(orphans.Count, "unreferenced item")} from the vault.");
     }
 
     /// <summary>Deletes one of the other items of the vault (never in bulk).</summary>
@@ -540,7 +539,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private Task WriteMissingItemsAsync()
     {
         var count = MissingItems.Count;
-        return RunVaultAsync(() => _vault.WriteMissingItemsAsync(), $"Wrote {Count(count, "missing item")} to the vault.");
+        return RunVaultAsync(() => _vault.WriteMissingItemsAsync(), $"Wrote {ManifestCheck.Count(count, "missing item")} to the vault.");
     }
 
     /// <summary>Takes a record whose vault item is missing out of the configuration.</summary>

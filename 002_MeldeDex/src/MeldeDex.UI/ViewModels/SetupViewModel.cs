@@ -55,6 +55,9 @@ public sealed partial class SetupViewModel : ObservableObject
         };
         _vault.AskUnlockPassword = async name => (await AskAsync(new PasswordRequest($"Unlock vault '{name}'",
             "The vault was locked after being idle. Enter its password to save again.", Confirm: false)))?.Password;
+        // The program's start: the old store.dat goes; the card shows only when it could not.
+        if (File.Exists(OldStorePath))
+            EraseOldStore();
         Recheck();
     }
 
