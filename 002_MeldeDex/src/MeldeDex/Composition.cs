@@ -12,12 +12,12 @@ namespace MeldeDex;
 /// them on. Every screen reads and edits the one <see cref="ConfigStoreCache"/>.</summary>
 public sealed class Composition
 {
-    public Composition(IPlatformLauncher? launcher = null)
+    public Composition()
     {
-        Launcher = launcher ?? new PlatformLauncher();
+        Launcher = new PlatformLauncher();
         var repository = new FileVaultRepository(Path.Combine(ActivityLog.DataFolder, "vaults"));
-        Session = new RavenSession(repository);
-        Vault = new VaultService(Session, repository, Cache);
+        var session = new RavenSession(repository);
+        Vault = new VaultService(session, repository, Cache);
         Clients = new EmbeddingClientFactory(Cache);
         Filters = new FilterService(Cache, Clients);
 
@@ -32,7 +32,6 @@ public sealed class Composition
 
     public ConfigStoreCache Cache { get; } = new();
     public IPlatformLauncher Launcher { get; }
-    public RavenSession Session { get; }
     public VaultService Vault { get; }
     public EmbeddingClientFactory Clients { get; }
     public FilterService Filters { get; }

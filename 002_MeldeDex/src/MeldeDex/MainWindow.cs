@@ -9,7 +9,6 @@ namespace MeldeDex;
 public sealed class MainWindow : Window
 {
     private readonly Composition app;
-    private readonly SetupView setup;
     private readonly TabControl tabs = new() { Margin = new Avalonia.Thickness(8, 4, 8, 8) };
     private readonly List<Action> reloads = [];
 
@@ -23,7 +22,6 @@ public sealed class MainWindow : Window
         MinHeight = 600;
         Background = App.Theme("BgBrush");
 
-        setup = new SetupView { DataContext = app.Setup };
         AddTab("Routes", new RoutesView(), app.Routes, app.Routes.Reload);
         AddTab("Credentials", new CredentialsView(), app.Credentials, app.Credentials.Reload);
         AddTab("MCP Funnel", new McpFunnelView(), app.McpFunnel, app.McpFunnel.Reload);
@@ -35,9 +33,6 @@ public sealed class MainWindow : Window
         app.Vault.OpenChanged += (_, _) => Dispatcher.UIThread.Post(ShowScreen);
         ShowScreen();
     }
-
-    /// <summary>The tabs, in order; each selected one re-reads the configuration.</summary>
-    public TabControl Tabs => tabs;
 
     private void AddTab(string header, Control view, object viewModel, Action reload)
     {
@@ -60,7 +55,7 @@ public sealed class MainWindow : Window
             tabs.SelectedIndex = 0;
             ReloadSelected();
         }
-        else
-            Content = setup;
+        else // a new Setup view each time: the old one's buttons would be rebuilt while shown, losing their bindings' ancestor
+            Content = new SetupView { DataContext = app.Setup };
     }
 }

@@ -10,11 +10,11 @@ namespace MeldeDex.Tests.Screens;
 
 /// <summary>The guard for every screen: the main window as the program joins it, in single use, on a
 /// configuration with one record of each kind; every tab opened and a row selected where a grid or list
-/// has details. Fails on any binding error Avalonia logs.</summary>
+/// has details, then Settings' Disconnect back to the Setup screen. Fails on any binding error Avalonia logs.</summary>
 public sealed class ScreensGuardTests
 {
     [AvaloniaFact]
-    public void EveryTab_DrawsWithoutBindingErrors()
+    public async Task EveryTab_DrawsWithoutBindingErrors()
     {
         var app = new Composition();
         var window = new MainWindow(app);
@@ -52,6 +52,13 @@ public sealed class ScreensGuardTests
             Dispatcher.UIThread.RunJobs();
             seen.AddRange(TestApp.BindingErrors.Take().Select(e => $"{((TabItem)tabs.Items[i]!).Header}: {e}"));
         }
+
+        // Settings' Disconnect, asked and confirmed, goes back to the Setup screen.
+        await app.Settings.DisconnectCommand.ExecuteAsync(null);
+        await app.Settings.DisconnectCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.IsType<Views.SetupView>(window.Content);
+        seen.AddRange(TestApp.BindingErrors.Take().Select(e => "Disconnect: " + e));
 
         Assert.True(seen.Count == 0, string.Join(Environment.NewLine, seen));
     }
