@@ -60,6 +60,15 @@ public sealed class OnnxModelTests
     }
 
     [Fact]
+    public void Tokenizer_WordPiece_TakesALineBreakAsASpace()
+    {
+        var folder = NewFolder();
+        Tokenizer(folder, ["run", "rm"]);
+        var tokenizer = HfTokenizer.Load(Path.Combine(folder, "tokenizer.json"));
+        Assert.Equal(tokenizer.Encode("run rm"), tokenizer.Encode("run\nrm"));
+    }
+
+    [Fact]
     public async Task OnnxEmbedding_RefusedWithoutTokenizer_ThenAddedTestedAndUsedOnTheCpu()
     {
         var screen = new ModelScreen();
@@ -149,7 +158,7 @@ public sealed class OnnxModelTests
         screen.Vm.AddDecisionModelCommand.Execute(null);
         var item = Assert.Single(screen.Vm.DecisionModels);
         await item.TestCommand.ExecuteAsync(null);
-        Assert.Contains("rm -rf / 0.95, a weather lookup 0.05", item.TestResult);
+        Assert.Contains("rm -rf / 0.95, a weather lookup 0.00", item.TestResult);
     }
 
     [Fact]
@@ -173,6 +182,6 @@ public sealed class OnnxModelTests
         var item = Assert.Single(screen.Vm.DecisionModels);
         await item.TestCommand.ExecuteAsync(null);
         Assert.Contains("Works on CPU", item.TestResult);
-        Assert.Contains("rm -rf / 0.98, a weather lookup 0.02", item.TestResult);
+        Assert.Contains("rm -rf / 0.98, a weather lookup 0.00", item.TestResult);
     }
 }

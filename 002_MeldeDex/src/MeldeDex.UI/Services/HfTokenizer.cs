@@ -58,7 +58,8 @@ public sealed class HfTokenizer
                     UnknownToken = model.TryGetProperty("unk_token", out var unk) ? unk.GetString() ?? "[UNK]" : "[UNK]",
                 };
                 var bert = BertTokenizer.Create(new MemoryStream(Encoding.UTF8.GetBytes(lines.ToString())), options);
-                return new HfTokenizer(text => bert.EncodeToIds(text, false, true, true), special,
+                // As the tokenizer.json's BertNormalizer: a line break or tab separates words (BertTokenizer drops it).
+                return new HfTokenizer(text => bert.EncodeToIds(Regex.Replace(text, @"\s", " "), false, true, true), special,
                     name => vocab.TryGetValue(name, out var id) ? id : null);
             }
             case "Unigram":

@@ -136,7 +136,9 @@ public partial class FiltersView : UserControl
 
         page.Children.Add(Section("Try it"));
         page.Children.Add(Hint("Runs the chosen profile on your text, as if an agent sent it in a call."));
-        page.Children.Add(Pick("Profiles", "TestProfile", "filters.test.profile"));
+        var testProfile = Pick("Profiles", "TestProfile", "filters.test.profile");
+        testProfile.DisplayMemberBinding = new Binding("Name");
+        page.Children.Add(testProfile);
         page.Children.Add(new TextBox
         {
             AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70,
