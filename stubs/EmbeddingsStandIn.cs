@@ -9,7 +9,7 @@ namespace MeldeDex.Stubs;
 
 public static class EmbeddingsStandIn
 {
-    /// <summary>POST /v1/embeddings (OpenAI, Voyage, llama.cpp style), POST /api/embed and POST /api/embeddings (Ollama style).</summary>
+    /// <summary>POST /v1/embeddings (OpenAI, Voyage, llama.cpp style), POST /api/embed (Ollama style).</summary>
     public static void MapEmbeddingsStandIn(this WebApplication app)
     {
         app.MapPost("/v1/embeddings", (JsonObject body) =>
@@ -36,9 +36,6 @@ public static class EmbeddingsStandIn
                     ["embeddings"] = new JsonArray(texts.Select(t => (JsonNode?)Json(StandInText.Vector(t))).ToArray()),
                 });
         });
-
-        app.MapPost("/api/embeddings", (JsonObject body) =>
-            Results.Json(new JsonObject { ["embedding"] = Json(StandInText.Vector(body["prompt"]?.ToString() ?? "")) }));
     }
 
     private static List<string>? Inputs(JsonNode? input) => input switch

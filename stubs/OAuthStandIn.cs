@@ -5,8 +5,8 @@
 // Under {base}/oauth (authority for OIDC discovery: {base}/oauth):
 //   GET  /.well-known/openid-configuration   discovery document
 //   GET  /authorize                          authorization code + PKCE (S256), automatic consent → redirect
-//   POST /token                              authorization_code, refresh_token, device_code, client_credentials,
-//                                            jwt-bearer (service account) and RFC 8693 token-exchange grants
+//   POST /token                              authorization_code, refresh_token, device_code, client_credentials
+//                                            and jwt-bearer (service account) grants
 //   POST /device_authorization               device code grant (RFC 8628)
 //   GET  /device?user_code=…[&deny=1]        where the user code is entered: approves (or denies) it
 //   GET  /service-account-key                a Google-style service account JSON key whose token_uri is /token
@@ -15,7 +15,6 @@
 //   GET  /protected                          200 only to "Authorization: Bearer <valid token>" or "X-Api-Key: <key>"; else 401
 //   GET  /redirect                           302 to /protected (a test endpoint must not follow it)
 // Client secret: "stand-in-secret" (any client id; Basic header or body). API key: "stand-in-key".
-// Settings: OAuthStandIn:TokenLifetime (seconds, default 3600), OAuthStandIn:ClientSecret, OAuthStandIn:ApiKey.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -27,7 +26,7 @@ namespace MeldeDex.Stubs;
 
 public static class OAuthStandIn
 {
-    private sealed record Grant(string ClientId, string RedirectUri, string? Challenge, string? Method, string Scope);
+    private sealed record Grant(string ClientId, string RedirectUri, string? Challenge, string Scope);
     private sealed record Device(string ClientId, string UserCode, string Scope, DateTimeOffset Expires)
     {
         public string State { get; set; } = "pending";
@@ -41,9 +40,8 @@ public static class OAuthStandIn
 
     public static void MapOAuthStandIn(this WebApplication app)
     {
-        var lifetime = app.Configuration.GetValue("OAuthStandIn:TokenLifetime", 3600);
-        var clientSecret = app.Configuration["OAuthStandIn:ClientSecret"] ?? "stand-in-secret";
-        var apiKey = app.Configuration["OAuthStandIn:ApiKey"] ?? "stand-in-key";
+        const int lifetime = 3600;
+        const string clientSecret = "stand-in-secret", apiKey = "stand-in-key";
         var o = app.MapGroup("/oauth");
 
         static string Base(HttpRequest r) => $"{r.Scheme}://{r.Host}/oauth";
@@ -56,8 +54,8 @@ public static class OAuthStandIn
             ["device_authorization_endpoint"] = Base(r) + "/device_authorization",
             ["response_types_supported"] = new[] { "code" },
             ["grant_types_supported"] = new[] { "authorization_code", "refresh_token", "client_credentials", "urn:ietf:params:oauth:grant-type:device_code",
-                "urn:ietf:params:oauth:grant-type:jwt-bearer", "urn:ietf:params:oauth:grant-type:token-exchange" },
-            ["code_challenge_methods_supported"] = new[] { "S256", "plain" }
+                "urn:ietf:params:oauth:grant-type:jwt-bearer" },
+            ["code_challenge_methods_supported"] = new[] { "S256" }
         }));
 
         o.MapGet("/authorize", (HttpRequest r) =>
@@ -70,7 +68,7 @@ public static class OAuthStandIn
             if (string.IsNullOrEmpty(q["code_challenge"]))
                 return Results.Redirect($"{redirect}{sep}error=invalid_request&error_description=PKCE%20required&state={Uri.EscapeDataString(state)}");
             var code = Random();
-            Codes[code] = new Grant(q["client_id"]!, redirect, q["code_challenge"], q["code_challenge_method"].ToString() is "" ? "plain" : q["code_challenge_method"], q["scope"].ToString());
+            Codes[code] = new Grant(q["client_id"]!, redirect, q["code_challenge"], q["scope"].ToString());
             return Results.Redirect($"{redirect}{sep}code={code}&state={Uri.EscapeDataString(state)}");
         });
 
@@ -125,7 +123,7 @@ public static class OAuthStandIn
                     if (!Codes.TryRemove(form["code"].ToString(), out var grant) || grant.ClientId != clientId || grant.RedirectUri != form["redirect_uri"])
                         return Error("invalid_grant", "unknown code, or another client or redirect_uri");
                     var verifier = form["code_verifier"].ToString();
-                    var expected = grant.Method == "S256" ? Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))) : verifier;
+                    var expected = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
                     return expected == grant.Challenge ? Issue(lifetime, grant.Scope, refresh: true) : Error("invalid_grant", "PKCE verifier does not match");
                 case "refresh_token":
                     return RefreshTokens.TryRemove(form["refresh_token"].ToString(), out var scope)
@@ -146,9 +144,6 @@ public static class OAuthStandIn
                     return CheckAssertion(form["assertion"].ToString(), Base(r) + "/token") is { } why
                         ? Error("invalid_grant", why)
                         : Issue(lifetime, "", refresh: false);
-                case "urn:ietf:params:oauth:grant-type:token-exchange":
-                    return Valid(form["subject_token"].ToString())
-                        ? Issue(lifetime, form["scope"].ToString(), refresh: false) : Error("invalid_grant", "subject_token is not a valid token");
                 default:
                     return Error("unsupported_grant_type", form["grant_type"].ToString());
             }

@@ -7,16 +7,15 @@ namespace MeldeDex.UI.Services;
 
 /// <summary>Hands out the model behind each embedding, entity and decision record: HTTP clients for the API
 /// kinds (with the record's credential), and ONNX models loaded once and kept until their files or device change.</summary>
-public sealed class EmbeddingClientFactory : IFilterModels, IDisposable
+public sealed class EmbeddingClientFactory : IFilterModels
 {
     private readonly ConfigStoreCache _cache;
-    private readonly HttpClient _http;
+    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(60) };
     private readonly ConcurrentDictionary<Guid, (string Key, Lazy<OnnxModel> Model)> _loaded = new();
 
-    public EmbeddingClientFactory(ConfigStoreCache cache, HttpClient? http = null)
+    public EmbeddingClientFactory(ConfigStoreCache cache)
     {
         _cache = cache;
-        _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
         _cache.Saved += (_, _) => UnloadRemoved();
         _cache.Reloaded += (_, _) => UnloadRemoved();
     }
@@ -85,12 +84,5 @@ public sealed class EmbeddingClientFactory : IFilterModels, IDisposable
             if (store.EmbeddingProviders.All(p => p.Id != id) && store.EntityModels.All(m => m.Id != id)
                 && store.DecisionModels.All(m => m.Id != id))
                 _loaded.TryRemove(id, out _);
-    }
-
-    public void Dispose()
-    {
-        foreach (var (_, model) in _loaded.Values)
-            if (model.IsValueCreated) model.Value.Dispose();
-        _loaded.Clear();
     }
 }

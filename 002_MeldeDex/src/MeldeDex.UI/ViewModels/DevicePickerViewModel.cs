@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using MeldeDex.Core.Models;
 using MeldeDex.UI.Services;
 
@@ -34,18 +33,6 @@ public sealed partial class DevicePickerViewModel : ObservableObject
 
     public OnnxDevice Device => SelectedCpu == GpuLabel ? OnnxDevice.Gpu : OnnxDevice.Cpu;
     public int GpuIndex => Device == OnnxDevice.Gpu ? SelectedGpu?.Index ?? 0 : 0;
-
-    /// <summary>Looks for GPUs again, e.g. after a driver was installed.</summary>
-    [RelayCommand]
-    private void Refresh()
-    {
-        var keep = SelectedGpu?.Index;
-        var device = Device;
-        Fill(OnnxSessions.DetectGpus(), device);
-        SelectedCpu = device == OnnxDevice.Gpu ? GpuLabel : CpuLabel;
-        SelectedGpu = Gpu.FirstOrDefault(g => g.Index == keep) ?? Gpu.FirstOrDefault();
-        OnPropertyChanged(nameof(GpuVisible));
-    }
 
     private void Fill(IReadOnlyList<GpuAdapter> gpus, OnnxDevice device)
     {

@@ -20,6 +20,7 @@ public partial class FiltersView : UserControl
     public FiltersView()
     {
         InitializeComponent();
+        Resources["DevicePickerTemplate"] = DefaultModelTemplate();
         Content = BuildLayout();
 
         PointerPressed += OnFlyoutPointerPressed;
