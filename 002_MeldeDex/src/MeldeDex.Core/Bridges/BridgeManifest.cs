@@ -24,9 +24,6 @@ public sealed record BridgeManifest(
     string Name, string Instructions, IReadOnlyList<BridgeTool> Tools,
     IReadOnlyList<BridgeText> Prompts, IReadOnlyList<BridgeText> Skills, int Bytes);
 
-/// <summary>The names a manifest serves (empty when it is not valid).</summary>
-public sealed record BridgeManifestNames(IReadOnlyList<string> Tools, IReadOnlyList<string> Prompts, IReadOnlyList<string> Skills);
-
 /// <summary>The result of <see cref="BridgeManifestReader.Check"/>: the manifest, or what is wrong and where.</summary>
 public sealed record ManifestCheck(BridgeManifest? Manifest, string? Error)
 {
@@ -62,12 +59,6 @@ public static partial class BridgeManifestReader
 
     /// <summary>The sample manifest (embedded resource Bridges/sample-manifest.json).</summary>
     public static string SampleJson { get; } = ReadSample();
-
-    /// <summary>The names of the tools, prompts and skills <paramref name="manifestJson"/> serves; empty lists when it is not valid.</summary>
-    public static BridgeManifestNames ListNames(string? manifestJson) =>
-        Check(manifestJson).Manifest is { } m
-            ? new([.. m.Tools.Select(t => t.Name)], [.. m.Prompts.Select(p => p.Name)], [.. m.Skills.Select(s => s.Name)])
-            : new([], [], []);
 
     /// <summary>Checks a manifest: over <see cref="MaxBytes"/> or <see cref="MaxTools"/> is refused.</summary>
     public static ManifestCheck Check(string? json)

@@ -67,15 +67,9 @@ public static class OpenApiImporter
             ["name"] = import.Title,
             ["instructions"] = Trim($"Tools drafted from the OpenAPI document \"{import.Title}\". {import.Description}".Trim(), 2000),
         };
-        var size = Encoding.UTF8.GetByteCount(manifest.ToJsonString(Indented)) + 32;
         var tools = new JsonArray();
-        foreach (var operation in list)
-        {
-            if (tools.Count >= BridgeManifestReader.MaxTools || size + operation.EstimatedBytes > BridgeManifestReader.MaxBytes)
-                break;
+        foreach (var operation in list.Take(BridgeManifestReader.MaxTools))
             tools.Add(operation.Tool.DeepClone());
-            size += operation.EstimatedBytes;
-        }
         manifest["tools"] = tools;
         var json = manifest.ToJsonString(Indented);
         while (Encoding.UTF8.GetByteCount(json) > BridgeManifestReader.MaxBytes && tools.Count > 0)

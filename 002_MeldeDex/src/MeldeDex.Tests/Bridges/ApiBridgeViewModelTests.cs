@@ -23,7 +23,7 @@ public sealed class ApiBridgeViewModelTests
 
     internal ApiBridgeViewModel Create(bool withRoute = true)
     {
-        var store = new ConfigStore();
+        var store = new ConfigStore { FilterProfiles = [new FilterProfileRecord { Name = "Strict" }] };
         if (withRoute)
             store.Routes.Add(new RouteMapping { Name = "shop", PathPrefix = "/shop" });
         cache.Attach(store, vault);
@@ -69,10 +69,9 @@ public sealed class ApiBridgeViewModelTests
         await vm.ImportManifestCommand.ExecuteAsync(null);
         Assert.True(vm.ManifestIsValid);
 
-        dialogs.OpenPath = FakeDialogs.Temp("huge.json", new string(' ', BridgeManifestReader.MaxBytes + 1));
+        dialogs.OpenPath = FakeDialogs.Temp("huge.json", new string('x', BridgeManifestReader.MaxBytes + 1));
         await vm.ImportManifestCommand.ExecuteAsync(null);
-        Assert.StartsWith("Refused", vm.StatusText);
-        Assert.Equal(BridgeManifestReader.SampleJson, vm.ManifestText);
+        Assert.StartsWith("Refused", vm.ManifestStatus);
     }
 
     [Fact]
@@ -99,7 +98,7 @@ public sealed class ApiBridgeViewModelTests
         };
         await vm.ImportOpenApiCommand.ExecuteAsync(null);
         Assert.True(vm.ManifestIsValid, vm.ManifestStatus);
-        Assert.Equal(["getUser", "listOrders"], BridgeManifestReader.ListNames(vm.ManifestText).Tools);
+        Assert.Equal(["getUser", "listOrders"], BridgeManifestReader.Check(vm.ManifestText).Manifest!.Tools.Select(t => t.Name));
         Assert.DoesNotContain("\\u0022", vm.ManifestText); // the title's quotes stay readable
 
         dialogs.Pick = _ => false;
@@ -169,7 +168,7 @@ public sealed class ApiBridgeViewModelTests
         var restarted = new ApiBridgeViewModel(vault.Reopen(), dialogs.Dialogs);
         var reloaded = Assert.Single(restarted.Bridges);
         Assert.Equal(("My Shop API", "my-shop-api", key), (reloaded.Name, reloaded.Record.Slug, reloaded.Record.ProxyKey.Key));
-        Assert.Equal(["ping"], BridgeManifestReader.ListNames(reloaded.Record.ManifestJson).Tools);
+        Assert.Equal("ping", BridgeManifestReader.Check(reloaded.Record.ManifestJson).Manifest!.Tools.Single().Name);
         Assert.Equal("User-Agent: MeldeDex", string.Join(",", reloaded.Headers.Select(h => $"{h.Name}: {h.Value}")));
 
         await restarted.DeleteManifestCommand.ExecuteAsync(reloaded);
@@ -186,13 +185,19 @@ public sealed class ApiBridgeViewTests
     {
         var vm = new ApiBridgeViewModelTests().Create();
         var bridge = await ApiBridgeViewModelTests.SaveSampleBridge(vm);
+        var other = await ApiBridgeViewModelTests.SaveSampleBridge(vm, "Other");
         vm.SelectedBridge = bridge;
+        bridge.FilterProfile.Selected = bridge.FilterProfile.Options[1];
         bridge.AddHeaderCommand.Execute(null);
         vm.LoadSampleCommand.Execute(null);
         var window = new Window { Width = 1200, Height = 1600, Content = new ApiBridgeView { DataContext = vm } };
         window.Show();
         Dispatcher.UIThread.RunJobs();
         Assert.Contains(window.GetVisualDescendants().OfType<TextBox>(), t => t.Text == bridge.EndpointUrl);
+        var logged = File.ReadAllLines(ActivityLog.CurrentLogPath).Length;
+        vm.SelectedBridge = other; // the profile picker shown in place of Strict's saves nothing
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(logged, File.ReadAllLines(ActivityLog.CurrentLogPath).Length);
 
         var picker = new OpenApiOperationPickerViewModel(OpenApiImporter.Read(FakeDialogs.ShopYaml).Operations);
         var pickerWindow = new OpenApiOperationPickerWindow(picker);

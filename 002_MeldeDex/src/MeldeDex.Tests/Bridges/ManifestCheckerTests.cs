@@ -21,10 +21,8 @@ public sealed class ManifestCheckerTests
         Assert.NotEmpty(m.Prompts);
         Assert.NotEmpty(m.Skills);
         Assert.NotEmpty(m.Instructions);
-        var names = BridgeManifestReader.ListNames(BridgeManifestReader.SampleJson);
-        Assert.Equal(["get_issue", "create_issue", "search"], names.Tools);
-        Assert.Equal(["triage_issue"], names.Prompts);
-        Assert.Empty(BridgeManifestReader.ListNames("{").Tools);
+        Assert.Equal(["get_issue", "create_issue", "search"], m.Tools.Select(t => t.Name));
+        Assert.Equal("triage_issue", m.Prompts.Single().Name);
     }
 
     [Theory]
@@ -90,7 +88,7 @@ public sealed class ManifestCheckerTests
         Assert.True(picker.IsOverToolCap);
         var draft = OpenApiImporter.Draft(import, picker.SelectedOperations);
         Assert.Equal((64, 6), (draft.Tools, draft.Dropped));
-        Assert.Equal("op63", BridgeManifestReader.ListNames(draft.Json).Tools[^1]);
+        Assert.Equal("op63", BridgeManifestReader.Check(draft.Json).Manifest!.Tools[^1].Name);
     }
 
     [Theory]

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Web;
 using MeldeDex.Core.Credentials;
 using MeldeDex.Core.Models;
+using MeldeDex.Core.Storage;
 using Xunit;
 using Reply = MeldeDex.Tests.Credentials.TinyServer.Reply;
 
@@ -60,6 +61,7 @@ public sealed class CredentialsTests
         Assert.Equal("401 Unauthorized", bad!.TestResult);
         Assert.Equal(UI.ViewModels.CredentialStatus.Failed, bad.Status);
         Assert.Contains("401", kit.Vm.TestStatus);
+        Assert.Contains("'Bad': 401 Unauthorized", ActivityLog.ReadLastLines(1)[0]);
         await kit.Vm.TestCommand.ExecuteAsync(moved);
         Assert.StartsWith("302", moved!.TestResult);
     }

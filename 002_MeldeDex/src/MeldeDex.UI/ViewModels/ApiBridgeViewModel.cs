@@ -109,12 +109,6 @@ public sealed partial class ApiBridgeViewModel : ObservableObject
         {
             if (await _dialogs.OpenManifest() is not { } path)
                 return;
-            var length = new FileInfo(path).Length;
-            if (length > BridgeManifestReader.MaxBytes)
-            {
-                StatusText = $"Refused: {Path.GetFileName(path)} is {length / 1024.0:0.#} KB, over the {BridgeManifestReader.MaxBytes / 1024} KB cap — the editor is unchanged";
-                return;
-            }
             ManifestText = await File.ReadAllTextAsync(path);
             StatusText = $"Imported {Path.GetFileName(path)}";
         }

@@ -20,7 +20,7 @@ public sealed partial class CredentialsViewModel : ObservableObject
 
     private readonly ConfigStoreCache _cache;
     private readonly IPlatformLauncher _launcher;
-    private readonly CredentialTokenService _tokens;
+    private readonly CredentialTokenService _tokens = new();
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SelectedKindGroup), nameof(IsOAuth2), nameof(ShowProviderPreset), nameof(ShowClientFields),
@@ -73,11 +73,10 @@ public sealed partial class CredentialsViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsEditMode), nameof(FormHeading), nameof(SaveLabel), nameof(IsConfidential))]
     private CredentialRecord? _editing;
 
-    public CredentialsViewModel(ConfigStoreCache cache, IPlatformLauncher launcher, CredentialTokenService? tokens = null)
+    public CredentialsViewModel(ConfigStoreCache cache, IPlatformLauncher launcher)
     {
         _cache = cache;
         _launcher = launcher;
-        _tokens = tokens ?? new CredentialTokenService();
         Reload();
     }
 
@@ -482,7 +481,7 @@ public sealed partial class CredentialsViewModel : ObservableObject
         {
             var done = await action(CancellationToken.None);
             item.Refresh();
-            ActivityLog.Write($"Credential '{item.Credential.Name}': {what} succeeded.");
+            ActivityLog.Write(done);
             if (save) await SaveStoreAsync(done);
             else Status = done;
         }

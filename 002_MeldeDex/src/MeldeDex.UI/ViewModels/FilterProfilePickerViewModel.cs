@@ -3,15 +3,20 @@ using MeldeDex.Core.Models;
 
 namespace MeldeDex.UI.ViewModels;
 
-/// <summary>One entry of the filter profile picker: None (Id null) or a profile.</summary>
-public sealed record FilterProfileOption(Guid? Id, string Name)
+/// <summary>One entry of the filter profile picker: None (Id null) or a profile. Equal only to itself, so a
+/// picker shown in place of another's finds none of the other's entries and takes over no choice from it.</summary>
+public sealed class FilterProfileOption(Guid? id, string name)
 {
+    public Guid? Id { get; } = id;
+    public string Name { get; } = name;
+
     public override string ToString() => Name;
 }
 
 /// <summary>DataContext of FilterProfilePickerTemplate: None or one of the Filters tab's profiles.</summary>
 public sealed partial class FilterProfilePickerViewModel : ObservableObject
 {
+    private readonly Func<Guid?> _get;
     private readonly Action<Guid?> _set;
     private readonly Action<string> _onChanged;
     private readonly bool _loading;
@@ -20,6 +25,7 @@ public sealed partial class FilterProfilePickerViewModel : ObservableObject
 
     public FilterProfilePickerViewModel(ConfigStore store, Func<Guid?> get, Action<Guid?> set, Action<string> onChanged)
     {
+        _get = get;
         _set = set;
         _onChanged = onChanged;
         Options = [new FilterProfileOption(null, "None — nothing is checked"),
@@ -38,7 +44,8 @@ public sealed partial class FilterProfilePickerViewModel : ObservableObject
 
     partial void OnSelectedChanged(FilterProfileOption? value)
     {
-        if (_loading || value is null)
+        // Showing the picker in place of another's writes back the record's own choice: nothing to save.
+        if (_loading || value is null || value.Id == _get())
             return;
         _set(value.Id);
         if (IsMissing)

@@ -219,7 +219,11 @@ public sealed partial class McpFunnelViewModel : ObservableObject
         await SaveAsync($"Source '{row.Record.Name}' deleted");
     }
 
-    private McpSourceItemViewModel NewSourceRow(McpSourceRecord record) => new(Store, record, Changed);
+    private McpSourceItemViewModel NewSourceRow(McpSourceRecord record) => new(Store, record, message =>
+    {
+        OnSelectedFunnelChanged(SelectedFunnel); // an open funnel's details show the source's Enabled box too
+        Changed(message);
+    });
 
     // ---- funnels ----
 
@@ -278,6 +282,7 @@ public sealed partial class McpFunnelViewModel : ObservableObject
         {
             await _cache.SaveAsync();
             StatusText = message;
+            ActivityLog.Write("MCP Funnel: " + message);
         }
         catch (Exception e)
         {

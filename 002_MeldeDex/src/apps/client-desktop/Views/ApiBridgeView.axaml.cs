@@ -50,13 +50,13 @@ public partial class ApiBridgeView : UserControl
 
         var name = new TextBox { Margin = new Thickness(0, 0, 6, 0) };
         Grid.SetColumn(name, 0);
-        name.Bind(TextBox.TextProperty, new Binding("Name"));
+        name.Bind(TextBox.TextProperty, new Binding("Name") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
         ToolTip.SetTip(name, "Header name, e.g. User-Agent");
         grid.Children.Add(name);
 
         var value = new TextBox { Margin = new Thickness(0, 0, 6, 0) };
         Grid.SetColumn(value, 1);
-        value.Bind(TextBox.TextProperty, new Binding("Value"));
+        value.Bind(TextBox.TextProperty, new Binding("Value") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
         ToolTip.SetTip(value, "Literal value — this is not a manifest template, so {placeholders} are sent as-is");
         grid.Children.Add(value);
 
