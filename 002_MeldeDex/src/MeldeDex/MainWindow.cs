@@ -9,7 +9,7 @@ namespace MeldeDex;
 public sealed class MainWindow : Window
 {
     private readonly Composition app;
-    private readonly TabControl tabs = new() { Margin = new Avalonia.Thickness(8, 4, 8, 8) };
+    private TabControl tabs = new();
     private readonly List<Action> reloads = [];
 
     public MainWindow(Composition app)
@@ -22,6 +22,16 @@ public sealed class MainWindow : Window
         MinHeight = 600;
         Background = App.Theme("BgBrush");
 
+        app.Vault.OpenChanged += (_, _) => Dispatcher.UIThread.Post(ShowScreen);
+        ShowScreen();
+    }
+
+    /// <summary>New views each time a configuration is opened, as for the Setup view: views shown again
+    /// rebuild their rows while shown, losing their bindings' ancestor.</summary>
+    private TabControl NewTabs()
+    {
+        tabs = new TabControl { Margin = new Avalonia.Thickness(8, 4, 8, 8) };
+        reloads.Clear();
         AddTab("Routes", new RoutesView(), app.Routes, app.Routes.Reload);
         AddTab("Credentials", new CredentialsView(), app.Credentials, app.Credentials.Reload);
         AddTab("MCP Funnel", new McpFunnelView(), app.McpFunnel, app.McpFunnel.Reload);
@@ -29,9 +39,7 @@ public sealed class MainWindow : Window
         AddTab("Filters", new FiltersView(), app.FiltersScreen, app.FiltersScreen.Reload);
         AddTab("Settings", new SettingsView(), app.Settings, app.Settings.Reload);
         tabs.SelectionChanged += (_, e) => { if (ReferenceEquals(e.Source, tabs)) ReloadSelected(); };
-
-        app.Vault.OpenChanged += (_, _) => Dispatcher.UIThread.Post(ShowScreen);
-        ShowScreen();
+        return tabs;
     }
 
     private void AddTab(string header, Control view, object viewModel, Action reload)
@@ -51,11 +59,11 @@ public sealed class MainWindow : Window
     {
         if (app.Vault.IsOpen)
         {
-            Content = tabs;
+            Content = NewTabs();
             tabs.SelectedIndex = 0;
             ReloadSelected();
         }
-        else // a new Setup view each time: the old one's buttons would be rebuilt while shown, losing their bindings' ancestor
+        else
             Content = new SetupView { DataContext = app.Setup };
     }
 }

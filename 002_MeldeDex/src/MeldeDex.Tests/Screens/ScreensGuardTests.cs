@@ -59,6 +59,11 @@ public sealed class ScreensGuardTests
         Dispatcher.UIThread.RunJobs();
         Assert.IsType<Views.SetupView>(window.Content);
         seen.AddRange(TestApp.BindingErrors.Take().Select(e => "Disconnect: " + e));
+        var again = app.Vault.SingleUse();
+        Fill(again.Store);
+        app.Vault.Connect(again);
+        Dispatcher.UIThread.RunJobs();
+        seen.AddRange(TestApp.BindingErrors.Take().Select(e => "Connect again: " + e));
 
         Assert.True(seen.Count == 0, string.Join(Environment.NewLine, seen));
     }

@@ -26,11 +26,11 @@ public partial class SettingsView : UserControl
         public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(view) ? view : null;
     }
 
-    /// <summary>Export asks where to save through this view's window.</summary>
+    /// <summary>Export asks where to save through this view's window (the newest view's: MainWindow makes new ones).</summary>
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
-        if (DataContext is SettingsViewModel { PickSavePath: null } viewModel)
+        if (DataContext is SettingsViewModel viewModel)
             viewModel.PickSavePath = PickSavePathAsync;
     }
 
