@@ -50,7 +50,7 @@ public sealed class RavenSession(IVaultRepository repository, Func<DateTime>? no
         {
             VaultEnvelope envelope = await repository.LoadAsync(vaultId, cancellationToken).ConfigureAwait(false);
             VaultHeader header = envelope.Header;
-            byte[] kek = DeriveKey(password, header.Salt);
+            byte[] kek = DeriveKey(password, header);
 
             byte[] vaultKey;
             try
@@ -147,11 +147,11 @@ public sealed class RavenSession(IVaultRepository repository, Func<DateTime>? no
 
             await repository.CreateAsync(new VaultEnvelope(header, Array.Empty<byte>()), cancellationToken).ConfigureAwait(false);
 
-            byte[] kek = DeriveKey(password, header.Salt);
+            byte[] kek = DeriveKey(password, header);
             byte[] vaultKey = VaultCrypto.UnwrapDataKey(kek, header.WrappedVaultKey);
             keyCache[vaultId.Value] = new CachedKey(vaultId, vaultKey, kek);
             TouchCore();
-            return vaultKey;
+            return vaultKey.ToArray();
         }
         finally
         {
@@ -164,7 +164,7 @@ public sealed class RavenSession(IVaultRepository repository, Func<DateTime>? no
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            return keyCache.Values.Select(v => new VaultInUseEntry(v.VaultId, v.VaultKey, v.ActiveVaultKey)).ToArray();
+            return keyCache.Values.Select(v => new VaultInUseEntry(v.VaultId, v.VaultKey.ToArray(), v.ActiveVaultKey.ToArray())).ToArray();
         }
         finally
         {
@@ -172,10 +172,10 @@ public sealed class RavenSession(IVaultRepository repository, Func<DateTime>? no
         }
     }
 
-    private static byte[] DeriveKey(string password, byte[] salt)
+    private static byte[] DeriveKey(string password, VaultHeader header)
     {
-        var kdfOptions = new VaultKdfOptions();
-        return Rfc2898DeriveBytes.Pbkdf2(password, salt, kdfOptions.Iterations, HashAlgorithmName.SHA256, kdfOptions.KeyLengthBytes);
+        var kdfOptions = header.Kdf;
+        return Rfc2898DeriveBytes.Pbkdf2(password, header.Salt, kdfOptions.Iterations, HashAlgorithmName.SHA256, kdfOptions.KeyLengthBytes);
     }
 
     private bool TouchCore()
@@ -188,13 +188,7 @@ public sealed class RavenSession(IVaultRepository repository, Func<DateTime>? no
         DateTimeOffset nowUtc = utcNow();
         foreach (CachedKey cached in keyCache.Values)
         {
-            byte[] previous = cached.ActiveVaultKey;
-            cached.ActiveVaultKey = SHA512.HashData(previous);
-            Array.Clear(previous, 0, previous.Length);
-
             cached.Kek = SHA512.HashData(cached.Kek);
-            Array.Clear(cached.VaultKey, 0, cached.VaultKey.Length);
-            cached.VaultKey = cached.ActiveVaultKey;
             cached.LastActivityUtc = nowUtc;
         }
 

@@ -76,8 +76,8 @@ public sealed class VaultConfigVault(IRavenSession session, IVaultRepository rep
     {
         var envelope = await repository.LoadAsync(Id, ct).ConfigureAwait(false);
         await session.UnlockVaultAsync(Id, password, idleTimeout, ct).ConfigureAwait(false);
-        // The session rotates its active key on every touch: the data key is the one right after unlocking.
-        var dataKey = await session.GetVaultKeyAsync(Id, ct).ConfigureAwait(false);
+        // Items are sealed under the SHA-512 of the session's vault key.
+        var dataKey = SHA512.HashData(await session.GetVaultKeyAsync(Id, ct).ConfigureAwait(false));
         bool right = envelope.Check.Length > 0
             ? VaultCrypto.VerifyCheck(dataKey, envelope.Check)
             : envelope.Items.Count == 0 || CanOpen(dataKey, envelope.Items[0]);
@@ -220,8 +220,10 @@ public sealed class VaultConfigVault(IRavenSession session, IVaultRepository rep
             Forget();
             throw new InvalidOperationException(LockedMessage);
         }
+        // A copy: locking clears the key while a write may still be sealing with it.
+        var dataKey = key.ToArray();
         await session.TouchAsync(ct).ConfigureAwait(false);
-        return key;
+        return dataKey;
     }
 
     private async Task UpdateAsync(ConfigStore store, bool resealAll, bool onlyMissing, CancellationToken ct)

@@ -45,7 +45,7 @@ public sealed class FileVaultRepository : IVaultRepository
         {
             throw new InvalidDataException($"The vault file {path} is damaged: {e.Message}", e);
         }
-        if (envelope?.Header?.Id is null || envelope.Header.Salt is null || envelope.Header.WrappedVaultKey is null || envelope.Check is null || envelope.Items is null)
+        if (envelope?.Header?.Id is null || envelope.Header.Salt is null || envelope.Header.Kdf is null || envelope.Header.WrappedVaultKey is null || envelope.Check is null || envelope.Items is null)
             throw new InvalidDataException($"The vault file {path} is damaged: its header is incomplete.");
         // The id is the file's (a copy keeps the id inside it): saving this envelope writes back to this file.
         return envelope with { Header = envelope.Header with { Id = vaultId } };

@@ -7,8 +7,14 @@ public sealed class FakeVaultRepository : IVaultRepository
 {
     private readonly Dictionary<string, VaultEnvelope> vaults = new(StringComparer.Ordinal);
 
-    public Task<VaultEnvelope> LoadAsync(VaultId vaultId, CancellationToken cancellationToken = default) =>
-        vaults.TryGetValue(vaultId.Value, out var envelope) ? Task.FromResult(envelope) : throw new FileNotFoundException($"No vault {vaultId}.");
+    /// <summary>While set and not done, reads wait for it: a write can be caught in flight.</summary>
+    public TaskCompletionSource? Hold;
+
+    public async Task<VaultEnvelope> LoadAsync(VaultId vaultId, CancellationToken cancellationToken = default)
+    {
+        if (Hold is { } hold) await hold.Task;
+        return vaults.TryGetValue(vaultId.Value, out var envelope) ? envelope : throw new FileNotFoundException($"No vault {vaultId}.");
+    }
 
     public Task CreateAsync(VaultEnvelope envelope, CancellationToken cancellationToken = default)
     {

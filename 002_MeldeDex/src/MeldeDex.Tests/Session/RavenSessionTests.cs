@@ -1,4 +1,7 @@
+using System.Security.Cryptography;
+using MeldeDex.Core.Models;
 using MeldeDex.Core.Session;
+using MeldeDex.Core.Storage;
 using MeldeDex.Core.Vault;
 using Xunit;
 
@@ -222,6 +225,31 @@ public sealed class RavenSessionTests
         key1[0] = 255;
         var key3 = await session.GetVaultKeyAsync(vaultId, TestContext.Current.CancellationToken);
         Assert.NotEqual(255, key3[0]);
+
+        // The key is the header's own KDF settings over the password, and stays so: the in-use
+        // list hands out copies, and a touch leaves the key as it is.
+        var header = (await repo.LoadAsync(vaultId, TestContext.Current.CancellationToken)).Header;
+        var kek = Rfc2898DeriveBytes.Pbkdf2("pass", header.Salt, header.Kdf.Iterations, HashAlgorithmName.SHA256, header.Kdf.KeyLengthBytes);
+        Array.Clear(Assert.Single(await session.GetVaultInUseListAsync(TestContext.Current.CancellationToken)).activeKey);
+        await session.TouchAsync(TestContext.Current.CancellationToken);
+        Assert.Equal(VaultCrypto.UnwrapDataKey(kek, header.WrappedVaultKey), await session.GetVaultKeyAsync(vaultId, TestContext.Current.CancellationToken));
+    }
+
+    [Fact]
+    public async Task VaultConfigVault_LockedWhileAWriteIsSealing_TheWrittenItemsStillOpen()
+    {
+        var repo = new FakeVaultRepository();
+        var vault = new VaultConfigVault(new RavenSession(repo), repo, new VaultId("vault-1"));
+        await vault.CreateAsync("pass", TimeSpan.FromMinutes(15), new ConfigStore(), TestContext.Current.CancellationToken);
+
+        repo.Hold = new TaskCompletionSource();
+        var write = vault.WriteAsync(new ConfigStore { Upstreams = [new UpstreamRecord { Name = "kept" }] }, TestContext.Current.CancellationToken);
+        await vault.LockAsync(TestContext.Current.CancellationToken);
+        repo.Hold.SetResult();
+        await write;
+
+        var store = await vault.OpenAsync("pass", TimeSpan.FromMinutes(15), TestContext.Current.CancellationToken);
+        Assert.Equal("kept", Assert.Single(store.Upstreams).Name);
     }
     
     private static async Task CreateCorrectVaults(FakeVaultRepository repo, VaultId[] id, string pass)
