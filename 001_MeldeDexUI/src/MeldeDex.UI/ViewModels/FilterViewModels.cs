@@ -45,7 +45,7 @@ namespace MeldeDex.UI.ViewModels
 
         partial void OnNameTextChanged(string value)
         {
-            if (value == Record.Name) return;
+            if (value == Record.Name) { NameError = ""; return; }
             NameError = _owner.RenameProfile(this, value) ?? "";
             if (NameError.Length == 0) OnPropertyChanged(nameof(Name));
         }

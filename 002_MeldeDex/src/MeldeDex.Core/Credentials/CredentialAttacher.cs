@@ -40,7 +40,7 @@ public static class CredentialAttacher
 
     private static bool ApplyHeader(HttpRequestMessage request, string name, string value)
     {
-        request.Headers.Remove(name);
+        if (request.Headers.TryGetValues(name, out _)) request.Headers.Remove(name);
         if (!request.Headers.TryAddWithoutValidation(name, value))
         {
             // Content headers (e.g. a custom one the request model classes as content) go on the content.

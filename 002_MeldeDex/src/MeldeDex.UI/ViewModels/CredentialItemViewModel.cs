@@ -102,7 +102,7 @@ public sealed partial class CredentialItemViewModel : ObservableObject
                 CredentialStatus.Connected => Credential.AccessTokenExpiresUtc is { } exp
                     ? $"Connected · expires {exp.ToLocalTime():yyyy-MM-dd HH:mm}"
                     : "Connected",
-                CredentialStatus.Failed when Error is not null => Error,
+                CredentialStatus.Failed => Error ?? TestResult!,
                 _ when !Credential.UsesTokens => "Key stored",
                 _ when !IsConnected => "Ready — token minted on first use",
                 _ => "Ready"

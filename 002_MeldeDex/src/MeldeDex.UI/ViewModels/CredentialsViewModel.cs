@@ -222,12 +222,12 @@ public sealed partial class CredentialsViewModel : ObservableObject
         record.TokenPath = Trim(TokenPath);
         record.ExpiryPath = Trim(ExpiryPath);
         // Secrets: blank on edit keeps the stored one.
-        if (ApiKey.Length > 0) record.ApiKey = ApiKey.Trim();
-        if (ClientSecret.Length > 0) record.ClientSecret = ClientSecret.Trim();
+        if (!string.IsNullOrWhiteSpace(ApiKey)) record.ApiKey = ApiKey.Trim();
+        if (!string.IsNullOrWhiteSpace(ClientSecret)) record.ClientSecret = ClientSecret.Trim();
         if (ServiceAccountJson.Length > 0) { record.ServiceAccountJson = ServiceAccountJson.Trim(); record.ClearTokens(); }
-        if (ExchangeApiKey.Length > 0) { record.ExchangeApiKey = ExchangeApiKey; record.ClearTokens(); }
+        if (!string.IsNullOrWhiteSpace(ExchangeApiKey)) { record.ExchangeApiKey = ExchangeApiKey; record.ClearTokens(); }
         if (ExchangeBody.Length > 0) { record.ExchangeBody = ExchangeBody; record.ClearTokens(); }
-        if (kindChanged || endpointsChanged || ClientSecret.Length > 0) record.ClearTokens();
+        if (kindChanged || endpointsChanged || !string.IsNullOrWhiteSpace(ClientSecret)) record.ClearTokens();
 
         var added = Editing is null;
         if (added) store.Credentials.Add(record);
