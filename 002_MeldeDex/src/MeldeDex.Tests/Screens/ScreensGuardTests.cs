@@ -10,7 +10,7 @@ namespace MeldeDex.Tests.Screens;
 
 /// <summary>The guard for every screen: the main window as the program joins it, in single use, on a
 /// configuration with one record of each kind; every tab opened and a row selected where a grid or list
-/// has details, then Settings' Disconnect back to the Setup screen. Fails on any binding error Avalonia logs.</summary>
+/// has details, records added on tabs seen before, then Settings' Disconnect back to the Setup screen. Fails on any binding error Avalonia logs.</summary>
 public sealed class ScreensGuardTests
 {
     [AvaloniaFact]
@@ -52,6 +52,21 @@ public sealed class ScreensGuardTests
             Dispatcher.UIThread.RunJobs();
             seen.AddRange(TestApp.BindingErrors.Take().Select(e => $"{((TabItem)tabs.Items[i]!).Header}: {e}"));
         }
+
+        // Back on a tab once left, a grid re-uses its rows for a record added there.
+        tabs.SelectedIndex = 0;
+        app.Routes.NewUpstreamName = "Second";
+        app.Routes.NewUpstreamBaseUrl = "https://second.example.org";
+        await app.Routes.AddUpstreamCommand.ExecuteAsync(null);
+        tabs.SelectedIndex = 1;
+        app.Credentials.Name = "Second key";
+        app.Credentials.ApiKey = "sk-second";
+        await app.Credentials.SaveCommand.ExecuteAsync(null);
+        tabs.SelectedIndex = 2;
+        app.McpFunnel.NewFunnelName = "Second";
+        await app.McpFunnel.AddFunnelCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        seen.AddRange(TestApp.BindingErrors.Take().Select(e => "Added on a tab seen before: " + e));
 
         // Settings' Disconnect, asked and confirmed, goes back to the Setup screen.
         await app.Settings.DisconnectCommand.ExecuteAsync(null);

@@ -88,10 +88,6 @@ public partial class McpFunnelView
             };
             delete.Classes.Add("ghost");
             AutomationProperties.SetAutomationId(delete, "funnels.funnel.delete");
-            delete.Bind(Button.CommandProperty, new Binding("DataContext.DeleteFunnelCommand")
-            {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
-            });
             delete.Bind(Button.CommandParameterProperty, new Binding());
             return delete;
         }

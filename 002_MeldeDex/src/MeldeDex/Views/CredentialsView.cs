@@ -58,7 +58,7 @@ public partial class CredentialsView : UserControl
         return text;
     }
 
-    private static Button CreateRowButton(string automationId, string commandName)
+    private Button CreateRowButton(string automationId, string commandName)
     {
         var button = new Button
         {
@@ -66,10 +66,8 @@ public partial class CredentialsView : UserControl
         };
         button.Classes.Add("ghost");
         AutomationProperties.SetAutomationId(button, automationId);
-        button.Bind(Button.CommandProperty, new Binding($"DataContext.{commandName}")
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
-        });
+        // The view as source, not an ancestor: see RoutesView's upstream Delete button.
+        button.Bind(Button.CommandProperty, new Binding($"DataContext.{commandName}") { Source = this });
         button.Bind(Button.CommandParameterProperty, new Binding());
         return button;
     }

@@ -382,7 +382,13 @@ public partial class McpFunnelView : UserControl
 
     private static Control BuildFunnelEnabledCell() => (Control)XamlClosure_7.Build_7(null!);
 
-    private static Control BuildFunnelActionsCell() => (Control)XamlClosure_7.Build_8(null!);
+    private Control BuildFunnelActionsCell()
+    {
+        var delete = (Button)XamlClosure_7.Build_8(null!);
+        // The view as source, not an ancestor: see RoutesView's upstream Delete button.
+        delete.Bind(Button.CommandProperty, new Binding("DataContext.DeleteFunnelCommand") { Source = this });
+        return delete;
+    }
 
     private static Control BuildFunnelSourceItem()
     {

@@ -457,14 +457,13 @@ public partial class RoutesView : UserControl
             [!TextBlock.TextProperty] = new Binding("BaseUrl"),
         };
 
-    private static Control BuildUpstreamActionsCell(UpstreamRecord item, INameScope scope)
+    private Control BuildUpstreamActionsCell(UpstreamRecord item, INameScope scope)
     {
         var delete = WithClass(new Button { Content = "Delete", VerticalAlignment = VerticalAlignment.Center }, "ghost");
         AutomationProperties.SetAutomationId(delete, "routes.upstream.delete");
-        delete.Bind(Button.CommandProperty, new Binding("DataContext.DeleteUpstreamCommand")
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(RoutesView) },
-        });
+        // The view itself as source: a grid row re-used for another record drops its old cells, and an
+        // ancestor binding in a dropped cell logs "Ancestor not found".
+        delete.Bind(Button.CommandProperty, new Binding("DataContext.DeleteUpstreamCommand") { Source = this });
         delete.Bind(Button.CommandParameterProperty, new Binding());
         ToolTip.SetTip(delete, "Refused while a route forwards to this upstream.");
         return delete;
