@@ -53,7 +53,7 @@ public sealed class ScreensGuardTests
             seen.AddRange(TestApp.BindingErrors.Take().Select(e => $"{((TabItem)tabs.Items[i]!).Header}: {e}"));
         }
 
-        // Back on a tab once left, a grid re-uses its rows for a record added there.
+        // Back on a tab once left, a grid re-uses its rows: for a record added there, and on API to MCP when shown again.
         tabs.SelectedIndex = 0;
         app.Routes.NewUpstreamName = "Second";
         app.Routes.NewUpstreamBaseUrl = "https://second.example.org";
@@ -65,6 +65,7 @@ public sealed class ScreensGuardTests
         tabs.SelectedIndex = 2;
         app.McpFunnel.NewFunnelName = "Second";
         await app.McpFunnel.AddFunnelCommand.ExecuteAsync(null);
+        tabs.SelectedIndex = 3;
         Dispatcher.UIThread.RunJobs();
         seen.AddRange(TestApp.BindingErrors.Take().Select(e => "Added on a tab seen before: " + e));
 

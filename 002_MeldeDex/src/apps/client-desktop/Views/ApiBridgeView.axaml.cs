@@ -13,7 +13,7 @@ public partial class ApiBridgeView : UserControl
     public ApiBridgeView() { InitializeComponent(); }
 
     /// <summary>Edit and Delete buttons for one manifest; both run on the view's view model with the manifest as parameter.</summary>
-    internal static readonly FuncDataTemplate<object> ManifestActionsTemplate = new((_, _) => BuildManifestActions());
+    internal FuncDataTemplate<object> ManifestActionsTemplate => new((_, _) => BuildManifestActions());
 
     /// <summary>One custom header row: name, literal value and a Remove button.</summary>
     internal static readonly FuncDataTemplate<object> HeaderRowTemplate = new((_, _) => BuildHeaderRow());
@@ -24,16 +24,17 @@ public partial class ApiBridgeView : UserControl
     /// <summary>A plain line that shows the item's name.</summary>
     internal static readonly FuncDataTemplate<object> NameLineTemplate = new((_, _) => BuildNameLine());
 
-    private static Control BuildManifestActions()
+    private Control BuildManifestActions()
     {
         var panel = new StackPanel { Orientation = Orientation.Horizontal };
 
-        var edit = CreateGhostButton("Edit", AncestorCommand(typeof(UserControl), "EditManifestCommand"));
+        // The view as source, not an ancestor: see RoutesView's upstream Delete button.
+        var edit = CreateGhostButton("Edit", new Binding("DataContext.EditManifestCommand") { Source = this });
         edit.Margin = new Thickness(2);
         ToolTip.SetTip(edit, "Load this manifest into the editor below");
         panel.Children.Add(edit);
 
-        var delete = CreateGhostButton("Delete", AncestorCommand(typeof(UserControl), "DeleteManifestCommand"));
+        var delete = CreateGhostButton("Delete", new Binding("DataContext.DeleteManifestCommand") { Source = this });
         delete.Margin = new Thickness(2);
         panel.Children.Add(delete);
 
