@@ -11,7 +11,7 @@ public partial class CredentialsView : UserControl
     {
         InitializeComponent();
 
-        // The grid's cells and row actions are built in code (MeldeDex/Views/CredentialsView.cs, tools/MeldeDex/Views/CredentialsView.axaml.cs);
+        // The grid's cells and row actions are built in code (CredentialsView.RowActions.cs, CredentialsView.Cells.cs);
         // the XAML columns show them through these templates.
         Resources["StatusBrush"] = CreateStatusBrushConverter();
         Resources["CredentialNameCell"] = new FuncDataTemplate<CredentialItemViewModel>((_, _) => BuildRowText());

@@ -480,7 +480,7 @@ public partial class RoutesView : UserControl
         [!TextBlock.TextProperty] = new MultiBinding { FallbackValue = "", TargetNullValue = "", StringFormat = "{0} ({1})", Bindings = { new Binding("Name"), new Binding("Kind") } },
     };
 
-    /// <summary>Lets the row details' StaticResource look-ups (RoutesView.g.cs) find this view's and the App's resources.</summary>
+    /// <summary>Lets the row details' StaticResource look-ups (RoutesView.Templates.cs) find this view's and the App's resources.</summary>
     private sealed class ResourceScope(RoutesView view) : IServiceProvider, IAvaloniaXamlIlParentStackProvider
     {
         public IEnumerable<object> Parents => [view, Application.Current!];
