@@ -32,7 +32,7 @@ public static class VaultCrypto
         return HMACSHA256.HashData(kek, wrappedKey);
     }
 
-    /// <summary>Encrypts with AES-GCM under the first 32 bytes of the key: nonce, tag, cipher text.</summary>
+    /// <summary>Encrypts with AES-GCM under the key (its SHA-256 when it is not 32 bytes long): nonce, tag, cipher text.</summary>
     public static byte[] Seal(byte[] key, byte[] plain)
     {
         var nonce = RandomNumberGenerator.GetBytes(NonceSize);
