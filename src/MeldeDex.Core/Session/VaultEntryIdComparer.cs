@@ -2,7 +2,7 @@ using MeldeDex.Core.Vault;
 
 namespace MeldeDex.Core.Session;
 
-public class SidebarVaultComparer : IEqualityComparer<VaultMetadataEntry>
+public class VaultEntryIdComparer : IEqualityComparer<VaultMetadataEntry>
 {
     public bool Equals(VaultMetadataEntry? a, VaultMetadataEntry? b)
     {

@@ -19,7 +19,7 @@ public sealed class KnownVaults(string dataFolder, string vaultFolder)
     public IReadOnlyList<VaultChoice> List()
     {
         var saved = Load();
-        var seen = new HashSet<VaultMetadataEntry>(new SidebarVaultComparer());
+        var seen = new HashSet<VaultMetadataEntry>(new VaultEntryIdComparer());
         List<VaultChoice> choices = [];
         void Offer(VaultMetadataEntry entry, VaultChoiceType type)
         {
@@ -40,7 +40,7 @@ public sealed class KnownVaults(string dataFolder, string vaultFolder)
     public void Remember(VaultMetadataEntry entry)
     {
         var saved = Load();
-        var recent = saved.Recent.Where(e => !new SidebarVaultComparer().Equals(e, entry)).Prepend(entry).Take(MaxRecent).ToList();
+        var recent = saved.Recent.Where(e => !new VaultEntryIdComparer().Equals(e, entry)).Prepend(entry).Take(MaxRecent).ToList();
         Directory.CreateDirectory(dataFolder);
         File.WriteAllText(ListPath, JsonSerializer.Serialize(new Saved(entry, recent)));
     }
