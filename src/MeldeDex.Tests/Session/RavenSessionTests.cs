@@ -52,13 +52,13 @@ public sealed class RavenSessionTests
         await session.UnlockVaultAsync(corIds[0], "pass", timeout, TestContext.Current.CancellationToken);
         await session.UnlockVaultAsync(corIds[1], "pass", timeout, TestContext.Current.CancellationToken);
         
-        var touchFalse = await session.TouchAsync(TestContext.Current.CancellationToken);
+        var touched = await session.TouchAsync(TestContext.Current.CancellationToken);
 
         var original2 = await session.GetVaultInUseListAsync(TestContext.Current.CancellationToken);
         Assert.Contains(original2, v => corIds[0] == v.VaultId);
         Assert.Contains(original2, v => corIds[1] == v.VaultId);
         
-        Assert.True(touchFalse);
+        Assert.True(touched);
         
         var key1 = await session.GetVaultKeyAsync(corIds[0], TestContext.Current.CancellationToken);
         var key2 = await session.GetVaultKeyAsync(corIds[1], TestContext.Current.CancellationToken);
@@ -71,25 +71,25 @@ public sealed class RavenSessionTests
         Assert.Equal(key1, ActiveKey1);
         Assert.Equal(key2, ActiveKey2);
         
-        var touchTrue = await session.InvalidateIfIdleAsync(TestContext.Current.CancellationToken);
+        var purged = await session.InvalidateIfIdleAsync(TestContext.Current.CancellationToken);
         
         var re2 = await session.GetVaultInUseListAsync(TestContext.Current.CancellationToken);
         
         Assert.Contains(re2, v => corIds[0] == v.VaultId);
         Assert.Contains(re2, v => corIds[1] == v.VaultId);
         
-        Assert.False(touchTrue);
+        Assert.False(purged);
         
         await Task.Delay(100);
         
-        touchTrue = await session.InvalidateIfIdleAsync(TestContext.Current.CancellationToken);
+        purged = await session.InvalidateIfIdleAsync(TestContext.Current.CancellationToken);
 
         var re3 = await session.GetVaultInUseListAsync(TestContext.Current.CancellationToken);
         
         Assert.DoesNotContain(re3, v => corIds[0] == v.VaultId);
         Assert.DoesNotContain(re3, v => corIds[1] == v.VaultId);
         
-        Assert.True(touchTrue);
+        Assert.True(purged);
     }
 
     [Fact]
