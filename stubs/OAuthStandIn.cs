@@ -195,9 +195,9 @@ public static class OAuthStandIn
         var answer = new Dictionary<string, object> { ["access_token"] = access, ["token_type"] = "Bearer", ["expires_in"] = lifetime, ["scope"] = scope };
         if (refresh)
         {
-            var r = Random();
-            RefreshTokens[r] = scope;
-            answer["refresh_token"] = r;
+            var refreshToken = Random();
+            RefreshTokens[refreshToken] = scope;
+            answer["refresh_token"] = refreshToken;
         }
         return Results.Json(answer);
     }
