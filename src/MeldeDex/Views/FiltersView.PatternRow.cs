@@ -11,9 +11,9 @@ namespace MeldeDex.Views {
 
     public partial class FiltersView : UserControl
     {
-        private partial class XamlClosure_6
+        private partial class PatternRowTemplate
         {
-            public static object Build_14(System.IServiceProvider param)
+            public static object Build(System.IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel
                 {
