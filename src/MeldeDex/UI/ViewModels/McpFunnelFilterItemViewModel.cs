@@ -46,7 +46,7 @@ public sealed partial class McpFunnelFilterItemViewModel : ObservableObject
 		denyInstructionsText = Lines(existing?.DenyInstructions);
 		denyExamplesText = Lines(existing?.DenyExamples);
 		allowExamplesText = Lines(existing?.AllowExamples);
-		entityLabelsText = existing?.EntityLabels is { Count: > 0 } landmarks ? string.Join(", ", landmarks) : "";
+		entityLabelsText = existing?.EntityLabels is { Count: > 0 } labels ? string.Join(", ", labels) : "";
 		thresholdText = existing?.Threshold is { } t ? t.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "";
 
 		RebuildPatterns();
