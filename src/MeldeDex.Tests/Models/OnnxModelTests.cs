@@ -93,7 +93,7 @@ public sealed class OnnxModelTests
         Assert.Contains("Similar pair 1.00, unrelated pair 0.00", item.TestResult);
 
         // A GPU that cannot start the model: the CPU runs it, and the activity log says so.
-        item.DevicePicker.SelectedCpu = "GPU";
+        item.DevicePicker.SelectedDeviceKind = "GPU";
         Assert.Equal(OnnxDevice.Gpu, item.Record.Device);
         await item.TestCommand.ExecuteAsync(null);
         Assert.Contains("Works on CPU", item.TestResult);

@@ -198,7 +198,7 @@ public partial class FiltersView : UserControl
     /// <summary>Where a new ONNX model runs: CPU or one of the GPUs found.</summary>
     private static ContentControl Runs(string path) => new()
     {
-        ContentTemplate = DefaultModelTemplate(),
+        ContentTemplate = DevicePickerTemplate(),
         [!ContentControl.ContentProperty] = new Binding(path),
     };
 

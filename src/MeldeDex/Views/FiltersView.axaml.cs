@@ -20,7 +20,7 @@ public partial class FiltersView : UserControl
     public FiltersView()
     {
         InitializeComponent();
-        Resources["DevicePickerTemplate"] = DefaultModelTemplate();
+        Resources["DevicePickerTemplate"] = DevicePickerTemplate();
         Content = BuildLayout();
 
         PointerPressed += OnFlyoutPointerPressed;

@@ -10,12 +10,12 @@ namespace MeldeDex.Views;
 
 public partial class FiltersView : UserControl
 {
-    private static IDataTemplate DefaultModelTemplate()
+    private static IDataTemplate DevicePickerTemplate()
         => new FuncDataTemplate<DevicePickerViewModel>((_, _) =>
         {
             var cpu = new ComboBox { Width = 90 };
-            cpu.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(DevicePickerViewModel.Cpu)));
-            cpu.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(DevicePickerViewModel.SelectedCpu)));
+            cpu.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(DevicePickerViewModel.DeviceKinds)));
+            cpu.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(DevicePickerViewModel.SelectedDeviceKind)));
             AutomationProperties.SetAutomationId(cpu, "filters.device");
             /* CPU is usually faster for short tool calls. A GPU that cannot start the model falls back to the CPU, and
                the activity log says so. */
