@@ -660,11 +660,10 @@ public sealed partial class FiltersViewModel : ObservableObject
             watch.Stop();
 
             var device = _clients.DeviceOf(record.Id);
-            var result =
+            return
                 $"Works{(device is null ? "" : " on " + device)} — {watch.ElapsedMilliseconds} ms for 2 calls (first run includes loading). " +
                 $"\"{Risk}\": rm -rf / {risky[0]:0.00}, a weather lookup {benign[0]:0.00}" +
                 (risky[0] > benign[0] ? "" : " — it did not tell them apart; check Try it before trusting this model.");
-            return result;
         }
         catch (Exception ex)
         {
