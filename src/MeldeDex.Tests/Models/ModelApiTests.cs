@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MeldeDex.Tests.Models;
 
-/// <summary>Issue 9: embedding and decision models reached over HTTP.</summary>
+/// <summary>Embedding and decision models reached over HTTP.</summary>
 public sealed class ModelApiTests
 {
     private static FakeApi EmbeddingApi() => new((path, body) =>

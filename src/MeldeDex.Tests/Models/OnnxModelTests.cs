@@ -6,7 +6,7 @@ using static MeldeDex.Tests.Models.TinyOnnx;
 
 namespace MeldeDex.Tests.Models;
 
-/// <summary>Issue 10: ONNX models on this PC, driven through tiny models written here.</summary>
+/// <summary>ONNX models on this PC, driven through tiny models written here.</summary>
 public sealed class OnnxModelTests
 {
     private static string NewFolder() => Directory.CreateTempSubdirectory("meldedex-onnx-").FullName;
