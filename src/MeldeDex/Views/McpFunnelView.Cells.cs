@@ -11,10 +11,10 @@ namespace MeldeDex.Views;
 
 public partial class McpFunnelView
 {
-    private partial class XamlClosure_7
+    private static class GridCells
     {
         // Proxy key row: selectable read-only key above its state line.
-        public static object Build_4(IServiceProvider e)
+        public static StackPanel BuildProxyKey()
         {
             StackPanel panel = new() { VerticalAlignment = VerticalAlignment.Center };
 
@@ -39,7 +39,7 @@ public partial class McpFunnelView
             return panel;
         }
 
-        public static object Build_5(IServiceProvider e)
+        public static TextBlock BuildSourcePrefix()
         {
             TextBlock prefix = new();
             prefix.Bind(TextBlock.TextProperty, new Binding("Prefix"));
@@ -48,7 +48,7 @@ public partial class McpFunnelView
         }
 
         // Expiry column: hint line plus a warning shown only for expired funnels.
-        public static object Build_6(IServiceProvider e)
+        public static StackPanel BuildKeyExpiry()
         {
             StackPanel panel = new() { VerticalAlignment = VerticalAlignment.Center };
             panel.Bind(ToolTip.TipProperty, panel.GetResourceObservable("ProxyKeyHelpText"));
@@ -70,7 +70,7 @@ public partial class McpFunnelView
             return panel;
         }
 
-        public static object Build_7(IServiceProvider e)
+        public static CheckBox BuildEnabledBox()
         {
             CheckBox enabled = new();
             enabled.Bind(ToggleButton.IsCheckedProperty, new Binding("Enabled") { Mode = BindingMode.TwoWay });
@@ -79,7 +79,7 @@ public partial class McpFunnelView
             return enabled;
         }
 
-        public static object Build_8(IServiceProvider e)
+        public static Button BuildDeleteButton()
         {
             Button delete = new()
             {

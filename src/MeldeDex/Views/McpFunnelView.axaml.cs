@@ -377,14 +377,14 @@ public partial class McpFunnelView : UserControl
     private static Control BuildFunnelProxyKeyCell() => new StackPanel
     {
         VerticalAlignment = VerticalAlignment.Center,
-        Children = { (Control)XamlClosure_7.Build_4(null!), (Control)XamlClosure_7.Build_6(null!) },
+        Children = { GridCells.BuildProxyKey(), GridCells.BuildKeyExpiry() },
     };
 
-    private static Control BuildFunnelEnabledCell() => (Control)XamlClosure_7.Build_7(null!);
+    private static Control BuildFunnelEnabledCell() => GridCells.BuildEnabledBox();
 
     private Control BuildFunnelActionsCell()
     {
-        var delete = (Button)XamlClosure_7.Build_8(null!);
+        var delete = GridCells.BuildDeleteButton();
         // The view as source, not an ancestor: see RoutesView's upstream Delete button.
         delete.Bind(Button.CommandProperty, new Binding("DataContext.DeleteFunnelCommand") { Source = this });
         return delete;
@@ -418,7 +418,7 @@ public partial class McpFunnelView : UserControl
 
     private Control BuildSourceNameCell() => XamlCell("Source");
 
-    private static Control BuildSourcePrefixCell() => (Control)XamlClosure_7.Build_5(null!);
+    private static Control BuildSourcePrefixCell() => GridCells.BuildSourcePrefix();
 
     private Control BuildSourceKindCell()
     {
