@@ -131,7 +131,7 @@ public sealed class McpFunnelTests(McpStandInHost standIn) : IClassFixture<McpSt
         var wrong = await Refresh(await AddSource("Wrong", McpSourceKind.Url, standIn.Url.Replace("/mcp", "/nothing")));
         Assert.Equal("Failed", wrong.StatusLine);
         Assert.Contains("404", wrong.Subtitle);
-        Assert.True(wrong.MissingFile);
+        Assert.True(wrong.IsNotFound);
 
         vm.NewSourceRoute = route;
         var routed = await AddSource("Routed", McpSourceKind.Route);

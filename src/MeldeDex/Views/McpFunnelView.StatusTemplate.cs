@@ -16,7 +16,7 @@ public partial class McpFunnelView : UserControl
     /// <summary>Registered / Offered / Not found with the source's path underneath.</summary>
     public static FuncDataTemplate<McpSourceItemViewModel> StatusTemplate { get; } = new((row, _) =>
     {
-        bool found = row?.MissingFile != true;
+        bool found = row?.IsNotFound != true;
         var grid = new Grid
         {
             Margin = new Thickness(0, 0, 0, 2),

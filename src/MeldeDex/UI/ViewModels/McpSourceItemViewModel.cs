@@ -48,7 +48,7 @@ public sealed partial class McpSourceItemViewModel : ObservableObject
     };
 
     /// <summary>True unless the last refresh found the server: never checked, failed, or its route/bridge is gone.</summary>
-    public bool MissingFile => IsOrphan || Record.LastError is not null || Record.CheckedUtc is null;
+    public bool IsNotFound => IsOrphan || Record.LastError is not null || Record.CheckedUtc is null;
 
     public string StatusLine => IsOrphan ? "Not found"
         : Record.CheckedUtc is null ? "Not checked yet — press Refresh"
