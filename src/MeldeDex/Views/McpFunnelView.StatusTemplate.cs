@@ -10,10 +10,10 @@ using MeldeDex.UI.ViewModels;
 
 namespace MeldeDex.Views;
 
-[ExcludeFromCodeCoverage(Justification = "Visual tree assembly; behaviour lives in McpSourceViewModel, covered by tests.")]
+[ExcludeFromCodeCoverage(Justification = "Visual tree assembly; behaviour lives in McpSourceItemViewModel, covered by tests.")]
 public partial class McpFunnelView : UserControl
 {
-    /// <summary>Registered / Offered / Not found with the source's path underneath.</summary>
+    /// <summary>Found / Not checked yet / Failed / Not found, with the error or the time of the last check underneath.</summary>
     public static FuncDataTemplate<McpSourceItemViewModel> StatusTemplate { get; } = new((row, _) =>
     {
         bool found = row?.IsNotFound != true;
