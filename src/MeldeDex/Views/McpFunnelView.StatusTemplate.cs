@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -17,7 +18,7 @@ public partial class McpFunnelView : UserControl
     public static FuncDataTemplate<McpSourceItemViewModel> StatusTemplate { get; } = new((row, _) =>
     {
         bool found = row?.IsNotFound != true;
-        var grid = new Grid
+        return new Grid
         {
             Margin = new Thickness(0, 0, 0, 2),
             Children =
@@ -28,14 +29,14 @@ public partial class McpFunnelView : UserControl
                     {
                         new TextBlock
                         {
-                            [!Avalonia.Controls.TextBlock.TextProperty] = new Avalonia.Data.Binding("StatusLine"),
+                            [!TextBlock.TextProperty] = new Binding("StatusLine"),
                             Foreground = found ? Brush.Parse("#3FB950") : Brush.Parse("#D29922"),
                             Margin = new Thickness(8, 0, 0, 0),
                         },
                         new TextBlock
                         {
-                            [!Avalonia.Controls.TextBlock.TextProperty] = new Avalonia.Data.Binding("Subtitle"),
-                            [!Avalonia.Controls.TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("HasSubtitle"),
+                            [!TextBlock.TextProperty] = new Binding("Subtitle"),
+                            [!TextBlock.IsVisibleProperty] = new Binding("HasSubtitle"),
                             Classes = { "hint" },
                             Margin = new Thickness(8, 0, 0, 0),
                             MaxWidth = 600,
@@ -45,6 +46,5 @@ public partial class McpFunnelView : UserControl
                 },
             },
         };
-        return grid;
     });
 }
