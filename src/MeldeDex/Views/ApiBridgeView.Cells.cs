@@ -27,24 +27,24 @@ namespace MeldeDex.Views
                 url.MinHeight = 0d;
                 url.Bind(TemplatedControl.ForegroundProperty, url.GetResourceObservable("AccentBrush"));
 
-                var diagnostic = new TextBlock();
-                panel.Children.Add(diagnostic);
-                diagnostic.Bind(TextBlock.TextProperty, new Binding("Name"));
-                diagnostic.FontSize = 11d;
-                diagnostic.Bind(TextBlock.ForegroundProperty, diagnostic.GetResourceObservable("MutedTextBrush"));
+                var name = new TextBlock();
+                panel.Children.Add(name);
+                name.Bind(TextBlock.TextProperty, new Binding("Name"));
+                name.FontSize = 11d;
+                name.Bind(TextBlock.ForegroundProperty, name.GetResourceObservable("MutedTextBrush"));
 
                 return panel;
             }
 
-            public static Control NoteCell()
+            public static Control RouteCell()
             {
                 var panel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
 
-                var note = new TextBlock();
-                panel.Children.Add(note);
-                note.Bind(TextBlock.TextProperty, new Binding("RouteName"));
-                note.FontSize = 11d;
-                note.TextWrapping = TextWrapping.Wrap;
+                var route = new TextBlock();
+                panel.Children.Add(route);
+                route.Bind(TextBlock.TextProperty, new Binding("RouteName"));
+                route.FontSize = 11d;
+                route.TextWrapping = TextWrapping.Wrap;
 
                 var warning = new TextBlock();
                 panel.Children.Add(warning);
@@ -77,7 +77,7 @@ namespace MeldeDex.Views
                 return panel;
             }
 
-            public static Control HintCell()
+            public static Control ProxyKeyCell()
             {
                 var panel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                 panel.Bind(ToolTip.TipProperty, panel.GetResourceObservable("ProxyKeyHelpText"));

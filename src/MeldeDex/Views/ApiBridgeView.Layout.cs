@@ -139,9 +139,9 @@ public partial class ApiBridgeView : UserControl
         var endpointColumn = BridgeColumn("LOCAL ENDPOINT", new DataGridLength(1, DataGridLengthUnitType.Star), CellTemplates.EndpointCell);
         endpointColumn.MinWidth = 240;
         grid.Columns.Add(endpointColumn);
-        grid.Columns.Add(BridgeColumn("ROUTE", new DataGridLength(130), CellTemplates.NoteCell));
+        grid.Columns.Add(BridgeColumn("ROUTE", new DataGridLength(130), CellTemplates.RouteCell));
         grid.Columns.Add(BridgeColumn("MANIFEST", new DataGridLength(170), CellTemplates.NoteWithDiagnosticCell));
-        grid.Columns.Add(BridgeColumn("PROXY KEY", new DataGridLength(140), CellTemplates.HintCell));
+        grid.Columns.Add(BridgeColumn("PROXY KEY", new DataGridLength(140), CellTemplates.ProxyKeyCell));
         grid.Columns.Add(BridgeColumn("ENABLED", new DataGridLength(104), CellTemplates.EnabledCell));
         grid.Columns.Add(BridgeColumn("", new DataGridLength(150), BuildManifestActions));
         return grid;
