@@ -14,9 +14,9 @@ namespace MeldeDex.Views
 {
     public partial class RoutesView : UserControl
     {
-        private partial class XamlClosure_9
+        private partial class RouteDetails
         {
-            public static object Build_1(IServiceProvider serviceProvider)
+            public static object Build(IServiceProvider serviceProvider)
             {
                 var footer = new Border
                 {
@@ -56,12 +56,12 @@ namespace MeldeDex.Views
                 var credentialList = new ItemsControl
                 {
                     ItemTemplate = new FuncDataTemplate<RouteCredentialItemViewModel>(
-                        (item, scope) => (Control)Build_2(serviceProvider))
+                        (item, scope) => (Control)BuildAttachedCredentialRow(serviceProvider))
                 };
                 credentialList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Credentials"));
                 content.Children.Add(credentialList);
 
-                content.Children.Add((Control)Build_3(serviceProvider));
+                content.Children.Add((Control)BuildAttachCredentialForm(serviceProvider));
 
                 var addCredentialButton = new Button
                 {
@@ -95,7 +95,7 @@ namespace MeldeDex.Views
             }
 
             // One attached credential: its name, where it is sent, Remove.
-            public static object Build_2(IServiceProvider serviceProvider)
+            public static object BuildAttachedCredentialRow(IServiceProvider serviceProvider)
             {
                 var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 0, 0, 4) };
 
@@ -123,7 +123,7 @@ namespace MeldeDex.Views
             }
 
             // The form of the next credential to attach: which one and where it is sent.
-            public static object Build_3(IServiceProvider serviceProvider)
+            public static object BuildAttachCredentialForm(IServiceProvider serviceProvider)
             {
                 var form = new StackPanel { Margin = new Thickness(0, 4, 0, 6) };
                 form.Bind(StyledElement.DataContextProperty, new Binding("NewEntry"));

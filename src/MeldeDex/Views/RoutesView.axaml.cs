@@ -425,7 +425,7 @@ public partial class RoutesView : UserControl
     }
 
     private Control BuildRouteDetails(RouteItemViewModel item, INameScope scope) =>
-        (Control)XamlClosure_9.Build_1(new ResourceScope(this));
+        (Control)RouteDetails.Build(new ResourceScope(this));
 
     private static Control BuildEnabledCell(RouteItemViewModel item, INameScope scope) => CenteredCheck("Enabled");
 
