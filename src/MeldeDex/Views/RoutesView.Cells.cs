@@ -7,7 +7,7 @@ namespace MeldeDex.Views;
 
 public partial class RoutesView : UserControl
 {
-    private static Control BuildRouteCell()
+    private static Control BuildTokensSentCell()
     {
         var text = new TextBlock();
         text.TextWrapping = TextWrapping.Wrap; text.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center; // several credentials do not fit the column on one line
@@ -15,7 +15,7 @@ public partial class RoutesView : UserControl
         return text;
     }
 
-    private static Control BuildProtocolHeader()
+    private static Control BuildLocalEndpointCell()
     {
         var panel = new StackPanel { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
         panel.Bind(ToolTip.TipProperty, new Binding("Summary"));
@@ -42,7 +42,7 @@ public partial class RoutesView : UserControl
         return panel;
     }
 
-    private static Control BuildClientHeader()
+    private static Control BuildProxyKeyCell()
     {
         var text = new TextBlock();
         text.Bind(TextBlock.TextProperty, new Binding("ProxyKey.ExpiryText"));
@@ -63,7 +63,7 @@ public partial class RoutesView : UserControl
         return panel;
     }
 
-    private static Control BuildServerHeader()
+    private static Control BuildForwardsToCell()
     {
         var name = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
         name.Bind(TextBlock.TextProperty, new Binding("UpstreamName"));

@@ -124,13 +124,13 @@ public partial class RoutesView : UserControl
         grid.Bind(IsVisibleProperty, new Binding("HasRoutes"));
 
         grid.Columns.Add(Column("LOCAL ENDPOINT", new DataGridLength(1, DataGridLengthUnitType.Star),
-            new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildProtocolHeader()), 290));
+            new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildLocalEndpointCell()), 290));
         grid.Columns.Add(Column("FORWARDS TO", new DataGridLength(1, DataGridLengthUnitType.Star),
-            new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildServerHeader()), 170));
+            new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildForwardsToCell()), 170));
         grid.Columns.Add(Column("PROXY KEY", new DataGridLength(150),
-            new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildClientHeader())));
+            new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildProxyKeyCell())));
         grid.Columns.Add(Column("TOKENS SENT", new DataGridLength(220),
-            new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildRouteCell())));
+            new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildTokensSentCell())));
 
         var enabledHeader = new TextBlock { Text = "ENABLED" };
         ToolTip.SetTip(enabledHeader, "Uncheck to stop serving this route without deleting it.");
