@@ -16,7 +16,7 @@ namespace MeldeDex.Views
     {
         private partial class RouteDetails
         {
-            public static object Build(IServiceProvider serviceProvider)
+            public static Control Build(IServiceProvider serviceProvider)
             {
                 var footer = new Border
                 {
@@ -56,12 +56,12 @@ namespace MeldeDex.Views
                 var credentialList = new ItemsControl
                 {
                     ItemTemplate = new FuncDataTemplate<RouteCredentialItemViewModel>(
-                        (item, scope) => (Control)BuildAttachedCredentialRow(serviceProvider))
+                        (item, scope) => BuildAttachedCredentialRow(serviceProvider))
                 };
                 credentialList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Credentials"));
                 content.Children.Add(credentialList);
 
-                content.Children.Add((Control)BuildAttachCredentialForm(serviceProvider));
+                content.Children.Add(BuildAttachCredentialForm(serviceProvider));
 
                 var addCredentialButton = new Button
                 {
@@ -95,7 +95,7 @@ namespace MeldeDex.Views
             }
 
             // One attached credential: its name, where it is sent, Remove.
-            public static object BuildAttachedCredentialRow(IServiceProvider serviceProvider)
+            public static Control BuildAttachedCredentialRow(IServiceProvider serviceProvider)
             {
                 var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 0, 0, 4) };
 
@@ -123,7 +123,7 @@ namespace MeldeDex.Views
             }
 
             // The form of the next credential to attach: which one and where it is sent.
-            public static object BuildAttachCredentialForm(IServiceProvider serviceProvider)
+            public static Control BuildAttachCredentialForm(IServiceProvider serviceProvider)
             {
                 var form = new StackPanel { Margin = new Thickness(0, 4, 0, 6) };
                 form.Bind(StyledElement.DataContextProperty, new Binding("NewEntry"));

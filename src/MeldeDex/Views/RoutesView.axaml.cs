@@ -425,7 +425,7 @@ public partial class RoutesView : UserControl
     }
 
     private Control BuildRouteDetails(RouteItemViewModel item, INameScope scope) =>
-        (Control)RouteDetails.Build(new ResourceScope(this));
+        RouteDetails.Build(new ResourceScope(this));
 
     private static Control BuildEnabledCell(RouteItemViewModel item, INameScope scope) => CenteredCheck("Enabled");
 
