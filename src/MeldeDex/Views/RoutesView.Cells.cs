@@ -86,8 +86,8 @@ public partial class RoutesView : UserControl
         };
         warning.Bind(Visual.IsVisibleProperty, new Binding("UpstreamMissing"));
 
-        var copy = new StackPanel { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Children = { name, address, warning } };
-        copy.Bind(ToolTip.TipProperty, new Binding("Summary"));
-        return copy;
+        var panel = new StackPanel { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Children = { name, address, warning } };
+        panel.Bind(ToolTip.TipProperty, new Binding("Summary"));
+        return panel;
     }
 }
