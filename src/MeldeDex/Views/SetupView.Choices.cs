@@ -13,12 +13,12 @@ namespace MeldeDex.Views;
 
 public partial class SetupView : UserControl
 {
-    /// <summary>The card builders PopulateLayout's lists use.</summary>
-    private static class XamlClosure_11
+    /// <summary>The item builders PopulateLayout's lists use: a vault group, and a choice button.</summary>
+    private static class ChoiceTemplates
     {
-        public static object Build_1(IServiceProvider? serviceProvider) => BuildChoiceGroup();
+        public static object BuildGroup(IServiceProvider? serviceProvider) => BuildChoiceGroup();
 
-        public static object Build_4(IServiceProvider? serviceProvider) => BuildChoiceButton();
+        public static object BuildButton(IServiceProvider? serviceProvider) => BuildChoiceButton();
     }
 
     private static Control BuildChoiceGroup()

@@ -187,14 +187,14 @@ public partial class SetupView : UserControl{
         choicePanel.Children.Add(disconnectedHint);
         var vaultList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<VaultChoiceGroupViewModel>((_, _) => XamlClosure_11.Build_1(serviceProvider) as Control)
+            ItemTemplate = new FuncDataTemplate<VaultChoiceGroupViewModel>((_, _) => ChoiceTemplates.BuildGroup(serviceProvider) as Control)
         };
         vaultList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
         choicePanel.Children.Add(vaultList);
 
         var managerList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((_, _) => XamlClosure_11.Build_4(serviceProvider) as Control)
+            ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((_, _) => ChoiceTemplates.BuildButton(serviceProvider) as Control)
         };
         managerList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Actions"));
         content.Children.Add(managerList);
