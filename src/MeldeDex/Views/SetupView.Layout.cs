@@ -46,8 +46,8 @@ public partial class SetupView : UserControl{
             Margin = new Thickness(0, 0, 0, 6)
         });
 
-        var managerNames = new Run();
-        managerNames.Bind(Run.TextProperty, new Binding("VaultLocation") { Mode = BindingMode.OneTime });
+        var vaultLocation = new Run();
+        vaultLocation.Bind(Run.TextProperty, new Binding("VaultLocation") { Mode = BindingMode.OneTime });
         content.Children.Add(new TextBlock
         {
             Classes = { "hint" },
@@ -55,7 +55,7 @@ public partial class SetupView : UserControl{
             Inlines =
             {
                 new Run("MeldeDex keeps everything — credentials, tokens, API keys, proxy keys, routes and MCP funnels — in a vault called 'MeldeDex' in "),
-                managerNames,
+                vaultLocation,
                 new Run(". "),
                 Emphasis("Nothing is stored on this PC unencrypted"),
                 new Run(", so the proxy does not start until your vault is unlocked.")
@@ -192,12 +192,12 @@ public partial class SetupView : UserControl{
         vaultList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
         choicePanel.Children.Add(vaultList);
 
-        var managerList = new ItemsControl
+        var actionList = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((_, _) => ChoiceTemplates.BuildButton(serviceProvider) as Control)
         };
-        managerList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Actions"));
-        content.Children.Add(managerList);
+        actionList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Actions"));
+        content.Children.Add(actionList);
 
         var singleUseCard = Card(null);
         content.Children.Add(singleUseCard);
