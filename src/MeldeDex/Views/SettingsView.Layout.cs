@@ -225,7 +225,7 @@ namespace MeldeDex.Views
                     Hint("Left behind by a delete that failed or a save that died part way. Deleting them removes the item from your password manager.",
                         new Thickness(0, 0, 0, 6)),
                     ItemList("OrphanItems",
-                        new FuncDataTemplate<VaultItemInfo>((_, _) => (Control)BuildOrphanItemRow(serviceProvider))),
+                        new FuncDataTemplate<VaultItemInfo>((_, _) => BuildOrphanItemRow(serviceProvider))),
                     deleteOrphans,
                 },
             };
@@ -239,7 +239,7 @@ namespace MeldeDex.Views
                     Hint("Yours, not MeldeDex's — never read, written, or deleted by it. Listed so the check accounts for the whole vault, and because a MeldeDex item that has been renamed can only be spotted here. Delete is one at a time and never in bulk.",
                         new Thickness(0, 0, 0, 6)),
                     ItemList("OtherItems",
-                        new FuncDataTemplate<VaultItemInfo>((_, _) => (Control)BuildVaultItemRow(serviceProvider))),
+                        new FuncDataTemplate<VaultItemInfo>((_, _) => BuildVaultItemRow(serviceProvider))),
                 },
             };
             panel.Children.Add(WithBinding(others, Visual.IsVisibleProperty, "HasOtherItems"));
@@ -255,7 +255,7 @@ namespace MeldeDex.Views
                         new Thickness(0, 0, 0, 6)),
                     writeMissing,
                     ItemList("MissingItems",
-                        new FuncDataTemplate<VaultItemInfo>((_, _) => (Control)BuildMissingItemRow(serviceProvider))),
+                        new FuncDataTemplate<VaultItemInfo>((_, _) => BuildMissingItemRow(serviceProvider))),
                 },
             };
             panel.Children.Add(WithBinding(missing, Visual.IsVisibleProperty, "HasMissingItems"));
