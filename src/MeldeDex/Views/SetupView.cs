@@ -1,15 +1,13 @@
 namespace MeldeDex.Views
 {
     using global::System;
-    using global::System.Diagnostics.CodeAnalysis;
     using global::System.Diagnostics;
-    using global::System.CodeDom.Compiler;
     using global::Avalonia.Controls.Primitives;
     using global::Avalonia.Controls;
     using global::Avalonia.Markup.Xaml;
     using global::Avalonia;
     /// <summary>
-    /// A class that constructs a user interface from a .xaml file
+    /// The Setup screen; PopulateLayout builds it in code.
     /// </summary>
     public partial class SetupView : UserControl
     {
@@ -18,8 +16,6 @@ namespace MeldeDex.Views
             this.InitializeComponent();
         }
 
-      [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.5.0")]
-      [ExcludeFromCodeCoverage]
       public void InitializeComponent(bool loadXaml = true)
       {
         if (loadXaml)
