@@ -1,11 +1,6 @@
 namespace MeldeDex.Views
 {
-    using global::System;
-    using global::System.Diagnostics;
-    using global::Avalonia.Controls.Primitives;
-    using global::Avalonia.Controls;
-    using global::Avalonia.Markup.Xaml;
-    using global::Avalonia;
+    using Avalonia.Controls;
     /// <summary>
     /// The Setup screen; PopulateLayout builds it in code.
     /// </summary>
