@@ -1,19 +1,19 @@
 namespace MeldeDex.Views {
-    using global::Avalonia;
-    using global::Avalonia.Automation;
-    using global::Avalonia.Controls;
-    using global::Avalonia.Data;
-    using global::Avalonia.Data.Converters;
-    using global::Avalonia.Input;
-    using global::Avalonia.Layout;
-    using global::Avalonia.Media;
-    using global::System;
+    using Avalonia;
+    using Avalonia.Automation;
+    using Avalonia.Controls;
+    using Avalonia.Data;
+    using Avalonia.Data.Converters;
+    using Avalonia.Input;
+    using Avalonia.Layout;
+    using Avalonia.Media;
+    using System;
 
     public partial class FiltersView : UserControl
     {
         private partial class PatternRowTemplate
         {
-            public static object Build(System.IServiceProvider serviceProvider)
+            public static Control Build(System.IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel
                 {

@@ -16,9 +16,9 @@ public partial class SetupView : UserControl
     /// <summary>The item builders PopulateLayout's lists use: a vault group, and a choice button.</summary>
     private static class ChoiceTemplates
     {
-        public static object BuildGroup(IServiceProvider? serviceProvider) => BuildChoiceGroup();
+        public static Control BuildGroup(IServiceProvider? serviceProvider) => BuildChoiceGroup();
 
-        public static object BuildButton(IServiceProvider? serviceProvider) => BuildChoiceButton();
+        public static Control BuildButton(IServiceProvider? serviceProvider) => BuildChoiceButton();
     }
 
     private static Control BuildChoiceGroup()

@@ -187,14 +187,14 @@ public partial class SetupView : UserControl{
         choicePanel.Children.Add(disconnectedHint);
         var vaultList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<VaultChoiceGroupViewModel>((_, _) => ChoiceTemplates.BuildGroup(serviceProvider) as Control)
+            ItemTemplate = new FuncDataTemplate<VaultChoiceGroupViewModel>((_, _) => ChoiceTemplates.BuildGroup(serviceProvider))
         };
         vaultList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
         choicePanel.Children.Add(vaultList);
 
         var actionList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((_, _) => ChoiceTemplates.BuildButton(serviceProvider) as Control)
+            ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((_, _) => ChoiceTemplates.BuildButton(serviceProvider))
         };
         actionList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Actions"));
         content.Children.Add(actionList);
