@@ -57,7 +57,7 @@ namespace MeldeDex.UI.ViewModels
     }
 
     /// <summary>One detector chip — a detector name plus an on/off state, marked by whether it's
-    /// one of this app's own custom ones or a RAVENS one. Click to toggle; the owner is told
+    /// one of this app's own custom ones or a built-in one. Click to toggle; the owner is told
     /// afterwards.</summary>
     public sealed partial class DetectorChipViewModel : ObservableObject
     {
