@@ -1,28 +1,3 @@
-// VaultService — the vault in use, for the Setup screen and Settings' password-manager card.
-// Constructor: VaultService(IRavenSession session, FileVaultRepository repository, ConfigStoreCache cache, TimeSpan? idleTimeout = null)
-// Bindable state (ObservableObject; PropertyChanged is raised on the thread that created the service):
-//   bool IsOpen, bool IsSingleUse, bool IsConnected (a vault, not single use), bool IsLocked (idle timeout purged the key),
-//   string? VaultName, string? VaultPath, int ItemCount, DateTimeOffset? LastCheckedUtc, VaultIntegrityReport? LastReport,
-//   string Status ("Connected to vault 'X' (path)" / "Locked …" / "Single use …" / "Not connected"), TimeSpan IdleTimeout
-//   event EventHandler? OpenChanged (IsOpen changed: MainWindow switches Setup <-> tabs)
-// Connecting (Setup): Task<VaultConnection> CreateVaultAsync(string password, string? name = null, ct)
-//   Task<VaultConnection> OpenVaultAsync(string path, string password, ct)  (wrong password: CryptographicException;
-//   damaged file: InvalidDataException; nothing is loaded or attached)   VaultConnection SingleUse()
-//   void Connect(VaultConnection c)  (ConfigStoreCache.Attach(store, vault or null); IsOpen = true)
-//   KnownVaults Known; string DataFolder
-// In use (Settings):
-//   Task UnlockAsync(string password, ct)   after the idle lock: unlocks again, keeps the configuration in memory
-//   Task<bool> CheckIdleAsync(ct)           what the idle timer runs (true = the key was just purged)
-//   Task SyncAsync(ct)                      writes ConfigStoreCache.Current to the vault (= ConfigStoreCache.SaveAsync)
-//   Task RewriteAllAsync(ct)                seals and writes every item again
-//   Task ReinitialiseAsync(ct)              re-reads the configuration from the vault (unsaved changes and the last check are dropped)
-//   Task DisconnectAsync(ct)                locks the vault (session forgets keys), holds nothing, IsOpen = false
-//   Task<VaultIntegrityReport> CheckIntegrityAsync(ct)   Orphans / Missing / Others : IReadOnlyList<VaultItemInfo(Id, Kind, Name, Detail)>
-//   Task DeleteItemsAsync(IEnumerable<VaultItemInfo>, ct)        (orphans or others; then re-checks)
-//   Task WriteMissingItemsAsync(ct)                               (then re-checks)
-//   Task RemoveFromConfigAsync(IEnumerable<VaultItemInfo> missing, ct)   (drops those records from Current; then re-checks)
-// Every action but Connect/SingleUse throws InvalidOperationException when no vault is connected, and
-// InvalidOperationException(VaultConfigVault.LockedMessage) when the vault is locked.
 using CommunityToolkit.Mvvm.ComponentModel;
 using MeldeDex.Core.Models;
 using MeldeDex.Core.Session;
@@ -34,6 +9,9 @@ namespace MeldeDex.UI.Services;
 /// <summary>A configuration read from a vault (or a fresh one for single use), not yet in use.</summary>
 public sealed record VaultConnection(ConfigStore Store, VaultConfigVault? Vault, VaultMetadataEntry? Entry);
 
+/// <summary>The vault in use, for the Setup screen and Settings' password-manager card. An action on the
+/// vault in use throws InvalidOperationException when none is connected, with
+/// VaultConfigVault.LockedMessage when it is locked.</summary>
 public sealed partial class VaultService : ObservableObject
 {
     private static readonly TimeSpan TimerPeriod = TimeSpan.FromSeconds(15);
