@@ -430,7 +430,7 @@ namespace MeldeDex.Views
             var logFrame = new Border
             {
                 Background = new ImmutableSolidColorBrush(0xFF151515u),
-                BorderBrush = FindBrush(view, "BorderBrush0"),
+                BorderBrush = FindBrush(view, "BorderBrush"),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(4),
                 Padding = new Thickness(8),
@@ -486,7 +486,7 @@ namespace MeldeDex.Views
         private static Border Notice(SettingsView view, Thickness margin, string emphasis, string text) => new Border
         {
             Background = FindBrush(view, "PanelAltBrush"),
-            BorderBrush = FindBrush(view, "BorderBrush0"),
+            BorderBrush = FindBrush(view, "BorderBrush"),
             BorderThickness = new Thickness(1),
             Padding = new Thickness(11, 9, 11, 9),
             CornerRadius = new CornerRadius(6),

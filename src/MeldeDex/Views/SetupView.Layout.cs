@@ -76,7 +76,7 @@ public partial class SetupView : UserControl{
         var experimentalNote = new Border
         {
             Background = FindBrush(view, "PanelAltBrush"),
-            BorderBrush = FindBrush(view, "BorderBrush0"),
+            BorderBrush = FindBrush(view, "BorderBrush"),
             BorderThickness = new Thickness(1, 1, 1, 1),
             Padding = new Thickness(11, 9, 11, 9),
             CornerRadius = new CornerRadius(6, 6, 6, 6),
