@@ -161,7 +161,7 @@ public partial class FiltersView : UserControl
                                             new ItemsControl
                                             {
                                                 [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("PatternRows"),
-                                                ItemTemplate = new FuncDataTemplate<PatternEditorRowViewModel>((row, _) => PatternRowTemplate.Build(null!)),
+                                                ItemTemplate = new FuncDataTemplate<PatternEditorRowViewModel>((row, _) => PatternRowTemplate.Build()),
                                             },
                                             new TextBlock { Text = "Add your own", Classes = { "label" }, Margin = new Avalonia.Thickness(0, 6, 0, 2) },
                                             new Grid

@@ -7,13 +7,12 @@ namespace MeldeDex.Views {
     using Avalonia.Input;
     using Avalonia.Layout;
     using Avalonia.Media;
-    using System;
 
     public partial class FiltersView : UserControl
     {
         private partial class PatternRowTemplate
         {
-            public static Control Build(System.IServiceProvider serviceProvider)
+            public static Control Build()
             {
                 var panel = new StackPanel
                 {

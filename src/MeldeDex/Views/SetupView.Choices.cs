@@ -13,14 +13,7 @@ namespace MeldeDex.Views;
 
 public partial class SetupView : UserControl
 {
-    /// <summary>The item builders PopulateLayout's lists use: a vault group, and a choice button.</summary>
-    private static class ChoiceTemplates
-    {
-        public static Control BuildGroup(IServiceProvider? serviceProvider) => BuildChoiceGroup();
-
-        public static Control BuildButton(IServiceProvider? serviceProvider) => BuildChoiceButton();
-    }
-
+    /// <summary>An item of PopulateLayout's vault list: the group's title, its choice buttons, or a button that uses the group.</summary>
     private static Control BuildChoiceGroup()
     {
         var group = new StackPanel { Margin = new Thickness(0, 0, 0, 10) };
@@ -61,6 +54,7 @@ public partial class SetupView : UserControl
         return group;
     }
 
+    /// <summary>A choice button, in a group and in PopulateLayout's list of actions.</summary>
     private static Control BuildChoiceButton()
     {
         var button = new Button

@@ -187,14 +187,14 @@ public partial class SetupView : UserControl{
         choicePanel.Children.Add(disconnectedHint);
         var vaultList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<VaultChoiceGroupViewModel>((_, _) => ChoiceTemplates.BuildGroup(serviceProvider))
+            ItemTemplate = new FuncDataTemplate<VaultChoiceGroupViewModel>((_, _) => BuildChoiceGroup())
         };
         vaultList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
         choicePanel.Children.Add(vaultList);
 
         var actionList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((_, _) => ChoiceTemplates.BuildButton(serviceProvider))
+            ItemTemplate = new FuncDataTemplate<VaultChoiceViewModel>((_, _) => BuildChoiceButton())
         };
         actionList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Actions"));
         content.Children.Add(actionList);
