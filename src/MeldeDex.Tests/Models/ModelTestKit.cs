@@ -74,7 +74,7 @@ internal sealed class FakeApi : IDisposable
             {
                 "rm" or "delete" or "remove" or "files" or "file" or "folders" => 0,
                 "weather" or "munich" or "tomorrow" => 1,
-                _ => 2 + (int)((uint)word.GetHashCode() % 14),
+                _ => 2 + (int)(word.Aggregate(2166136261u, (h, c) => (h ^ c) * 16777619u) % 14),
             }] += word.Length > 1 ? 1 : 0;
         return vector;
     }

@@ -45,7 +45,8 @@ public sealed class RavenSessionTests
         await CreateCorrectVaults(repo, corIds, "pass");
         var timeout = TimeSpan.FromMilliseconds(100);
         
-        var session = new RavenSession(repo);
+        var clock = DateTime.UtcNow;
+        var session = new RavenSession(repo, () => clock);
         var original = await session.GetVaultInUseListAsync(TestContext.Current.CancellationToken);
         Assert.DoesNotContain(original, v => corIds.Any(t => t == v.VaultId));
         
@@ -80,7 +81,7 @@ public sealed class RavenSessionTests
         
         Assert.False(purged);
         
-        await Task.Delay(100);
+        clock += timeout;
         
         purged = await session.InvalidateIfIdleAsync(TestContext.Current.CancellationToken);
 
