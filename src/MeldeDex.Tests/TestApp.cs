@@ -4,6 +4,7 @@ using Avalonia.Logging;
 using MeldeDex.Core.Storage;
 
 [assembly: AvaloniaTestApplication(typeof(MeldeDex.Tests.TestApp))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace MeldeDex.Tests;
 

@@ -225,7 +225,7 @@ public sealed class RavenSessionTests
         // Modify returned key - shouldn't affect cached version
         key1[0] = 255;
         var key3 = await session.GetVaultKeyAsync(vaultId, TestContext.Current.CancellationToken);
-        Assert.NotEqual(255, key3[0]);
+        Assert.Equal(key2[0], key3[0]);
 
         // The key is the header's own KDF settings over the password, and stays so: the in-use
         // list hands out copies, and a touch leaves the key as it is.
